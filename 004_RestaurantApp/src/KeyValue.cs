@@ -1,0 +1,11 @@
+namespace RestaurantApp
+{
+    /// <summary>
+    /// Generic name and value pair; Value may hold any type.
+    /// </summary>
+    public class KeyValue
+    {
+        public string Key { get; set; }
+        public object Value { get; set; }
+    }
+}

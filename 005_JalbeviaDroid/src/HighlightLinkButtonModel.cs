@@ -1,0 +1,47 @@
+using System;
+using System.Linq;
+using RestaurantApp;
+
+namespace Jalbevia.Droid
+{
+	public class HighlightLinkButtonModel
+	{
+		public BrandL SelectedBrand { get; set; }
+		public string LinkOriginal { get; set; }
+		public string LinkTextValue { get; set; }
+		public string LinkPageValue { get; set; }
+		public int LinkCMSGrupoValue { get; set; }
+		public string CMSLink
+        {
+			set
+			{
+				// Resets both targets so a value without '#' keeps neither of them, though the
+				// link and caption texts keep their earlier values.
+				LinkPageValue = null;
+				LinkCMSGrupoValue = 0;
+				int num = value?.IndexOf("#") ?? (-1);
+				if (num >= 0)
+				{
+					LinkOriginal = value;
+					LinkTextValue = value.Substring(0, num).ToUpperInvariant();
+					// Takes the text between the first and last '#'. With only one '#', the
+					// computed length is negative and Substring throws. For example, "Ver
+					// menu#cms12#" gives "cms12".
+					string text = value.Substring(num + 1, value.LastIndexOf("#") - num - 1).ToLower();
+					if (text == "plano_nutricional")
+					{
+						LinkPageValue = text;
+					}
+					else if (text.Contains("cms"))
+					{
+						// Any non-numeric leftover parses to 0, which leaves IsCMSgroup false.
+						int.TryParse(text.Replace("cms", ""), out var result);
+						LinkCMSGrupoValue = result;
+					}
+				}
+			}
+		}
+		public bool IsNutritionalPlan => LinkPageValue == "plano_nutricional";
+		public bool IsCMSgroup => LinkCMSGrupoValue > 0;
+	}
+}
