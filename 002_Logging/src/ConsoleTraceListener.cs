@@ -24,7 +24,7 @@ namespace Logging
             // so 7 ms gives "7  ". The date and time parts follow the current culture.
             var logDateTime = $"{date.ToShortDateString()} - {date.ToLongTimeString()}:{date.Millisecond,-3}";
             message = $"[{logDateTime}]: {message}";
-            Write(message, category);
+            WriteLine(message, category);
         }
 
         public override LogSpan StartRootSpan(string spanName, IEnumerable<KeyValuePair<string, object>> spanAttributes = null, TraceLevel spanLevel = TraceLevel.Verbose, DateTime? startTime = null, string parentContext = null)

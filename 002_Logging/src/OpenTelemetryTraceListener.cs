@@ -1,5 +1,6 @@
 using Logging.Models;
 using OpenTelemetry;
+using OpenTelemetry.Logs;
 using OpenTelemetry.Resources;
 using OpenTelemetry.Trace;
 using System;
@@ -297,11 +298,11 @@ namespace Logging
                     }
                     if (ErrorCode.HasValue || !string.IsNullOrWhiteSpace(ErrorMessage))
                     {
-                        TelemetrySpan.SetStatus(status: Status.Error);
+                        TelemetrySpan.SetStatus(value: Status.Error);
                     }
                     else
                     {
-                        TelemetrySpan.SetStatus(status: Status.Ok);
+                        TelemetrySpan.SetStatus(value: Status.Ok);
                     }
                     TelemetrySpan.End();
                 }
