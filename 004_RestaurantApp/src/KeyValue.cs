@@ -6,6 +6,6 @@ namespace RestaurantApp
     public class KeyValue
     {
         public string Key { get; set; }
-        public object Value { get; set; }
+        public dynamic Value { get; set; }
     }
 }

@@ -14,7 +14,7 @@ namespace RestaurantApp
 {
     public class Loyalty
     {
-        private const string url = "https://api-loyalty.example/";
+        public static string Url { get; set; } = "https://api-loyalty.example/";
 
         private readonly string TokenApp;
         private readonly int StoreExternalId;
@@ -47,7 +47,7 @@ namespace RestaurantApp
             Manager = manager;
             CodEmpresa = codEmpresa;
 
-            http = new HTTPUtils(url, null, null, false, false);
+            http = new HTTPUtils(Url, null, null, false, false);
             http.AddHeader("StoreExternalId", StoreExternalId.ToString());
             http.AddHeader("TokenApp", TokenApp);
             LoadSavedCard();

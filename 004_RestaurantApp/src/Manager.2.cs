@@ -5,7 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using static RestaurantApp.Model.Cart;
+using static RestaurantApp.Cart;
 
 namespace RestaurantApp
 {
@@ -153,7 +153,7 @@ namespace RestaurantApp
             {
                 // Result blocks until the task completes. A failure surfaces as an
                 // AggregateException, and null is returned after logging.
-                return StoreOB.GetStoresShopping(this, shoppongId).Result;
+                return StoreObject.GetStoresShopping(this, shoppongId).Result;
             }
             catch (Exception ex)
             {

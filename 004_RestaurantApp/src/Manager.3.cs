@@ -803,7 +803,7 @@ namespace RestaurantApp
             try
             {
                 queryResult = http.GetRestResponseAsync<RestaurantApp.Model.StoreResult>(path).Result;
-                var retourStores = StoreOB.Convert(this, queryResult, false);
+                var retourStores = StoreObject.Convert(this, queryResult, false);
 
                 if (_favorites.TryGetValue(_user.user_id, out list))
                 {

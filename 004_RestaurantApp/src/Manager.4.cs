@@ -391,13 +391,13 @@ namespace RestaurantApp
                 // Binds or creates the cart for the order's store. If the cart already belongs to
                 // another store, this throws and the method returns false.
                 CreateCart(order.StoreID);
-                List<SectionProductObject> products = GetProducts(CurrentCart.Store, withProductImage: true);
+                List<SectionProductObject> products = GetProducts(CurrentCart.Store);
 
                 foreach (var product in order.Products)
                 {
                     // Quantities are truncated to whole units before adding, so 2.7 becomes 2. A
                     // product missing from the current catalogue is passed as null.
-                    CurrentCart.Add(products.FirstOrDefault(query => query.product.ProductID == product.ProductId), (decimal)(int)product.Quantity, out List<string> addedProducts, out string errorMessages);
+                    CurrentCart.Add(products.FirstOrDefault(query => query.product.ProductID == product.ProductId), (decimal)(int)product.Quantity, out List<SectionProductObject> addedProducts, out string errorMessages);
                 }
             }
             catch
@@ -515,7 +515,7 @@ namespace RestaurantApp
 
         public List<StoreObject> GetEmployeeStores()
         {
-            return StoreOB.GetEmployeeStores(this);
+            return StoreObject.GetEmployeeStores(this);
         }
 
         private OrderResponse Pay(NewTransactionPayModel payModel)

@@ -8,7 +8,6 @@ using System.Net.NetworkInformation;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Tasks;
-using Logging = RestaurantApp.Logging;
 using Newtonsoft.Json;
 using RestaurantApp.Model;
 using static RestaurantApp.Model.PaymentMethodStore;

@@ -197,7 +197,7 @@ namespace RestaurantApp
         public AccumulatorDetails GetPendingAccumulatorOrder()
         {
             string accumulatorToken = GetAccumulatorToken();
-            long? symeLioProcessID = GetSymeLioProcessID();
+            long? symeLioProcessID = GetWinRestProcessID();
 
             // Both a stored token and a positive process ID are needed. Otherwise no request is
             // made.
@@ -218,7 +218,7 @@ namespace RestaurantApp
                 if (accumulatorDetails.SymeLioProcessID != symeLioProcessID)
                 {
                     DeleteAccumulatorToken();
-                    DeleteSymeLioProcessID();
+                    DeleteWinRestProcessID();
                     return null;
                 }
 
@@ -564,9 +564,9 @@ namespace RestaurantApp
                 baseData = new BaseData()
                 {
                     Shoppings = data.Shoppings,
-                    NewStores = StoreOB.Convert(this, data.NewStores.Stores, data.NewStores.Characteristic, null, null, null, true),
-                    StoresWithShadow = StoreOB.Convert(this, data.StoresWithShadow.Stores, data.StoresWithShadow.Characteristic, null, null, null, true),
-                    SuggestedProducts = SectionProductOb.Convert(this, data.SuggestedProducts),
+                    NewStores = StoreObject.Convert(this, data.NewStores.Stores, data.NewStores.Characteristic, null, null, null, true),
+                    StoresWithShadow = StoreObject.Convert(this, data.StoresWithShadow.Stores, data.StoresWithShadow.Characteristic, null, null, null, true),
+                    SuggestedProducts = SectionProductObject.Convert(this, data.SuggestedProducts),
                     Languages = data.Languages
                 };
             }
@@ -707,7 +707,7 @@ namespace RestaurantApp
             try
             {
                 ValidationResult validationResult = ValidationResult.OK;
-                List<SectionProductDailyStock> sectionsProductStok = SectionProductOb.GetDailyStock(this, CurrentCart.StoreId);
+                List<SectionProductDailyStock> sectionsProductStok = SectionProductObject.GetDailyStock(this, CurrentCart.StoreId);
                 // With no stock data at all, the cart is emptied and NoStockAvailable is returned.
                 if (sectionsProductStok == null || sectionsProductStok.Count == 0)
                 {
