@@ -315,8 +315,8 @@ namespace RestaurantApp
                 if (OrderAndPay(orderTime, null, null, IsClientUser, workstation, clientNameAlias) != ValidationResult.OK)
                     return null;
 
-            // The caller gets WinRestRequest, or null after two failures.
-            return WinRestRequest;
+            // The caller gets SymeLioRequest, or null after two failures.
+            return SymeLioRequest;
         }
         public ValidationResult OrderAndPayMBWAYToken(string token)
         {

@@ -109,11 +109,11 @@ namespace RestaurantApp
             if (PhoneNumberForNotification != null)
                 json += "\"PhoneNumberForNotification\":\"" + EscapeJsonValue(PhoneNumberForNotification) + "\",";
 
-            if (WinRestRequest != null)
-                json += "\"WinRestRequest\":\"" + EscapeJsonValue(WinRestRequest) + "\",";
+            if (SymeLioRequest != null)
+                json += "\"WinRestRequest\":\"" + EscapeJsonValue(SymeLioRequest) + "\",";
 
-            if (WinrestAccumulator != null)
-                json += "\"WinrestAccumulator\":\"" + EscapeJsonValue(WinrestAccumulator) + "\",";
+            if (SymelioAccumulator != null)
+                json += "\"WinrestAccumulator\":\"" + EscapeJsonValue(SymelioAccumulator) + "\",";
 
             if (IsKiosk)
             {
@@ -445,7 +445,7 @@ namespace RestaurantApp
             LoyaltyPrizesToRebate = null;
             CleanLinesLoyaltyDiscount();
             LoyaltyPromoFixedCode = null;
-            LoyaltyWinRestLines = null;
+            LoyaltySymeLioLines = null;
             LoyaltyLocalPromotionDiscount = null;
             GlobalDiscountPercentage = null;
 
@@ -482,7 +482,7 @@ namespace RestaurantApp
             DiscountLoyaltyPaymethod = 0;
             LoyaltyPromotionCode = null;
             LoyaltyPromoFixedCode = null;
-            LoyaltyWinRestLines = null;
+            LoyaltySymeLioLines = null;
             LoyaltyLocalPromotionDiscount = null;
             GlobalDiscountPercentage = null;
             InvoiceEmail = null;
@@ -560,8 +560,8 @@ namespace RestaurantApp
             IsClientUser = true;
             Workstation = null;
             LoyaltyPrizesToRebate = null;
-            WinRestRequest = null;
-            WinrestAccumulator = null;
+            SymeLioRequest = null;
+            SymelioAccumulator = null;
             ProcessID = null;
             ClientNameAlias = null;
             delivery = null;
@@ -572,7 +572,7 @@ namespace RestaurantApp
 
             LoyaltyPromotionCode = null;
             LoyaltyPromoFixedCode = null;
-            LoyaltyWinRestLines = null;
+            LoyaltySymeLioLines = null;
             LoyaltyLocalPromotionDiscount = null;
             KioskEpayTerminalMessage = null;
 

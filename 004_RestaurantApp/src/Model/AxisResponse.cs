@@ -1,0 +1,11 @@
+namespace RestaurantApp.Model
+{
+    /// <summary>
+    /// The current occupancy reported for a store.
+    /// </summary>
+    public class AxisResponse
+    {
+        public long StoreID { get; set; }
+        public int Occupancy { get; set; }
+    }
+}

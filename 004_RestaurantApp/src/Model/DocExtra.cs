@@ -1,0 +1,9 @@
+namespace RestaurantApp.Model
+{
+    /// <summary>
+    /// An extra field of an order document header.
+    /// </summary>
+    public class DocExtra
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace RestaurantApp.Model
+{
+    /// <summary>
+    /// A configuration notice published to the app.
+    /// </summary>
+    public class StagingConfigNotification
+    {
+        public long StagingConfigNotificationID { get; set; }
+        public string Message { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace RestaurantApp.Model
+{
+    /// <summary>
+    /// The details of a store table found by its accumulator.
+    /// </summary>
+    public class TableDetails
+    {
+    }
+}
