@@ -5,68 +5,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using Xunit;
 
 namespace RestaurantApp.Tests
 {
     public class HTTPUtilsTests : IDisposable
     {
-        private readonly HttpListener Listener = new HttpListener();
-        private readonly string Address;
-
-        public HTTPUtilsTests()
-        {
-            var tcp = new TcpListener(IPAddress.Loopback, 0);
-            tcp.Start();
-            Address = $"http://127.0.0.1:{((IPEndPoint)tcp.LocalEndpoint).Port}/";
-            tcp.Stop();
-            Listener.Prefixes.Add(Address);
-            Listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
-        }
-
-        /// <summary>
-        /// Answers with the request's method, path and headers as JSON; a path under "fail/" answers
-        /// with the status that follows it.
-        /// </summary>
-        private void Serve()
-        {
-            while (Listener.IsListening)
-            {
-                try
-                {
-                    var context = Listener.GetContext();
-                    var request = context.Request;
-                    var body = JsonConvert.SerializeObject(new
-                    {
-                        Method = request.HttpMethod,
-                        Path = request.Url.PathAndQuery,
-                        Headers = request.Headers.AllKeys.ToDictionary(key => key, key => request.Headers[key]),
-                        Body = new System.IO.StreamReader(request.InputStream).ReadToEnd()
-                    });
-                    if (request.Url.AbsolutePath.StartsWith("/fail/"))
-                    {
-                        context.Response.StatusCode = int.Parse(request.Url.AbsolutePath.Substring(6));
-                        body = "{\"ErrorCode\":7}";
-                    }
-                    var bytes = Encoding.UTF8.GetBytes(body);
-                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    context.Response.Close();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-            }
-        }
-
-        public void Dispose()
-        {
-            Listener.Close();
-        }
+        private readonly FakeBackEnd BackEnd = new FakeBackEnd();
 
         private class Echo
         {
@@ -76,10 +22,33 @@ namespace RestaurantApp.Tests
             public string Body { get; set; }
         }
 
+        /// <summary>
+        /// The paths answer with the request's method, path, headers and body; "fail" answers 400.
+        /// </summary>
+        public HTTPUtilsTests()
+        {
+            foreach (var path in new[] { "/api/client", "/api/client/update", "/Account/GetCardInfo", "/api/x" })
+            {
+                BackEnd.Routes[path] = (request, body) => (200, JsonConvert.SerializeObject(new Echo()
+                {
+                    Method = request.HttpMethod,
+                    Path = request.Url.PathAndQuery,
+                    Headers = request.Headers.AllKeys.ToDictionary(key => key, key => request.Headers[key]),
+                    Body = body
+                }));
+            }
+            BackEnd.Routes["/fail"] = (request, body) => (400, "{\"ErrorCode\":7}");
+        }
+
+        public void Dispose()
+        {
+            BackEnd.Dispose();
+        }
+
         [Fact]
         public void RequestsCarryCredentialsTokenAndAddedHeaders()
         {
-            var http = new HTTPUtils(Address, "key", "secret", false, false);
+            var http = new HTTPUtils(BackEnd.Address, "key", "secret", false, false);
             http.Reset("token-1");
             http.AddHeader("StoreExternalId", "53");
 
@@ -99,7 +68,7 @@ namespace RestaurantApp.Tests
             Assert.Equal("token-1", echo.Headers["AccessToken"]);
             Assert.False(echo.Headers.ContainsKey("StoreExternalId"));
 
-            var loyalty = new HTTPUtils(Address, null, null, false, false);
+            var loyalty = new HTTPUtils(BackEnd.Address, null, null, false, false);
             echo = JsonConvert.DeserializeObject<Echo>(loyalty.getRestResponse("Account/GetCardInfo"));
             Assert.False(echo.Headers.ContainsKey("Authorization"));
             Assert.False(JsonConvert.DeserializeObject<Echo>(http.putRestResponse("api/x")).Headers.ContainsKey("AccessToken"));
@@ -108,12 +77,12 @@ namespace RestaurantApp.Tests
         [Fact]
         public void ErrorStatusesThrowWithBodyAndCode()
         {
-            var http = new HTTPUtils(Address, "key", "secret", false, false);
+            var http = new HTTPUtils(BackEnd.Address, "key", "secret", false, false);
 
-            var ex = Assert.Throws<HTTPException>(() => http.getRestResponse("fail/400"));
+            var ex = Assert.Throws<HTTPException>(() => http.getRestResponse("fail"));
             Assert.Equal(HttpStatusCode.BadRequest, ex.Code);
             Assert.Equal("{\"ErrorCode\":7}", ex.MessageException);
-            Assert.Equal(HttpStatusCode.NotFound, Assert.Throws<HTTPException>(() => http.deleteRestResponse("fail/404")).Code);
+            Assert.Equal(HttpStatusCode.NotFound, Assert.Throws<HTTPException>(() => http.deleteRestResponse("missing")).Code);
         }
     }
 }

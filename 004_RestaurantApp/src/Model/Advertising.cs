@@ -11,13 +11,10 @@ namespace RestaurantApp.Model
     /// </summary>
     public class Advertising
     {
-        public long AdvertisingId { get; set; }
         public long? BrandId { get; set; }
         public long? CompanyId { get; set; }
         public long? ShoppingId { get; set; }
         public int LanguageId { get; set; }
-        public string Image { get; set; }
-        public string Link { get; set; }
 
         /// <summary>
         /// Every advertisement; an empty list on failure.

@@ -6,6 +6,5 @@ namespace RestaurantApp.Model
     public class AxisResponse
     {
         public long StoreID { get; set; }
-        public int Occupancy { get; set; }
     }
 }

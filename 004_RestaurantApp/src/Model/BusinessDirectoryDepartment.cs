@@ -5,7 +5,6 @@ namespace RestaurantApp.Model
     /// </summary>
     public class BusinessDirectoryDepartment
     {
-        public long BusinessDirectoryDepartmentId { get; set; }
         public long BusinessDirectoryId { get; set; }
         public string Name { get; set; }
     }

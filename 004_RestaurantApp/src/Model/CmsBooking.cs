@@ -6,7 +6,6 @@ namespace RestaurantApp.Model
     public class CmsBooking
     {
         public long CmsID { get; set; }
-        public long CmsGroupID { get; set; }
         public string Title { get; set; }
         public string Text { get; set; }
     }

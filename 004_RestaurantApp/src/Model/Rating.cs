@@ -10,10 +10,8 @@ namespace RestaurantApp.Model
     /// </summary>
     public class Rating
     {
-        public long RatingID { get; set; }
         public long StoreID { get; set; }
         public int Value { get; set; }
-        public string Comment { get; set; }
 
         /// <summary>
         /// The client's ratings of the given type; an empty list on failure.

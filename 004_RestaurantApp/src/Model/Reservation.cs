@@ -25,7 +25,6 @@ namespace RestaurantApp.Model
             Error = 3
         }
 
-        public long ReservationID { get; set; }
         public long StoreID { get; set; }
         public string Name { get; set; }
         public DateTime Date { get; set; }

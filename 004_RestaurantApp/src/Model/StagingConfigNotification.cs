@@ -5,7 +5,6 @@ namespace RestaurantApp.Model
     /// </summary>
     public class StagingConfigNotification
     {
-        public long StagingConfigNotificationID { get; set; }
         public string Message { get; set; }
     }
 }
