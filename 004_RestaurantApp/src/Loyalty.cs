@@ -210,6 +210,7 @@ namespace RestaurantApp
             _Client = null;
             _vouchersObject = null;
             _cardStatistic = null;
+            _cardStatisticDiscounts = null;
             ClientName = null;
         }
 
@@ -868,14 +869,15 @@ namespace RestaurantApp
             }
         }
 
+        CardStatistic _cardStatisticDiscounts;
         public CardStatistic GetCardStatisticDiscounts(bool forceRefresh = false)
         {
             try
             {
-                if (_cardStatistic != null)
+                if (_cardStatisticDiscounts != null)
                 {
-                    if (_cardStatistic.CacheTime.AddSeconds(30) > DateTime.Now && !forceRefresh)
-                        return _cardStatistic;
+                    if (_cardStatisticDiscounts.CacheTime.AddSeconds(30) > DateTime.Now && !forceRefresh)
+                        return _cardStatisticDiscounts;
                 }
 
                 var call = $"card/CardStatisticDiscounts";
@@ -885,9 +887,9 @@ namespace RestaurantApp
                 {
                     return new CardStatistic();
                 }
-                _cardStatistic = ranking;
-                _cardStatistic.CacheTime = DateTime.Now;
-                return _cardStatistic;
+                _cardStatisticDiscounts = ranking;
+                _cardStatisticDiscounts.CacheTime = DateTime.Now;
+                return _cardStatisticDiscounts;
             }
             catch
             {

@@ -261,6 +261,7 @@ namespace RestaurantApp
 
             try
             {
+                http.Reset(token);
                 UserLogin userParam = Utils.Deserialize<UserLogin>(http.getRestResponse(path));
 
                 if (userParam != null)
@@ -720,7 +721,7 @@ namespace RestaurantApp
             {
                 HttpContent content = new StringContent(userProfile.GetJson(), Encoding.UTF8, "application/json");
 
-                userProfile = Utils.Deserialize<UserProfile>(http.putRestResponse(path, content, false));
+                this.userProfile = userProfile = Utils.Deserialize<UserProfile>(http.putRestResponse(path, content, false));
 
                 UserLogin(true, true);
             }
