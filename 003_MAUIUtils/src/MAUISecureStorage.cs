@@ -11,15 +11,15 @@ namespace MAUIUtils
             try
             {
                 // Values found in the legacy store are copied to the new store, then removed from
-                // the old one, so later reads come from the new store.
+                // the old one once copied, so later reads come from the new store.
                 string value = Plugin.Maui.FormsMigration.LegacySecureStorage.GetAsync(key).Result;
 
                 // Empty or whitespace legacy values are treated as absent and fall through to the
                 // new store.
                 if (!string.IsNullOrWhiteSpace(value))
                 {
-                    SetKey(key, value);
-                    Plugin.Maui.FormsMigration.LegacySecureStorage.Remove(key);
+                    if (SetKey(key, value))
+                        Plugin.Maui.FormsMigration.LegacySecureStorage.Remove(key);
                     return value;
                 }
 

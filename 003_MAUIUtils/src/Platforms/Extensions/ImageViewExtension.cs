@@ -40,7 +40,7 @@ namespace MAUIUtils.Platforms.Extensions
                 // that one dimension.
                 if (scaleType == ImageScaleFitHeight)
                 {
-                    return "http://res.cloudinary.com/example-cloud/image/upload/" + ImageScaleFit + ",h_" + height + "/q_auto,f_auto/" + baseUrl;
+                    return "https://res.cloudinary.com/example-cloud/image/upload/" + ImageScaleFit + ",h_" + height + "/q_auto,f_auto/" + baseUrl;
                 }
                 else
                 {
@@ -51,7 +51,7 @@ namespace MAUIUtils.Platforms.Extensions
                         scaleType = ImageScaleFill;
                     }
 
-                    return "http://res.cloudinary.com/example-cloud/image/upload/" + scaleType + ",w_" + width + ",h_" + height + "/q_auto,f_auto/" + baseUrl;
+                    return "https://res.cloudinary.com/example-cloud/image/upload/" + scaleType + ",w_" + width + ",h_" + height + "/q_auto,f_auto/" + baseUrl;
                 }
 
             }

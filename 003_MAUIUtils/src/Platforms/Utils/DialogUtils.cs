@@ -1,4 +1,3 @@
-using MAUIUtils.Platforms.Utils.Logging;
 
 using Android.App;
 using Android.Content;
@@ -9,6 +8,7 @@ using Android.Widget;
 using System;
 using System.Threading.Tasks;
 using System.Diagnostics;
+using Activity = Android.App.Activity;
 using System.Linq;
 
 namespace MAUIUtils.Platforms.Utils

@@ -1,6 +1,5 @@
 using Android.Util;
 
-using MAUIUtils.Platforms.Utils.Logging;
 
 
 namespace MAUIUtils.Platforms.Utils
