@@ -9,10 +9,10 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
-using Unified.Droid.Utils;
+using MAUIUtils.Platforms.Utils;
 using Jalbevia.Droid.Code;
-using SymeLioBooking;
-using SymeLioBooking.Unified;
+using WinRestBooking;
+using WinRestBooking.Unified;
 
 namespace Jalbevia.Droid {
 
@@ -230,7 +230,7 @@ namespace Jalbevia.Droid {
 		}
 
 		void UpdateProfile ( LoyaltyClient profile ) {
-			SymeLioBookingManager manager = DroidManager.GetInstance();
+			WinRestBookingManager manager = DroidManager.GetInstance();
 			bool successful = manager.LoyaltyManager.UpdateCardInfo( profile );
 			RunOnUIThread( () => {
 				HideLoading();
@@ -269,7 +269,7 @@ namespace Jalbevia.Droid {
 			Activity.Window.DecorView.GetWindowVisibleDisplayFrame( r );
 			// Keyboard height is the full screen height minus the bottom of the visible frame. For
 			// example, 2400 - 1500 = 900.
-			int keyboardHeight = UnifiedDroidUtils.ScreenFullHeight.Value - r.Bottom;
+			int keyboardHeight = ScreenUtils.ScreenFullHeight.Value - r.Bottom;
 			// When the child is shorter than the fragment view, the footer height is subtracted,
 			// e.g. 900 - 150 = 750. The visible save bar is subtracted too, and the result is
 			// clamped at 0 when no keyboard is shown.

@@ -107,7 +107,7 @@ namespace Jalbevia.Droid
 
             // The dots are 8 units square with half their size as margin on each side, so adjacent
             // dots sit one dot-width apart.
-            int pixelSize = (int)UnifiedDroidUtils.GetPixels(8);
+            int pixelSize = (int)MAUIUtils.Platforms.Utils.ScreenUtils.GetPixels(8);
             int sizeHalf = pixelSize / 2;
 
             // Adding images
@@ -140,7 +140,7 @@ namespace Jalbevia.Droid
 
             // Handle empty contents
             if (!Contents.Any())
-                Unified.Droid.Utils.DialogUtils.ShowDialog(this.Activity, "Indisponível", "Não foi possível carregar os conteúdos de momento.");
+                MAUIUtils.Platforms.Utils.DialogUtils.ShowDialog(this.Activity, "Indisponível", "Não foi possível carregar os conteúdos de momento.");
         }
 
         private void UpdatePager()
@@ -268,12 +268,12 @@ namespace Jalbevia.Droid
                 var title = viewRoot.FindViewById<TextView>(Resource.Id.txtTitle);
                 var description = viewRoot.FindViewById<TextView>(Resource.Id.txtDescription);
 
-                UnifiedDroidUtils.LoadImage(image: image,
+                MAUIUtils.Platforms.Extensions.ImageViewExtension.LoadImage(imageView: image,
                                             context: Context,
-                                            path: current.Images.FirstOrDefault()?.Imagem,
-                                            options: "c_fill",
-                                            allowDownsampling: true,
-                                            onSucess: null);
+                                            imagePath: current.Images.FirstOrDefault()?.Imagem,
+                                            imageScale: "c_fill",
+                                            detectCollisions: true,
+                                            onSuccessCallback: null);
 
                 // ParseColor throws if the brand colour is not a valid colour string.
                 title.SetTextColor(Color.ParseColor(Brand.Cor));

@@ -9,11 +9,11 @@ using Android.Text.Style;
 using Android.Views;
 using Android.Widget;
 using AndroidX.Core.Content;
-using AndroidX.Core.Content.Res;
+using AndroidX.Core.Content.Resources;
 using RestaurantApp;
 using Jalbevia.Droid.Code;
-using Jalbevia.Droid.Code.Extensions;
-using SymeLioBooking.Unified;
+using MAUIUtils.Platforms.Extensions;
+using WinRestBooking.Unified;
 
 namespace Jalbevia.Droid
 {
@@ -177,7 +177,7 @@ namespace Jalbevia.Droid
                 valueColor = Color.ParseColor(HighlightColorHex);
 
                 VoucherDetailsChallengeImageView.Visibility = ViewStates.Visible;
-                UnifiedDroidUtils.LoadImage(VoucherDetailsChallengeImageView, Code.Activity.CurrentActivity, voucher.desafio_trofeu_img, "c_fit", true, null, null, true, null, null, true, false, null, null);
+                ImageViewExtension.LoadImage(VoucherDetailsChallengeImageView, Code.Activity.CurrentActivity, voucher.desafio_trofeu_img, "c_fit", true, null, null, true, null, null, true, false, null, null);
             }
             else if (isActive)
             {

@@ -1,6 +1,7 @@
-// Stands in for Android.Content (Context, Intent, dialog callbacks), Android.Content.PM (the package manager's view of
-// the app: version name from the device settings, signing certificates with real bytes, permission results) and
-// Android.Content.Res (Resources: values by id from the device's resource table, display metrics).
+// Stands in for Android.Content (Context, Intent with its flags, dialog callbacks), Android.Content.PM (the package
+// manager's view of the app: version name from the device settings, signing certificates with real bytes, permission
+// results, screen orientations) and Android.Content.Res (Resources: values by id from the device's resource table,
+// display metrics; ColorStateList).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,6 +18,8 @@ namespace Android.Content
     public abstract class Context : Java.Lang.Object
     {
         public const string LocationService = "location";
+        public const string NotificationService = "notification";
+        public const string InputMethodService = "input_method";
 
         public virtual string PackageName => Device.Require().Settings.PackageName;
         public virtual PackageManager PackageManager => Device.Require().PackageManager;
@@ -35,6 +38,13 @@ namespace Android.Content
         public string PackageName { get; }
         public string ClassName { get; }
         public override string ToString() => PackageName + "/" + ClassName;
+    }
+
+    [Flags]
+    public enum ActivityFlags
+    {
+        NewTask = 0x10000000,
+        ClearTask = 0x00008000,
     }
 
     public class Intent : Java.Lang.Object
@@ -58,11 +68,14 @@ namespace Android.Content
         /// <summary>The activity class of an explicit intent (the host reads it to create the activity).</summary>
         internal Type ActivityType { get; private set; }
         public Bundle Extras => extras;
+        public ActivityFlags Flags { get; set; }
+        public Intent SetFlags(ActivityFlags flags) { Flags = flags; return this; }
 
         public Intent SetData(Android.Net.Uri data) { Data = data; return this; }
         Bundle Bag => extras ??= new Bundle();
         public Intent PutExtra(string name, string value) { Bag.PutString(name, value); return this; }
         public Intent PutExtra(string name, string[] value) { Bag.PutStringArray(name, value); return this; }
+        public Intent PutExtra(string name, IParcelable value) { Bag.PutParcelable(name, value); return this; }
         public string GetStringExtra(string name) => extras?.GetString(name);
         public string[] GetStringArrayExtra(string name) => extras?.GetStringArray(name);
 
@@ -72,6 +85,7 @@ namespace Android.Content
             if (Action != null) parts.Add("act=" + Action);
             if (Data != null) parts.Add("dat=" + Data);
             if (Component != null) parts.Add("cmp=" + Component);
+            if (Flags != 0) parts.Add("flg=0x" + ((int)Flags).ToString("x"));
             if (extras != null) parts.Add("extras=" + extras);
             return "Intent { " + string.Join(" ", parts) + " }";
         }
@@ -105,6 +119,11 @@ namespace Android.Content
 
 namespace Android.Content.PM
 {
+    public enum ScreenOrientation
+    {
+        Portrait = 1,
+    }
+
     public enum Permission
     {
         Denied = -1,
@@ -166,6 +185,15 @@ namespace Android.Content.PM
 
 namespace Android.Content.Res
 {
+    /// <summary>A single colour for every state.</summary>
+    public class ColorStateList : Java.Lang.Object
+    {
+        ColorStateList(Color color) { DefaultColor = color.ToArgb(); }
+        public int DefaultColor { get; }
+        public static ColorStateList ValueOf(Color color) => new ColorStateList(color);
+        public override string ToString() => new Color(DefaultColor).ToString();
+    }
+
     /// <summary>Values by id from the device's resource table (values/*.xml of the app, or added by the host).</summary>
     public class Resources : Java.Lang.Object
     {

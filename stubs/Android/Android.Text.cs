@@ -1,6 +1,6 @@
 // Stands in for Android.Text (TextPaint, StaticLayout word-wrapping with the Paint metric: each character is
-// TextSize * 0.5 wide, lines break at spaces and at '\n', an over-long word is cut) and Android.Text.Style
-// (ImageSpan and TypefaceSpan with their overridable members).
+// TextSize * 0.5 wide, lines break at spaces and at '\n', an over-long word is cut; SpannableString keeping its spans;
+// the TextChanged arguments) and Android.Text.Style (ImageSpan, TypefaceSpan and RelativeSizeSpan).
 using System;
 using System.Collections.Generic;
 using Android.Content;
@@ -12,6 +12,44 @@ namespace Android.Text
 {
     public class TextPaint : Paint
     {
+    }
+
+    public enum SpanTypes
+    {
+        InclusiveExclusive = 0x11,
+        InclusiveInclusive = 0x12,
+        ExclusiveExclusive = 0x21,
+        ExclusiveInclusive = 0x22,
+    }
+
+    /// <summary>Text with spans; a span outside the text throws as on a device.</summary>
+    public class SpannableString : Java.Lang.Object, ICharSequence
+    {
+        readonly string text;
+        readonly List<(Java.Lang.Object What, int Start, int End, SpanTypes Flags)> spans = new();
+        public SpannableString(string source) { text = source ?? throw new NullReferenceException(); }
+
+        public void SetSpan(Java.Lang.Object what, int start, int end, SpanTypes flags)
+        {
+            if (start < 0 || end < start || end > text.Length)
+                throw new IndexOutOfBoundsException($"setSpan ({start} ... {end}) " + (end > text.Length ? $"ends beyond length {text.Length}" : start < 0 ? "starts before 0" : "has end before start"));
+            spans.Add((what, start, end, flags));
+        }
+
+        public IReadOnlyList<(Java.Lang.Object What, int Start, int End, SpanTypes Flags)> Spans => spans;
+        public int Length() => text.Length;
+        public char CharAt(int index) => text[index];
+        public override string ToString() => text;
+    }
+
+    /// <summary>The text after a change: Start where it changed, BeforeCount characters replaced by AfterCount.</summary>
+    public class TextChangedEventArgs : EventArgs
+    {
+        public TextChangedEventArgs(IEnumerable<char> text, int start, int beforeCount, int afterCount) { Text = text; Start = start; BeforeCount = beforeCount; AfterCount = afterCount; }
+        public IEnumerable<char> Text { get; }
+        public int Start { get; }
+        public int BeforeCount { get; }
+        public int AfterCount { get; }
     }
 
     public abstract class Layout : Java.Lang.Object
@@ -112,8 +150,16 @@ namespace Android.Text.Style
     public class TypefaceSpan : Java.Lang.Object
     {
         public TypefaceSpan(string family) { Family = family; }
+        public TypefaceSpan(Android.OS.Parcel src) { }
+        protected TypefaceSpan(nint javaReference, Android.Runtime.JniHandleOwnership transfer) { }
         public string Family { get; }
         public virtual void UpdateDrawState(TextPaint ds) => ds.SetTypeface(Typeface.Create(Family, ds.Typeface?.Style ?? TypefaceStyle.Normal));
         public virtual void UpdateMeasureState(TextPaint paint) => paint.SetTypeface(Typeface.Create(Family, paint.Typeface?.Style ?? TypefaceStyle.Normal));
+    }
+
+    public class RelativeSizeSpan : Java.Lang.Object
+    {
+        public RelativeSizeSpan(float proportion) { SizeChange = proportion; }
+        public float SizeChange { get; }
     }
 }

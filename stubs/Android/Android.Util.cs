@@ -1,5 +1,6 @@
 // Stands in for Android.Util: Log (each line "<L>/<tag>: <msg>" goes to standard error and is kept for the host),
-// Base64 with the platform's flags, DisplayMetrics (from the device settings) and the attribute-set interface.
+// Base64 with the platform's flags, DisplayMetrics (from the device settings), the units of a dimension and the
+// attribute-set interface.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -64,6 +65,13 @@ namespace Android.Util
         Xhigh = 320,
         Xxhigh = 480,
         Xxxhigh = 640,
+    }
+
+    public enum ComplexUnitType
+    {
+        Px = 0,
+        Dip = 1,
+        Sp = 2,
     }
 
     public class DisplayMetrics : Java.Lang.Object

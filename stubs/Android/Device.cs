@@ -1,7 +1,10 @@
 // The host side of the Android device stand-in (no Android counterpart): boots the device (application context,
-// resources, the MAUI platform layer), owns the UI thread, drives activities through their lifecycle, waits until
-// the app is idle, renders the current window as text and delivers input (tap, type, back, dialog buttons,
-// permission answers, locations). The app's id names come from its Resource class, read by reflection.
+// resources, the MAUI platform layer), owns the UI thread (laying the top window out again, with GlobalLayout, after
+// a task changed its views), drives activities through their lifecycle, waits until the app is idle, renders the
+// current window as text and delivers input (tap, type, back, dialog buttons and dates, pager swipes, editor actions,
+// permission answers, locations, push messages, notifications opened). It also keeps the device's services: the
+// soft keyboard, notifications, Play services status, the Firebase token, topics and analytics events.
+// The app's id names come from its Resource class, read by reflection.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -20,6 +23,7 @@ using Android.Content;
 using Android.Content.PM;
 using Android.Content.Res;
 using Android.Locations;
+using Android.Views.InputMethods;
 using Android.OS;
 using Android.Util;
 using Android.Views;
@@ -42,8 +46,19 @@ namespace AndroidHost
         public string DataFolder { get; set; }
         /// <summary>The app's generated Resource class (nested Id, String, Layout… classes of int fields).</summary>
         public Type ResourceType { get; set; }
-        /// <summary>The app's resource folder (values/*.xml are read at boot).</summary>
+        /// <summary>
+        /// The app's resource folder: values/*.xml are read at boot, layout/ and animator/ when inflated. When null,
+        /// &lt;AppContext.BaseDirectory&gt;/Resources if it exists (the app project copies its Resources there).
+        /// </summary>
         public string ResourcesFolder { get; set; }
+        /// <summary>Build.VERSION.SdkInt.</summary>
+        public int SdkInt { get; set; } = 34;
+        public string BuildDevice { get; set; } = "standin";
+        public string BuildModel { get; set; } = "Stand-in Device";
+        /// <summary>The soft keyboard's height; the window shrinks by it while the keyboard is shown.</summary>
+        public int KeyboardHeightPixels { get; set; } = 800;
+        /// <summary>The device's Firebase token; when null, one is made on first use and kept in the data folder.</summary>
+        public string FirebaseToken { get; set; }
         public ISet<string> GrantedPermissions { get; set; } = new HashSet<string>();
         /// <summary>URI schemes that some app on the device opens (an implicit intent with another scheme is not handled).</summary>
         public ISet<string> OpenableSchemes { get; set; } = new HashSet<string> { "http", "https", "mailto", "tel" };
@@ -150,6 +165,12 @@ namespace AndroidHost
         public int RequestCode { get; }
     }
 
+    /// <summary>An analytics event the app logged (a screen set is a "screen_view" event).</summary>
+    public sealed record AnalyticsEvent(string Name, IDictionary<string, string> Parameters)
+    {
+        public override string ToString() => Name + " {" + string.Join(", ", Parameters.Select(p => p.Key + "=" + p.Value)) + "}";
+    }
+
     /// <summary>What the system shows for an implicit intent some other app handles (a browser, a mail app…).</summary>
     internal sealed class SystemActivity : Activity
     {
@@ -171,7 +192,14 @@ namespace AndroidHost
         readonly Dictionary<string, Location> fixes = new Dictionary<string, Location>();
         readonly List<ILocationListener> locationRequests = new List<ILocationListener>();
         readonly LocationManager locationManager = new LocationManager();
+        readonly NotificationManager notificationManager = new NotificationManager();
+        readonly InputMethodManager inputMethodManager = new InputMethodManager();
+        readonly List<AnalyticsEvent> analytics = new List<AnalyticsEvent>();
+        readonly SortedSet<string> topics = new SortedSet<string>(StringComparer.Ordinal);
         int pending, busyPoolThreads, httpInFlight;
+        bool keyboardShown, firebaseInitialized;
+        Firebase.Messaging.FirebaseMessagingService messagingService;
+        ExecutionContext uiContext;
         Exception unreportedCrash;
 
         static Device()
@@ -186,6 +214,8 @@ namespace AndroidHost
             settings.SigningCertificate ??= Encoding.ASCII.GetBytes("CN=Android Debug,O=Android,C=US");
             Directory.CreateDirectory(settings.DataFolder);
             granted = new HashSet<string>(settings.GrantedPermissions ?? new HashSet<string>());
+            string bundled = Path.Combine(AppContext.BaseDirectory, "Resources");
+            if (settings.ResourcesFolder == null && Directory.Exists(bundled)) settings.ResourcesFolder = bundled;
             if (settings.ResourceType != null) ResourceTable.Register(settings.ResourceType);
             if (settings.ResourcesFolder != null) ResourceTable.LoadValues(settings.ResourcesFolder);
             Resources = new Resources(ResourceTable, new DisplayMetrics
@@ -246,16 +276,40 @@ namespace AndroidHost
         void Loop()
         {
             flow.Value = this;
+            uiContext = ExecutionContext.Capture();
             SynchronizationContext.SetSynchronizationContext(new UiContext(this));
             foreach (var action in queue.GetConsumingEnumerable())
             {
-                try { action(); }
+                try { action(); Traverse(); }
                 catch (Exception ex) { Crash(ex); }
                 finally { Interlocked.Decrement(ref pending); }
             }
         }
 
-        void Crash(Exception ex)
+        /// <summary>
+        /// After a UI task that changed some view tree: lays the top window out (the screen less the keyboard) and
+        /// raises its GlobalLayout; when the handlers change the tree again, another pass follows (as on a device).
+        /// </summary>
+        void Traverse()
+        {
+            var window = Top?.WindowIfCreated;
+            int generation = Volatile.Read(ref View.Generation);
+            if (window == null || window.LaidOut == generation) return;
+            window.LaidOut = generation;
+            window.Layout(Settings.WidthPixels, Settings.HeightPixels - KeyboardHeight);
+            window.Decor.ViewTreeObserver.DispatchOnGlobalLayout();
+            if (Volatile.Read(ref View.Generation) != generation) Post(() => { });
+        }
+
+        /// <summary>Runs the action on the thread pool as work of the app (RunUntilIdle waits for it); an exception is a crash.</summary>
+        internal void RunInBackground(Action action)
+        {
+            Action work = () => Task.Run(() => { try { action(); } catch (Exception ex) { Crash(ex); } });
+            if (flow.Value == this || uiContext == null) work();
+            else ExecutionContext.Run(uiContext.CreateCopy(), _ => work(), null);
+        }
+
+        internal void Crash(Exception ex)
         {
             lock (crashes) { crashes.Add(ex); unreportedCrash ??= ex; }
             Log.Error("AndroidRuntime", "FATAL EXCEPTION: main\n" + ex);
@@ -393,6 +447,7 @@ namespace AndroidHost
             lock (systemIntents) systemIntents.Add(intent);
         }
 
+        /// <summary>Creates, starts and resumes the activity; with ClearTask the activities below it finish.</summary>
         Activity Launch(Intent intent)
         {
             Activity activity;
@@ -400,12 +455,14 @@ namespace AndroidHost
             catch (TargetInvocationException ex) { ExceptionDispatchInfo.Capture(ex.InnerException).Throw(); throw; }
             activity.Intent = intent;
             Activity previous = Top;
-            lock (stack) stack.Add(activity);
+            Activity[] below;
+            lock (stack) { below = stack.ToArray(); stack.Add(activity); }
             if (previous?.Resumed == true) previous.PerformPause();
             activity.PerformCreate(null);
             if (!activity.IsFinishing) activity.PerformStart(false);
             if (!activity.IsFinishing) activity.PerformResume();
             if (previous?.Started == true && Top != previous) previous.PerformStop();
+            if (intent.Flags.HasFlag(ActivityFlags.ClearTask)) foreach (var old in below) old.Finish();
             return activity;
         }
 
@@ -430,10 +487,123 @@ namespace AndroidHost
             lock (dialogs) dialogs.RemoveAll(d => d.Context == activity);
         }
 
-        /// <summary>The window's content root fills the screen.</summary>
-        internal void Attach(View content, Activity activity) => content?.Layout(0, 0, Settings.WidthPixels, Settings.HeightPixels);
+        /// <summary>The window's content fills the screen (less the keyboard).</summary>
+        internal void Attach(Activity activity) => activity.Window.Layout(Settings.WidthPixels, Settings.HeightPixels - KeyboardHeight);
 
-        internal Java.Lang.Object GetSystemService(string name) => name == Context.LocationService ? locationManager : null;
+        internal Java.Lang.Object GetSystemService(string name) => name switch
+        {
+            Context.LocationService => locationManager,
+            Context.NotificationService => notificationManager,
+            Context.InputMethodService => inputMethodManager,
+            _ => null,
+        };
+
+        /// <summary>The back stack entry names of the top activity's fragment manager, bottom first.</summary>
+        public IReadOnlyList<string> BackStackNames => Invoke(() =>
+        {
+            var fragments = (Top as AndroidX.Fragment.App.FragmentActivity)?.SupportFragmentManager;
+            return (IReadOnlyList<string>)Enumerable.Range(0, fragments?.BackStackEntryCount ?? 0).Select(i => fragments.GetBackStackEntryAt(i).Name).ToArray();
+        });
+
+        // ---- soft keyboard ----------------------------------------------------------------------------------------
+
+        public bool KeyboardShown => keyboardShown;
+        public int KeyboardHeight => keyboardShown ? Settings.KeyboardHeightPixels : 0;
+
+        void ShowKeyboard() { if (!keyboardShown) { keyboardShown = true; View.Changed(); } }
+
+        /// <summary>Hides the keyboard when the window is the top activity's; true when it was shown.</summary>
+        internal bool HideKeyboard(Window window)
+        {
+            if (!keyboardShown || window == null || window != Top?.WindowIfCreated) return false;
+            keyboardShown = false;
+            View.Changed();
+            return true;
+        }
+
+        // ---- notifications ----------------------------------------------------------------------------------------
+
+        /// <summary>Posted notifications, oldest first.</summary>
+        public IReadOnlyList<Notification> Notifications => notificationManager.Posted.Select(p => p.Notification).ToArray();
+        public IReadOnlyList<NotificationChannel> NotificationChannels => notificationManager.Channels;
+
+        /// <summary>Opens the notification with that title (the latest when null): sends its content intent; a OneShot one works once.</summary>
+        public Activity OpenNotification(string title = null)
+        {
+            var notification = Notifications.LastOrDefault(n => title == null || n.Title == title) ?? throw new InvalidOperationException($"No notification '{title}' is posted.");
+            var content = notification.ContentIntent ?? throw new InvalidOperationException("The notification has no content intent.");
+            lock (content)
+            {
+                if (content.Sent && content.Flags.HasFlag(PendingIntentFlags.OneShot)) throw new InvalidOperationException("The PendingIntent was canceled (OneShot, already sent).");
+                content.Sent = true;
+            }
+            return Start(content.Intent);
+        }
+
+        // ---- Play services and Firebase ---------------------------------------------------------------------------
+
+        /// <summary>What GoogleApiAvailability.IsGooglePlayServicesAvailable answers (ConnectionResult.Success by default).</summary>
+        public int PlayServicesStatus { get; set; } = Android.Gms.Common.ConnectionResult.Success;
+        public IReadOnlyCollection<string> Topics { get { lock (topics) return topics.ToArray(); } }
+        public IReadOnlyList<AnalyticsEvent> AnalyticsEvents { get { lock (analytics) return analytics.ToArray(); } }
+        internal void Subscribe(string topic) { lock (topics) topics.Add(topic); }
+        internal void LogAnalytics(string name, IDictionary<string, string> parameters) { lock (analytics) analytics.Add(new AnalyticsEvent(name, parameters)); }
+
+        string TokenFile => Path.Combine(Settings.DataFolder, "firebase_token");
+
+        /// <summary>The device's Firebase token (made once and kept in the data folder).</summary>
+        public string FirebaseToken
+        {
+            get
+            {
+                lock (analytics)
+                {
+                    if (Settings.FirebaseToken != null) return Settings.FirebaseToken;
+                    if (!File.Exists(TokenFile)) File.WriteAllText(TokenFile, Guid.NewGuid().ToString("N").Substring(0, 11) + ":APA91b" + Convert.ToHexString(Guid.NewGuid().ToByteArray()));
+                    return Settings.FirebaseToken = File.ReadAllText(TokenFile);
+                }
+            }
+        }
+
+        /// <summary>On the first FirebaseApp.InitializeApp with no token yet, the app's messaging service gets it (after the current UI task, on the pool).</summary>
+        internal void FirebaseInitialized()
+        {
+            bool fresh;
+            lock (analytics)
+            {
+                if (firebaseInitialized) return;
+                firebaseInitialized = true;
+                fresh = Settings.FirebaseToken == null && !File.Exists(TokenFile);
+            }
+            string token = FirebaseToken;
+            if (fresh && MessagingServiceType() != null) Post(() => { var service = MessagingService(); RunInBackground(() => service.OnNewToken(token)); });
+        }
+
+        /// <summary>The app's messaging service (the subclass of FirebaseMessagingService in the app), or null.</summary>
+        static Type MessagingServiceType()
+        {
+            var app = current?.Settings.ResourceType?.Assembly;
+            var assemblies = (app != null ? new[] { app } : Array.Empty<Assembly>()).Concat(AppDomain.CurrentDomain.GetAssemblies()).Where(a => a != typeof(Device).Assembly);
+            return assemblies.SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException ex) { return ex.Types.Where(t => t != null); } })
+                .FirstOrDefault(t => t.IsSubclassOf(typeof(Firebase.Messaging.FirebaseMessagingService)) && !t.IsAbstract);
+        }
+
+        Firebase.Messaging.FirebaseMessagingService MessagingService() => Invoke(() =>
+        {
+            if (messagingService != null) return messagingService;
+            var type = MessagingServiceType() ?? throw new InvalidOperationException("The app has no FirebaseMessagingService.");
+            messagingService = (Firebase.Messaging.FirebaseMessagingService)Activator.CreateInstance(type);
+            messagingService.OnCreate();
+            return messagingService;
+        });
+
+        /// <summary>Delivers a push message to the app's messaging service (created once), whose OnMessageReceived runs on the thread pool. A null title and body make a data-only message.</summary>
+        public void DeliverPush(string title, string body, IDictionary<string, string> data = null)
+        {
+            var service = MessagingService();
+            var message = new Firebase.Messaging.RemoteMessage("0:" + DateTime.UtcNow.Ticks.ToString("x"), title, body, data);
+            RunInBackground(() => service.OnMessageReceived(message));
+        }
 
         // ---- dialogs ----------------------------------------------------------------------------------------------
 
@@ -441,6 +611,14 @@ namespace AndroidHost
         internal void DialogShown(Dialog dialog) { lock (dialogs) dialogs.Add(dialog); }
         internal void DialogDismissed(Dialog dialog) { lock (dialogs) dialogs.Remove(dialog); }
         Dialog TopDialog { get { lock (dialogs) return dialogs.LastOrDefault(); } }
+
+        /// <summary>Sets the date of the open date picker (clamped to its limits, as the picker does); returns the date it shows.</summary>
+        public DateTime SetDate(DateTime date) => Invoke(() =>
+        {
+            if (TopDialog is not DatePickerDialog dialog) throw new InvalidOperationException("No date picker is open.");
+            dialog.DatePicker.UpdateDate(date.Year, date.Month - 1, date.Day);
+            return new DateTime(dialog.DatePicker.Year, dialog.DatePicker.Month + 1, dialog.DatePicker.DayOfMonth);
+        });
 
         /// <summary>Presses a button of the top dialog by its text or kind (positive, negative, neutral), or one of its items by text.</summary>
         public void PressDialogButton(string textOrKind) => Invoke(() =>
@@ -517,26 +695,56 @@ namespace AndroidHost
 
         // ---- input ------------------------------------------------------------------------------------------------
 
-        /// <summary>Taps a view on screen by id name (or, failing that, by its text): runs its Click handlers. False when disabled or without handlers.</summary>
+        /// <summary>
+        /// Taps a view on screen by id name (or, failing that, by its text). A text field not yet focused takes the focus
+        /// (and the keyboard shows); otherwise the view is clicked (a check box or radio toggles first). False when
+        /// disabled or nothing handled it.
+        /// </summary>
         public bool Tap(string idNameOrText) => Invoke(() => TapNow(Find(idNameOrText)));
         public bool Tap(View view) => Invoke(() => TapNow(view));
 
-        /// <summary>Sets the text of a text field on screen (by id name or text); false when it is disabled.</summary>
+        /// <summary>
+        /// Types into a text field on screen (by id name or text) as a user does: focuses it first as a tap does, clears
+        /// it (one TextChanged), then types each character at the cursor (one TextChanged each). A view that is not an
+        /// edit field just has its text replaced. False when it is disabled or focusing it did not leave it focused (its
+        /// focus handler opened a dialog…).
+        /// </summary>
         public bool Type(string idNameOrText, string text) => Invoke(() =>
         {
             if (Find(idNameOrText) is not TextView field) throw new InvalidOperationException($"'{idNameOrText}' is not a text field.");
             if (!field.Enabled) return false;
-            field.Text = text;
+            if (field is not EditText) { field.Text = text; return true; }
+            if (!field.IsFocused && !(Focus(field) && field.IsFocused && OnScreen(field))) return false;
+            if (field.Text.Length > 0) field.Text = "";
+            foreach (char c in text ?? "") field.Insert(c);
             return true;
         });
 
-        /// <summary>Back: cancels a cancelable dialog, else denies a pending permission request, else OnBackPressed (a system app just closes).</summary>
+        /// <summary>The keyboard's action key on a text field on screen (ImeAction.Next…): raises EditorAction; true when handled.</summary>
+        public bool PressEditorAction(string idName, ImeAction action) => Invoke(() =>
+        {
+            var field = Find(idName) as TextView ?? throw new InvalidOperationException($"'{idName}' is not a text field.");
+            if (!OnScreen(field)) throw new InvalidOperationException($"{Describe(field)} is not on screen.");
+            return field.OnEditorAction(action);
+        });
+
+        /// <summary>Swipes a pager on screen to the page (clamped to its pages); returns the current page.</summary>
+        public int Swipe(string idName, int page) => Invoke(() =>
+        {
+            if (Find(idName) is not AndroidX.ViewPager.Widget.ViewPager pager) throw new InvalidOperationException($"'{idName}' is not a pager.");
+            if (!OnScreen(pager)) throw new InvalidOperationException($"{Describe(pager)} is not on screen.");
+            pager.CurrentItem = page;
+            return pager.CurrentItem;
+        });
+
+        /// <summary>Back: cancels a cancelable dialog, else denies a pending permission request, else hides the keyboard, else OnBackPressed (a system app just closes).</summary>
         public void Back() => Invoke(() =>
         {
             var dialog = TopDialog;
             if (dialog != null) { if (dialog.Cancelable) dialog.Cancel(); return; }
             if (PermissionRequests.Count > 0) { AnswerPermission(false); return; }
             var top = Top;
+            if (HideKeyboard(top?.WindowIfCreated)) return;
             if (top is SystemActivity) top.Finish();
             else top?.OnBackPressed();
         });
@@ -544,7 +752,17 @@ namespace AndroidHost
         bool TapNow(View view)
         {
             if (!OnScreen(view)) throw new InvalidOperationException($"{Describe(view)} is not on screen" + (TopDialog != null ? " (a dialog is open)." : "."));
-            return view.Enabled && view.CallOnClick();
+            if (!view.Enabled) return false;
+            if (view is EditText && !view.IsFocused) return Focus(view);
+            return view.PerformClick();
+        }
+
+        /// <summary>Focuses a text field as a touch does (false when it cannot take focus); the keyboard shows when it keeps the focus.</summary>
+        bool Focus(View field)
+        {
+            if (!field.RequestFocus()) return false;
+            if (field.IsFocused && TopDialog == null) ShowKeyboard();
+            return true;
         }
 
         /// <summary>Visible, and in the top dialog's view when a dialog is open, else in the top activity's window.</summary>
@@ -559,13 +777,14 @@ namespace AndroidHost
             return root == ScreenRoot;
         }
 
-        View ScreenRoot => TopDialog is Dialog d ? (d as AlertDialog)?.View : Top?.ContentView;
+        View ScreenRoot => TopDialog is Dialog d ? (d as AlertDialog)?.View : Top?.WindowIfCreated?.DecorView;
 
+        /// <summary>The visible view with that id name (else one that is not visible), else a visible text view showing that text.</summary>
         View Find(string idNameOrText)
         {
             View root = ScreenRoot;
             int id = ResourceTable.IdOf("id", idNameOrText);
-            View found = id != 0 ? root?.FindViewById(id) : null;
+            View found = id != 0 ? Visible(root).FirstOrDefault(v => v.Id == id) ?? root?.FindViewById(id) : null;
             found ??= Visible(root).FirstOrDefault(v => v is TextView t && t.Text == idNameOrText);
             return found ?? throw new InvalidOperationException($"No view '{idNameOrText}' on screen.");
         }
@@ -580,8 +799,11 @@ namespace AndroidHost
         // ---- rendering --------------------------------------------------------------------------------------------
 
         /// <summary>
-        /// The screen as text: "activity Name" (or "system: intent"), one line per visible view indented by depth
-        /// ("id Type "text"", "image=…", "indeterminate", "(disabled)"), then each open dialog and pending permission request.
+        /// The screen as text: "activity Name" (or "system: intent"), one line per visible view of its content indented
+        /// by depth, plain layout containers of layout files without an id left out ("id Type "text"", "hint=…" for an empty field, "checked"/"unchecked", "image=… tint=…", "indeterminate",
+        /// "focused", "(disabled)"), then each open dialog ("date picker yyyy-MM-dd" for a date picker) with its buttons,
+        /// each pending permission request, "keyboard" while the soft keyboard shows, and each posted notification
+        /// ("notification "title" "text"").
         /// </summary>
         public string Render() => Invoke(() =>
         {
@@ -592,21 +814,27 @@ namespace AndroidHost
             else { sb.AppendLine("activity " + top.GetType().Name); RenderView(sb, top.ContentView, 1); }
             foreach (var dialog in Dialogs.OfType<AlertDialog>())
             {
-                sb.AppendLine("dialog" + (string.IsNullOrEmpty(dialog.Title) ? "" : " " + Quote(dialog.Title)));
+                if (dialog is DatePickerDialog picker) sb.AppendLine($"date picker {picker.DatePicker.Year:D4}-{picker.DatePicker.Month + 1:D2}-{picker.DatePicker.DayOfMonth:D2}");
+                else sb.AppendLine("dialog" + (string.IsNullOrEmpty(dialog.Title) ? "" : " " + Quote(dialog.Title)));
                 if (!string.IsNullOrEmpty(dialog.Message)) sb.AppendLine("  message " + Quote(dialog.Message));
                 foreach (string item in dialog.Items ?? Array.Empty<string>()) sb.AppendLine("  item " + Quote(item));
                 RenderView(sb, dialog.View, 1);
                 if (dialog.Buttons.Count > 0) sb.AppendLine("  buttons " + string.Join(" ", dialog.Buttons.Select(b => "[" + b.Text + "]")));
             }
             foreach (var request in PermissionRequests) sb.AppendLine("permission request " + string.Join(", ", request.Permissions));
+            if (keyboardShown) sb.AppendLine("keyboard");
+            foreach (var n in Notifications) sb.AppendLine("notification " + Quote(n.Title) + " " + Quote(n.Text));
             return sb.ToString();
         });
 
+        /// <summary>A plain layout container from a layout file, without an id, takes no line: its children stand at its depth.</summary>
         void RenderView(StringBuilder sb, View view, int depth)
         {
             if (view == null || view.Visibility != ViewStates.Visible) return;
-            sb.Append(' ', depth * 2).AppendLine(Describe(view));
-            foreach (var child in view.Children) RenderView(sb, child, depth + 1);
+            bool plain = view.Inflated && IdName(view.Id) == null && (view.GetType() == typeof(FrameLayout) || view.GetType() == typeof(LinearLayout)
+                || view.GetType() == typeof(RelativeLayout) || view.GetType() == typeof(ScrollView) || view.GetType() == typeof(HorizontalScrollView));
+            if (!plain) sb.Append(' ', depth * 2).AppendLine(Describe(view));
+            foreach (var child in view.Children) RenderView(sb, child, plain ? depth : depth + 1);
         }
 
         string Describe(View view)
@@ -614,9 +842,15 @@ namespace AndroidHost
             var parts = new List<string>();
             if (IdName(view.Id) is string name) parts.Add(name);
             parts.Add(view.GetType().Name);
-            if (view is TextView text) parts.Add(Quote(text.Text));
-            if (view is ImageView image) parts.Add("image=" + (image.Drawable?.ToString() ?? "none"));
+            if (view is TextView text)
+            {
+                parts.Add(Quote(text.Text));
+                if (text.Text.Length == 0 && !string.IsNullOrEmpty(text.Hint)) parts.Add("hint=" + Quote(text.Hint));
+            }
+            if (view is CompoundButton compound) parts.Add(compound.Checked ? "checked" : "unchecked");
+            if (view is ImageView image) parts.Add("image=" + (image.Drawable?.ToString() ?? "none") + (image.Tint is string tint ? " tint=" + tint : ""));
             if (view is ProgressBar { Indeterminate: true }) parts.Add("indeterminate");
+            if (view.IsFocused) parts.Add("focused");
             if (!view.Enabled) parts.Add("(disabled)");
             return string.Join(" ", parts);
         }

@@ -1,5 +1,6 @@
 // Stands in for the Java runtime types the parts call through .NET for Android: Java.Lang (Object, the base of
-// every Android type, with the Tag conversions to and from string and int; ICharSequence; two exceptions), Java.Security.MessageDigest
+// every Android type, with the Tag conversions to and from string and int; ICharSequence; IRunnable and Runnable
+// over an Action; a few exceptions), Java.Security.MessageDigest
 // (real digests) and Java.Util.Arrays.CopyOfRange. Plain C#; nothing here talks to a JVM.
 using System;
 using System.Globalization;
@@ -46,9 +47,31 @@ namespace Java.Lang
         public override int GetHashCode() => Value;
     }
 
+    public interface IRunnable
+    {
+        void Run();
+    }
+
+    public class Runnable : Object, IRunnable
+    {
+        readonly Action action;
+        public Runnable(Action handler) { action = handler; }
+        public virtual void Run() => action?.Invoke();
+    }
+
     public class IllegalStateException : System.InvalidOperationException
     {
         public IllegalStateException(string message) : base(message) { }
+    }
+
+    public class IllegalArgumentException : System.ArgumentException
+    {
+        public IllegalArgumentException(string message) : base(message) { }
+    }
+
+    public class IndexOutOfBoundsException : System.Exception
+    {
+        public IndexOutOfBoundsException(string message) : base(message) { }
     }
 
     /// <summary>Thrown when a call needs a permission the app does not hold.</summary>

@@ -6,7 +6,7 @@ using Android.Content;
 using AndroidX.AppCompat.App;
 using AndroidX.Fragment.App;
 using RestaurantApp;
-using Unified.Droid.Utils;
+using MAUIUtils.Platforms.Utils;
 using WinRestBooking.Unified;
 
 namespace Jalbevia.Droid.Code
@@ -73,7 +73,7 @@ namespace Jalbevia.Droid.Code
         /// </summary>
         private void FinishActivity()
         {
-            if (((Manager)DroidManager.GetInstance()).UserLogged && !(this is Card.CardQRCodeActivity))
+            if (((Manager)DroidManager.GetInstance()).UserLogged)
             {
                 DialogUtils.ShowDialog(new DialogUtils.DialogOptions(this)
                 {
@@ -95,6 +95,21 @@ namespace Jalbevia.Droid.Code
         public bool RequestNavigationTo(Fragment fragment, int containerId = Resource.Id.fragmentContainer, bool replace = true, TransitionAnimations transitionAnimation = TransitionAnimations.NoAnimation, bool clearStack = false)
         {
             return RequestNavigationTo(null, fragment, containerId, replace, transitionAnimation, clearStack);
+        }
+
+        /// <summary>
+        /// Places the fragment in the resource container; with onlyIfNew nothing happens when the
+        /// top of the back stack already shows a fragment of the same type.
+        /// </summary>
+        public bool RequestNavigationTo(Fragment fragment, int resource, bool onlyIfNew)
+        {
+            int count = SupportFragmentManager.BackStackEntryCount;
+            if (onlyIfNew && fragment != null && count > 0 && SupportFragmentManager.GetBackStackEntryAt(count - 1).Name.EndsWith("." + fragment.GetType().Name))
+            {
+                return false;
+            }
+
+            return RequestNavigationTo(fragment, resource);
         }
 
         /// <summary>
@@ -136,7 +151,7 @@ namespace Jalbevia.Droid.Code
                     }
                     catch (Exception e)
                     {
-                        UnifiedDroidUtils.LogException(e);
+                        Logging.Log.WriteLine(System.Diagnostics.TraceLevel.Error, e.Message, "Activity->RequestNavigationTo");
                         return false;
                     }
                 }
@@ -215,7 +230,7 @@ namespace Jalbevia.Droid.Code
             }
             catch (Exception e)
             {
-                UnifiedDroidUtils.LogException(e);
+                Logging.Log.WriteLine(System.Diagnostics.TraceLevel.Error, e.Message, "Activity->CloseKeyboard");
             }
 
             return false;

@@ -1,6 +1,6 @@
 using Android.Content;
 using Android.OS;
-using UnifiedAndroidUtils;
+using MAUIUtils;
 using WinRestBooking;
 
 namespace Jalbevia.Droid.Code
@@ -34,7 +34,7 @@ namespace Jalbevia.Droid.Code
             {
                 if (_Instance == null)
                 {
-                    RestaurantApp.SecureStorage.Current = new XamarinSecureStorage();
+                    RestaurantApp.SecureStorage.Current = new MAUISecureStorage();
                     _Instance = new WinRestBookingManager(Configurations.GetApiKey(), Configurations.GetApiSecret(), Configurations.GetApiUrl(), 53, 1001, "YOUR_APP_SECRET");
                 }
             }

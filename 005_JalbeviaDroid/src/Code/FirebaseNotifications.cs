@@ -10,7 +10,7 @@ using Firebase.Analytics;
 using Firebase.Iid;
 using Firebase.Messaging;
 using RestaurantApp;
-using Unified.Droid.Utils;
+using System.Diagnostics;
 
 namespace Jalbevia.Droid.Code
 {
@@ -38,7 +38,7 @@ namespace Jalbevia.Droid.Code
                 }
                 catch (Exception e)
                 {
-                    LogUtils.LogError($"OnMessageReceived Exception: {e.Message}");
+                    Logging.Log.WriteLine(TraceLevel.Error, $"OnMessageReceived Exception: {e.Message}", "FirebaseMessagingService->OnMessageReceived");
                 }
             }
         }
@@ -218,7 +218,7 @@ namespace Jalbevia.Droid.Code
             }
             catch (Exception e)
             {
-                LogUtils.LogException(e);
+                Logging.Log.WriteLine(TraceLevel.Error, e.Message, "NotificationObject->Notify");
 
                 if (verifyUserId)
                 {
@@ -269,7 +269,7 @@ namespace Jalbevia.Droid.Code
         public NotificationObject(RemoteMessage bundle)
         {
             this.Bundle = bundle;
-            LogUtils.LogDebug(UnravelBundle());
+            Logging.Log.WriteLine(TraceLevel.Verbose, UnravelBundle(), "NotificationObject");
             // GetNotification is null for messages that carry only data, and reading Title from it
             // then throws.
             var notification = Bundle.GetNotification();

@@ -136,7 +136,8 @@ namespace Jalbevia.Droid.Code
             Restaurants,
             Card,
             Stores,
-            Profile
+            Profile,
+            Order
         }
 
         /// <summary>

@@ -127,7 +127,7 @@ namespace Jalbevia.Droid.Code
 
         public void UpdateAnalyticsName(string name)
         {
-            UnifiedDroidUtils.LogVerbose($"UpdateAnalyticsName( {name} )");
+            Logging.Log.WriteLine(System.Diagnostics.TraceLevel.Verbose, $"UpdateAnalyticsName( {name} )", "Fragment->UpdateAnalyticsName");
             // Screen name and screen class are both set to the same readable name.
             FirebaseAnalytics.SetCurrentScreen(Activity, name, name);
 
@@ -147,15 +147,6 @@ namespace Jalbevia.Droid.Code
                 // Authentication
                 { typeof(AuthenticationPasswordFragment), "Login | Password" },
                 { typeof(AuthenticationPhoneNumberFragment), "Login | Número de telemóvel" },
-                { typeof(AuthenticationRegistrationFragment), "Login | Registo" },
-                { typeof(AuthenticationTermsFragment), "Login | Termos e condições" },
-                { typeof(AuthenticationValidationCodeFragment), "Login | Código de validação" },
-
-                // Card
-                { typeof(CardMyFragment), "Cartão | Meu cartão" },
-                { typeof(CardDiscountsFragment), "Cartão | Descontos" },
-                { typeof(CardHistoryFragment), "Cartão | Histórico" },
-                { typeof(CardHistoryDetailsFragment), "Cartão | Detalhes histórico" },
 
                 // Home
                 { typeof(HomeFragment), "Home" },
@@ -168,7 +159,6 @@ namespace Jalbevia.Droid.Code
                 { typeof(ProfileDataFragment), "Perfil | Dados pessoais" },
                 { typeof(ProfilePromotionFragment), "Perfil | Promoções" },
                 { typeof(ProfileTutorialFragment), "Perfil | Tutorial" },
-                { typeof(ProfilePasswordChangeFragment), "Perfil | Alterar password" },
 
                 // Restaurants
                 { typeof(RestaurantsFragment), "Marcas | Listagem" },

@@ -142,7 +142,7 @@ namespace Jalbevia.Droid.Code
             }
             catch (Exception ex)
             {
-                ex.LogException();
+                Logging.Log.WriteLine(System.Diagnostics.TraceLevel.Error, ex.Message, "HeaderComponent->Hook");
             }
             var header = new HeaderComponent { AssociatedActivity = activity, RootView = rootView };
 
@@ -180,7 +180,7 @@ namespace Jalbevia.Droid.Code
         #region Methods
         // ********************************************************************
 
-        public void SetTitle(string title)
+        public void SetTitle(string title = null)
         {
             // Any title update also makes the header visible.
             Visibility = ViewStates.Visible;
@@ -321,7 +321,7 @@ namespace Jalbevia.Droid.Code
                 return;
             }
 
-            AssociatedActivity?.RequestReturnNavigation(screenOutEffect: false);
+            AssociatedActivity?.RequestReturnNavigation();
         }
 
         private void RightViewClickEvent(object sender, EventArgs e)

@@ -9,8 +9,8 @@ using Android.Text;
 using Android.Views;
 using Android.Widget;
 
-using Unified.Droid.Utils;
-using RestaurantApp.Loyalty;
+using MAUIUtils.Platforms.Utils;
+using static RestaurantApp.Loyalty;
 using Jalbevia.Droid.Code.Card;
 
 namespace Jalbevia.Droid.Code
@@ -63,22 +63,22 @@ namespace Jalbevia.Droid.Code
 
             switch (result)
             {
-                case ActiveVoucherResult.Success:
+                case ActiveVoucherResult.Ok:
                     title = "Vale promocional";
                     message = "Vale adicionado com sucesso.";
                     break;
 
-                case ActiveVoucherResult.InvalidCode:
+                case ActiveVoucherResult.InvalidVoucherNumber:
                     title = "Código inválido";
                     message = "O código promocional que inseriste não é válido.";
                     break;
 
-                case ActiveVoucherResult.Expired:
+                case ActiveVoucherResult.VoucherLimitExceded:
                     title = "Código expirado";
                     message = "O código promocional que inseriste já expirou. Fica atento às próximas promoções!";
                     break;
 
-                case ActiveVoucherResult.IsInUse:
+                case ActiveVoucherResult.PromotionCodeAllreadyUsed:
                     title = "Código utilizado";
                     message = "Já utilizaste este código promocional. Fica atento às próximas promoções!";
                     break;
@@ -100,7 +100,7 @@ namespace Jalbevia.Droid.Code
 
             // The discounts page opens only after a successful add, once the dialog has been
             // shown.
-            if (result == ActiveVoucherResult.Success)
+            if (result == ActiveVoucherResult.Ok)
             {
                 RequestNavigationTo(new CardFragment(CardHeaderComponent.Pages.Discounts), Resource.Id.HomeNavigationBaseActivity_Root_Fragment, true, Jalbevia.Droid.Code.Activity.TransitionAnimations.Slide, true);
             }

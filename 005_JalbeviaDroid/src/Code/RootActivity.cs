@@ -13,7 +13,7 @@ using WinRestBooking.Unified;
 using System.Linq;
 using Firebase.Iid;
 using Android.Text;
-using Unified.Droid.Utils;
+using MAUIUtils.Platforms.Utils;
 using Android.Gms.Extensions;
 using Firebase.Messaging;
 using Firebase;
@@ -172,7 +172,7 @@ namespace Jalbevia.Droid.Code
             {
                 // Any failure while setting up notifications is logged and swallowed, so startup
                 // goes on without push.
-                ex.LogException();
+                Logging.Log.WriteLine(System.Diagnostics.TraceLevel.Error, ex.Message, "RootActivity->InitializeNotifications");
             }
         }
 
@@ -207,10 +207,10 @@ namespace Jalbevia.Droid.Code
 
             // The 5-unit margin is converted to pixels, so each tab gets 5 on each side and
             // neighbouring tabs are 10 apart.
-            int spacing = (int)UnifiedDroidUtils.GetPixels(5);
+            int spacing = (int)ScreenUtils.GetPixels(5);
             var dataFont = Typeface.Create(ResourcesCompat.GetFont(this, Resource.Font.Pangram_Medium), TypefaceStyle.Normal);
             var dataColor = Color.ParseColor(IdleColor);
-            var dataHeight = (int)UnifiedDroidUtils.GetPixels(30);
+            var dataHeight = (int)ScreenUtils.GetPixels(30);
 
             foreach (var tab in tabs)
             {
@@ -298,7 +298,7 @@ namespace Jalbevia.Droid.Code
                 var tempButton = layout.GetChildAt(i) as Button;
                 // The cast assumes every child has an int Tag. The trailing spacer view makes `as
                 // Button` return null here.
-                if ((int)tempButton.Tag == tag)
+                if (tempButton != null && (int)tempButton.Tag == tag)
                 {
                     button = tempButton;
                     break;
@@ -499,9 +499,9 @@ namespace Jalbevia.Droid.Code
             base.OnStart();
 
             // The permission is checked on every start, so it is asked again after being denied.
-            if (!this.HasLocationPermission())
+            if (!LocationUtils.HasLocationPermission(this))
             {
-                this.RequestLocationPermission();
+                LocationUtils.RequestLocationPermission(this);
             }
         }
 
@@ -518,17 +518,17 @@ namespace Jalbevia.Droid.Code
             if (resultCode != ConnectionResult.Success)
             {
                 if (GoogleApiAvailability.Instance.IsUserResolvableError(resultCode))
-                    UnifiedDroidUtils.LogError(GoogleApiAvailability.Instance.GetErrorString(resultCode));
+                    Logging.Log.WriteLine(System.Diagnostics.TraceLevel.Error, GoogleApiAvailability.Instance.GetErrorString(resultCode), "RootActivity->IsPlayServicesAvailable");
                 else
                 {
-                    UnifiedDroidUtils.LogError("This device is not supported");
+                    Logging.Log.WriteLine(System.Diagnostics.TraceLevel.Error, "This device is not supported", "RootActivity->IsPlayServicesAvailable");
                     // Finish only ends this activity; the caller keeps running after this returns.
                     Finish();
                 }
                 return false;
             }
             else
-                UnifiedDroidUtils.LogError("Google Play Services is available.");
+                Logging.Log.WriteLine(System.Diagnostics.TraceLevel.Error, "Google Play Services is available.", "RootActivity->IsPlayServicesAvailable");
             return true;
         }
 

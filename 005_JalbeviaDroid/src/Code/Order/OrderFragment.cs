@@ -8,8 +8,8 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
-using Jalbevia.Droid.Code.Activity;
-using Jalbevia.Droid.Code.Logging;
+using static Jalbevia.Droid.Code.Activity;
+using Logging;
 
 namespace Jalbevia.Droid.Code.Order
 {

@@ -7,7 +7,7 @@ using AndroidX.Core.Content.Resources;
 using FFImageLoading.Views;
 using MAUIUtils.Platforms.Utils;
 using System;
-using Jalbevia.Droid.Code.Activity;
+using static Jalbevia.Droid.Code.Activity;
 
 namespace Jalbevia.Droid.Code.Restaurants
 {

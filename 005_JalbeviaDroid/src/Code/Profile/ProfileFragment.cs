@@ -1,0 +1,28 @@
+using Android.OS;
+using Android.Views;
+using Android.Widget;
+
+namespace Jalbevia.Droid.Code.Profile
+{
+    /// <summary>
+    /// The client's profile: login, personal data, promotions and logout.
+    /// </summary>
+    public class ProfileFragment : Fragment
+    {
+        public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
+        {
+            return new LinearLayout(Context);
+        }
+
+        public override void OnViewCreated(View view, Bundle savedInstanceState)
+        {
+            base.OnViewCreated(view, savedInstanceState);
+
+            var mainActivity = Activity as RootActivity;
+            mainActivity.HeaderComponent.SetTitle("Perfil");
+            mainActivity.HeaderComponent.ToggleBackVisibility(false);
+            mainActivity.HeaderComponent.ToggleNotificationVisibility(true);
+            mainActivity.FooterComponent.SetNavigationItem(FooterComponent.NavigationItems.Profile);
+        }
+    }
+}

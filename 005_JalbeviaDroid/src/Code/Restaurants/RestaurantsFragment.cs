@@ -1,0 +1,28 @@
+using Android.OS;
+using Android.Views;
+using Android.Widget;
+
+namespace Jalbevia.Droid.Code.Restaurants
+{
+    /// <summary>
+    /// List of the brands and the client's challenges.
+    /// </summary>
+    public class RestaurantsFragment : Fragment
+    {
+        public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
+        {
+            return new LinearLayout(Context);
+        }
+
+        public override void OnViewCreated(View view, Bundle savedInstanceState)
+        {
+            base.OnViewCreated(view, savedInstanceState);
+
+            var mainActivity = Activity as RootActivity;
+            mainActivity.HeaderComponent.SetTitle("Marcas");
+            mainActivity.HeaderComponent.ToggleBackVisibility(false);
+            mainActivity.HeaderComponent.ToggleNotificationVisibility(true);
+            mainActivity.FooterComponent.SetNavigationItem(FooterComponent.NavigationItems.Restaurants);
+        }
+    }
+}
