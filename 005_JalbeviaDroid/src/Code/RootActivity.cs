@@ -510,6 +510,15 @@ namespace Jalbevia.Droid.Code
             base.OnResume();
         }
 
+        /// <summary>
+        /// Hands the answer to the location permission request on to LocationUtils.
+        /// </summary>
+        public override void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults)
+        {
+            LocationUtils.HandlePermissionRequestResult(requestCode, permissions, grantResults);
+            base.OnRequestPermissionsResult(requestCode, permissions, grantResults);
+        }
+
         public bool IsPlayServicesAvailable()
         {
             // Returns false when Play Services are unavailable. If the error cannot be resolved by
