@@ -1,3 +1,5 @@
+using System;
+
 using Android.OS;
 using Android.Views;
 using Android.Widget;
@@ -5,13 +7,15 @@ using Android.Widget;
 namespace Jalbevia.Droid.Code.Authentication
 {
     /// <summary>
-    /// Login step asking the client's phone number.
+    /// Login step asking the client's phone number; the next step asks its password.
     /// </summary>
     public class AuthenticationPhoneNumberFragment : Fragment
     {
+        #region Override
+
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
-            return new LinearLayout(Context);
+            return inflater.Inflate(Resource.Layout.fragment_authentication_phone_number, container, false);
         }
 
         public override void OnViewCreated(View view, Bundle savedInstanceState)
@@ -24,5 +28,54 @@ namespace Jalbevia.Droid.Code.Authentication
             mainActivity.HeaderComponent.ToggleNotificationVisibility(false);
             mainActivity.FooterComponent.SetNavigationItem(FooterComponent.NavigationItems.Profile);
         }
+
+        public override void OnStart()
+        {
+            base.OnStart();
+            SubscribeEvents();
+        }
+
+        public override void OnStop()
+        {
+            UnsubscribeEvents();
+            base.OnStop();
+        }
+
+        #endregion
+
+        #region Properties
+
+        private EditText PhoneNumberView => View?.FindViewById<EditText>(Resource.Id.AuthenticationPhoneNumberView);
+        private Button NextView => View?.FindViewById<Button>(Resource.Id.AuthenticationPhoneNumberNextView);
+
+        #endregion
+
+        #region Listeners
+
+        private void SubscribeEvents()
+        {
+            UnsubscribeEvents();
+            PhoneNumberView.TextChanged += PhoneNumberViewTextChangedEvent;
+            NextView.Click += NextViewClickEvent;
+        }
+
+        private void UnsubscribeEvents()
+        {
+            PhoneNumberView.TextChanged -= PhoneNumberViewTextChangedEvent;
+            NextView.Click -= NextViewClickEvent;
+        }
+
+        private void PhoneNumberViewTextChangedEvent(object sender, Android.Text.TextChangedEventArgs e)
+        {
+            // The button shows once a number is typed, so an empty number cannot go on.
+            NextView.Visibility = string.IsNullOrWhiteSpace(PhoneNumberView.Text) ? ViewStates.Gone : ViewStates.Visible;
+        }
+
+        private void NextViewClickEvent(object sender, EventArgs e)
+        {
+            RequestNavigationTo(new AuthenticationPasswordFragment(PhoneNumberView.Text.Trim()), Resource.Id.pagerItemContainer);
+        }
+
+        #endregion
     }
 }
