@@ -318,7 +318,10 @@ namespace AndroidHost
         internal void Post(Action action)
         {
             Interlocked.Increment(ref pending);
-            if (!queue.TryAdd(action)) Interlocked.Decrement(ref pending);
+            // After shutdown the queue takes nothing more: a late post (an image load finishing…) is dropped.
+            bool added;
+            try { added = queue.TryAdd(action); } catch (InvalidOperationException) { added = false; }
+            if (!added) Interlocked.Decrement(ref pending);
         }
 
         internal void PostDelayed(Action action, TimeSpan delay)
