@@ -196,7 +196,7 @@ namespace AndroidHost
         readonly InputMethodManager inputMethodManager = new InputMethodManager();
         readonly List<AnalyticsEvent> analytics = new List<AnalyticsEvent>();
         readonly SortedSet<string> topics = new SortedSet<string>(StringComparer.Ordinal);
-        int pending, busyPoolThreads, httpInFlight;
+        int pending, busyPoolThreads, httpInFlight, queuedWork;
         bool keyboardShown, firebaseInitialized;
         Firebase.Messaging.FirebaseMessagingService messagingService;
         ExecutionContext uiContext;
@@ -304,7 +304,9 @@ namespace AndroidHost
         /// <summary>Runs the action on the thread pool as work of the app (RunUntilIdle waits for it); an exception is a crash.</summary>
         internal void RunInBackground(Action action)
         {
-            Action work = () => Task.Run(() => { try { action(); } catch (Exception ex) { Crash(ex); } });
+            // Counted from now, not only once a pool thread takes it: a busy pool can start it late.
+            Interlocked.Increment(ref queuedWork);
+            Action work = () => Task.Run(() => { Interlocked.Decrement(ref queuedWork); try { action(); } catch (Exception ex) { Crash(ex); } });
             if (flow.Value == this || uiContext == null) work();
             else ExecutionContext.Run(uiContext.CreateCopy(), _ => work(), null);
         }
@@ -360,7 +362,7 @@ namespace AndroidHost
             {
                 ThrowCrash();
                 int self = flow.Value == this && Thread.CurrentThread.IsThreadPoolThread ? 1 : 0;
-                bool idle = Volatile.Read(ref pending) == 0 && Volatile.Read(ref busyPoolThreads) <= self && Volatile.Read(ref httpInFlight) <= 0;
+                bool idle = Volatile.Read(ref pending) == 0 && Volatile.Read(ref queuedWork) == 0 && Volatile.Read(ref busyPoolThreads) <= self && Volatile.Read(ref httpInFlight) <= 0;
                 if (!idle) idleSince = null;
                 else if (idleSince == null) idleSince = clock.Elapsed;
                 else if (clock.Elapsed - idleSince >= SettleTime) { ThrowCrash(); return true; }
