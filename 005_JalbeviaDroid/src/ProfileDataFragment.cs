@@ -211,21 +211,11 @@ namespace Jalbevia.Droid {
 			Task.Run( () => UpdateProfile( LoyaltyProfile ) );
 		}
 
-		bool AreFormatsValid () {
-			// The checks the save runs, so a wrong e-mail, postal code or tax number keeps the save
-			// bar hidden. The e-mail is not empty here, because IsFormValid runs first.
-			string email = EmailView.Text;
-			return email.Count( c => c == '@' ) == 1 && email.Substring( email.IndexOf( "@" ) ).Contains( "." ) &&
-				UnifiedUtils.ValidatePortuguesePostalCode( PostalCodeView.Text ) &&
-				( string.IsNullOrWhiteSpace( TaxNumberView.Text ) || UnifiedUtils.ValidatePortugueseTaxId( TaxNumberView.Text ) );
-		}
-
 		void CheckForm () {
-			// Save appears only when the required fields are filled and well formed and at least one
-			// value differs from the loaded profile. Null Dn and Localidade compare as "" to match
-			// empty fields.
+			// Save appears only when the required fields are filled and at least one value differs
+			// from the loaded profile. Null Dn and Localidade compare as "" to match empty fields.
 			bool shouldSave =
-				IsFormValid() && AreFormatsValid() &&
+				IsFormValid() &&
 				(
 				NameView.Text != LoyaltyProfile.Nome ||
 				BirthdateView.Text != ( LoyaltyProfile.Dn?.ToString( DateFormat ) ?? "" ) ||

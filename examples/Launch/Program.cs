@@ -1,8 +1,10 @@
 // Runs the app on the device stand-in against the back-end replacement: boots the device, starts
 // both back ends on a free loopback port, launches the app with the extras that point it there,
 // then reads commands from standard input and prints the screen after each:
-//   tap <id or text> | type <id> <text> | back | dialog <button> | push <title>|<body> | quit
+//   tap <id or text> | type <id> <text> | back | dialog <button> | push <title>|<body> |
+//   location <latitude> <longitude> | quit
 using System;
+using System.Globalization;
 using AndroidHost;
 using Backend;
 
@@ -54,8 +56,13 @@ while (true)
                 string[] message = argument.Split('|', 2);
                 device.DeliverPush(message[0], message.Length > 1 ? message[1] : "", null);
                 break;
+            case "location":
+                string[] position = argument.Split(' ', 2);
+                device.SetLocation(Android.Locations.LocationManager.GpsProvider,
+                    double.Parse(position[0], CultureInfo.InvariantCulture), double.Parse(position[1], CultureInfo.InvariantCulture));
+                break;
             default:
-                Console.WriteLine("commands: tap <id>, type <id> <text>, back, dialog <button>, push <title>|<body>, quit");
+                Console.WriteLine("commands: tap <id>, type <id> <text>, back, dialog <button>, push <title>|<body>, location <latitude> <longitude>, quit");
                 break;
         }
     }

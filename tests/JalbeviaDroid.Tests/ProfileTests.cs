@@ -112,19 +112,28 @@ namespace JalbeviaDroid.Tests
             }
         }
 
-        [Theory]
-        [InlineData("PersonalDataPostalCodeView", "41001", "4100-131")]
-        [InlineData("PersonalDataEmailView", "bruno@example", "bruno@example.com")]
-        [InlineData("PersonalDataTaxNumberView", "123456780", "123456789")]
-        public void AnInvalidPostalCodeEmailOrTaxNumberKeepsTheSaveBarHidden(string field, string invalid, string valid)
+        [Fact]
+        public void SavingAWrongEmailPostalCodeOrTaxNumberShowsThatFieldsDialogAndSendsNothing()
         {
+            var client = App.Backend.Loyalty.Clients.Single(c => c.Telefone == "934567890");
+            var cases = new[]
+            {
+                ("PersonalDataEmailView", "bruno@example", "Por favor, introduz um endereço email válido."),
+                ("PersonalDataPostalCodeView", "41001", "Por favor, introduz um código-postal válido."),
+                ("PersonalDataTaxNumberView", "123456780", "Por favor, introduz um NIF válido."),
+            };
             try
             {
-                OpenProfileLoggedIn();
-                App.Tap("ProfileDataView");
+                foreach (var (field, invalid, message) in cases)
+                {
+                    OpenProfileLoggedIn();
+                    App.Tap("ProfileDataView");
+                    Assert.Contains("PersonalDataNextButton", Type(field, invalid));
 
-                Assert.DoesNotContain("PersonalDataNextButton", Type(field, invalid));
-                Assert.Contains("PersonalDataNextButton", Type(field, valid));
+                    Assert.Contains(message, App.Tap("PersonalDataNextButton"));
+                    PressDialogButton("OK");
+                    Assert.Equal(("bruno.costa@example.pt", "4100-130", null), (client.Email, client.ZipCode, client.TaxId));
+                }
             }
             finally
             {
