@@ -15,7 +15,7 @@ using static Backend.MiddlewareState;
 
 namespace Backend
 {
-    public static class MiddlewareApi
+    public static partial class MiddlewareApi
     {
         public static void Map(WebApplication app, MiddlewareState state, LoyaltyState loyalty)
         {
@@ -197,6 +197,8 @@ namespace Backend
             }));
             app.MapDelete("api/client/favoritestores/delete", (HttpRequest r) => Client(state, r, c =>
                 c.FavoriteStores.Remove(Id(r, "storeId")) ? BackendServer.Json(c.FavoriteStores) : Results.NotFound()));
+
+            MapCatalogue(app, state);
         }
 
         /// <summary>

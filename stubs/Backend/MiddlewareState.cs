@@ -11,7 +11,7 @@ using System.Text;
 
 namespace Backend
 {
-    public class MiddlewareState
+    public partial class MiddlewareState
     {
         /// <summary>
         /// ErrorCode values of refused requests (1 is the client's generic ERROR).
