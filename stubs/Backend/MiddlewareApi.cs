@@ -199,6 +199,7 @@ namespace Backend
                 c.FavoriteStores.Remove(Id(r, "storeId")) ? BackendServer.Json(c.FavoriteStores) : Results.NotFound()));
 
             MapCatalogue(app, state);
+            MapOrders(app, state);
         }
 
         /// <summary>
