@@ -1,13 +1,15 @@
 // Stand-in for the booking middleware's order, payment and transaction paths (api/transaction/...,
 // api/payment/..., api/client/CreateClientForStore), answered from the orders and payments of
 // MiddlewareState. Refusals carry the ErrorCode the cart maps: 244 for a product the store does not
-// sell or has no stock of (or no lines), 241 for a payment with nothing to pay, 210 for a
-// transaction already paid; a body that is not an order is refused with InvalidData.
+// sell or has no stock of (or no lines), 241 for a table that is not the store's or a payment with
+// nothing to pay, 210 for a transaction already paid; a body that is not an order is refused with
+// InvalidData, a loyalty token that is not an open session with UnknownLoyaltyToken.
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using static Backend.MiddlewareState;
@@ -36,44 +38,77 @@ namespace Backend
                     return answer(r, body);
                 });
             });
-            Order Priced(HttpRequest r, JObject body, out IResult refusal)
+            // The order of the cart with the loyalty session of its token, or the refusal.
+            Order Priced(HttpRequest r, JObject body, out IResult refusal, out LoyaltySession session)
             {
-                refusal = null;
+                session = null;
                 if (state.Store((long?)body["StoreId"] ?? 0) == null)
                 {
                     refusal = Results.NotFound();
                     return null;
                 }
                 var order = state.Price(body, state.ClientOfToken(V(r.Headers["AccessToken"]))?.ClientID, out int error);
-                refusal = order == null ? Error(error) : null;
+                refusal = order == null ? Error(error) : !state.SessionOf(body, out session) ? Error(UnknownLoyaltyToken) : null;
                 return order;
             }
             Payment PaymentOf(HttpRequest r) => state.Payments.FirstOrDefault(p => p.TransactionPaymentId == Id(r, "transactionPaymentId"));
 
             Post("api/transaction/lookup", (r, body) =>
             {
-                var order = Priced(r, body, out var refusal);
-                return refusal ?? BackendServer.Json(new
+                var order = Priced(r, body, out var refusal, out var session);
+                if (refusal != null)
+                    return refusal;
+                var invalid = session == null ? null : state.ApplyLoyalty(session, body, order);
+                state.WithLoyalty(order, session);
+                // The loyalty discount is shared out over the lines in their order.
+                decimal left = order.DiscountLoyalty;
+                var lines = new List<object>();
+                foreach (var line in order.Products)
                 {
-                    DiscountValue = order.Discount,
-                    DiscountLoyalty = 0m,
-                    LoyaltyToken = (string)body["LoyaltyToken"],
+                    decimal share = Math.Min(left, line.Value);
+                    left -= share;
+                    lines.Add(new { line.ID, line.Value, DiscountLoyalty = share });
+                }
+                return BackendServer.Json(new
+                {
+                    DiscountValue = order.Discount + order.DiscountLoyalty,
+                    order.DiscountLoyalty,
+                    LoyaltyToken = session?.Token,
+                    InvalidVouchers = invalid?.Count > 0 ? string.Join(",", invalid) : null,
+                    LoyaltyPrint = session == null ? "" : $"Cartão {session.CardNumber}: -{order.DiscountLoyalty.ToString("0.00", CultureInfo.InvariantCulture)} €",
                     WinRestRequest = $"{order.StoreID};{order.LocalAppId};{order.Total.ToString("0.00", CultureInfo.InvariantCulture)}",
                     Message = $"Total: {order.Total.ToString("0.00", CultureInfo.InvariantCulture)}",
-                    Products = order.Products.Select(l => new { l.ID, l.Value })
+                    Products = lines
                 });
+            });
+            Post("api/transaction/applyloyalty", (r, body) =>
+            {
+                var order = Priced(r, body, out var refusal, out var session);
+                if (refusal == null && session == null)
+                    refusal = Error(UnknownLoyaltyToken);
+                if (refusal != null)
+                    return refusal;
+                state.ApplyLoyalty(session, body, order);
+                return BackendServer.Json(session.Token);
             });
             Post("api/transaction/order", (r, body) =>
             {
-                var order = Priced(r, body, out var refusal);
-                return refusal ?? BackendServer.Json(state.OrderAnswer(state.Keep(order, Ordered), null));
+                var order = Priced(r, body, out var refusal, out var session);
+                if (refusal != null)
+                    return refusal;
+                state.Keep(state.WithLoyalty(order, session), Ordered);
+                if (session != null)
+                    state.Close(session);
+                return BackendServer.Json(state.OrderAnswer(order, null));
             });
             Post("api/transaction/orderandpay", (r, body) =>
             {
-                var order = Priced(r, body, out var refusal);
+                var order = Priced(r, body, out var refusal, out var session);
                 if (refusal != null)
                     return refusal;
-                state.Keep(order, AwaitingPayment);
+                state.Keep(state.WithLoyalty(order, session), AwaitingPayment);
+                if (session != null)
+                    state.Close(session);
                 return BackendServer.Json(state.OrderAnswer(order, state.Pay(order, (int?)body["PaymentCode"] ?? 0, (string)body["Token"])));
             });
             Post("api/transaction/pay", (r, body) =>

@@ -198,8 +198,11 @@ namespace Backend
             app.MapDelete("api/client/favoritestores/delete", (HttpRequest r) => Client(state, r, c =>
                 c.FavoriteStores.Remove(Id(r, "storeId")) ? BackendServer.Json(c.FavoriteStores) : Results.NotFound()));
 
+            state.Loyalty = loyalty;
             MapCatalogue(app, state);
             MapOrders(app, state);
+            MapTill(app, state);
+            MapLoyalty(app, state);
         }
 
         /// <summary>

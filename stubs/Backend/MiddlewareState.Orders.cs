@@ -47,6 +47,8 @@ namespace Backend
             public string AccumulatorToken { get; set; }
             public long? ProcessID { get; set; }
             public decimal Discount { get; set; }
+            public string LoyaltyToken { get; set; }
+            public decimal DiscountLoyalty { get; set; }
             public decimal Total { get; set; }
             public List<OrderLine> Products { get; set; } = new List<OrderLine>();
         }
@@ -142,12 +144,18 @@ namespace Backend
 
         /// <summary>
         /// An order from the cart's JSON, priced; the ErrorCode of its refusal otherwise (a product
-        /// the store does not sell or has not enough stock of, or no lines).
+        /// the store does not sell or has not enough stock of, or no lines; a table token that is
+        /// not of the store).
         /// </summary>
         public Order Price(JObject body, long? clientId, out int error)
         {
             error = 0;
             long storeId = (long)body["StoreId"];
+            if (body["AccumulatorToken"] != null && Table((string)body["AccumulatorToken"], storeId) == null)
+            {
+                error = InvalidQRCode;
+                return null;
+            }
             var lines = (body["Products"] as JArray ?? new JArray()).Cast<JObject>().ToList();
             var sold = OfStore(Products, storeId).Select(ProductId).ToList();
             if (lines.Count == 0 || lines.Any(l => !sold.Contains((long)l["ProductId"])) ||
@@ -239,7 +247,7 @@ namespace Backend
                 Callback = payment == null ? null : $"payment/{payment.Identifier}",
                 Token = payment?.Identifier,
                 ExternalAccumulator = order.AccumulatorToken,
-                LoyaltyToken = (string)null,
+                order.LoyaltyToken,
                 WinRestProcessID = order.ProcessID
             };
         }
@@ -263,7 +271,7 @@ namespace Backend
         /// </summary>
         public object Transaction(Order order)
         {
-            return new { order.TransactionId, order.ShortTransactionId, order.StoreID, order.Transaction_Date, order.StatusID, order.Total, order.Discount, order.LocalAppId, order.Products };
+            return new { order.TransactionId, order.ShortTransactionId, order.StoreID, order.Transaction_Date, order.StatusID, order.Total, order.Discount, order.DiscountLoyalty, order.LocalAppId, order.Products };
         }
     }
 }

@@ -192,11 +192,11 @@ namespace RestaurantApp.Tests
         [Fact]
         public void ManagerPaymentsPayWhatTheTableAccumulatorOwes()
         {
-            Manager.QRCode = "MESA-7";
+            Manager.QRCode = "MESA-101-7";
             var cart = CartOf(101, 1001);
             cart.DeliveryType = DeliveryTypeEnum.DeliverHere;
             Assert.Equal(ValidationResult.OK, cart.Order(Lunch));
-            Assert.Equal("MESA-7", Server.Middleware.Orders.Single().AccumulatorToken);
+            Assert.Equal("MESA-101-7", Server.Middleware.Orders.Single().AccumulatorToken);
             Assert.Equal(Server.Middleware.Orders.Single().ProcessID, Manager.GetWinRestProcessID());
 
             Assert.Equal(9.03m, Manager.GetMBWayToken(101, "912345678", out decimal newTotal, out _) == null ? 0 : newTotal);
