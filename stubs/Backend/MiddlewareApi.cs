@@ -203,6 +203,8 @@ namespace Backend
             MapOrders(app, state);
             MapTill(app, state);
             MapLoyalty(app, state);
+            MapReservations(app, state);
+            MapQueues(app, state);
         }
 
         /// <summary>

@@ -67,7 +67,7 @@ namespace Backend
         /// <summary>
         /// The row's name in the language, else in the first language it has.
         /// </summary>
-        private static string Name(JObject row, int language)
+        public static string Name(JObject row, int language)
         {
             var names = (JObject)row["Names"];
             return (string)(names?[language.ToString()] ?? names?.Properties().FirstOrDefault()?.Value);
