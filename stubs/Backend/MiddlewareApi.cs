@@ -205,6 +205,7 @@ namespace Backend
             MapLoyalty(app, state);
             MapReservations(app, state);
             MapQueues(app, state);
+            MapKiosk(app, state);
         }
 
         /// <summary>
