@@ -16,26 +16,8 @@ namespace RestaurantApp.Tests
     /// seed: store 101 (Mar Salgado Chiado) holds families, a menu, an ingredient, groups and daily
     /// products; store 102 (Forno da Vila Boavista) manages stock and has a production-table family.
     /// </summary>
-    public class CatalogueTests : IDisposable
+    public class CatalogueTests : BackendTests
     {
-        private readonly BackendServer Server = BackendServer.Start();
-
-        public CatalogueTests()
-        {
-            SecureStorage.Current = new MemorySecureStorage();
-            Loyalty.Url = Server.Address;
-        }
-
-        public void Dispose()
-        {
-            Server.DisposeAsync().AsTask().Wait();
-        }
-
-        private Manager NewManager()
-        {
-            return new WinRestBooking.WinRestBookingManager("app-key", "app-secret", Server.Address, 53, 1001, "YOUR_APP_SECRET");
-        }
-
         private static long[] Ids(IEnumerable<SectionProductObject> products)
         {
             return products.Select(x => x.product.ProductID).ToArray();

@@ -16,26 +16,8 @@ namespace RestaurantApp.Tests
     /// booking exporter trace listener against the back-end stand-in (kiosk 1 of store 101, access
     /// code QCHIADO01).
     /// </summary>
-    public class KioskTests : IDisposable
+    public class KioskTests : BackendTests
     {
-        private readonly BackendServer Server = BackendServer.Start();
-
-        public KioskTests()
-        {
-            SecureStorage.Current = new MemorySecureStorage();
-            Loyalty.Url = Server.Address;
-        }
-
-        public void Dispose()
-        {
-            Server.DisposeAsync().AsTask().Wait();
-        }
-
-        private Manager NewManager()
-        {
-            return new WinRestBooking.WinRestBookingManager("app-key", "app-secret", Server.Address, 53, 1001, "YOUR_APP_SECRET");
-        }
-
         /// <summary>
         /// Waits (up to five seconds) for what an asynchronous call sends to reach the back end.
         /// </summary>

@@ -14,27 +14,8 @@ namespace RestaurantApp.Tests
     /// stand-in and its seeds (middleware client 5001 "bruno.costa" holds loyalty card 1000002,
     /// password Segredo2; card 1000001, password Segredo1, has no middleware client).
     /// </summary>
-    public class ManagerTests : IDisposable
+    public class ManagerTests : BackendTests
     {
-        private readonly BackendServer Server = BackendServer.Start();
-        private readonly MemorySecureStorage Storage = new MemorySecureStorage();
-
-        public ManagerTests()
-        {
-            SecureStorage.Current = Storage;
-            Loyalty.Url = Server.Address;
-        }
-
-        public void Dispose()
-        {
-            Server.DisposeAsync().AsTask().Wait();
-        }
-
-        private Manager NewManager()
-        {
-            return new WinRestBooking.WinRestBookingManager("app-key", "app-secret", Server.Address, 53, 1001, "YOUR_APP_SECRET");
-        }
-
         /// <summary>
         /// The app's login: the loyalty card and its password, then the middleware client of that card.
         /// </summary>

@@ -15,10 +15,8 @@ namespace RestaurantApp.Tests
     /// Client 5001 "bruno.costa" orders; store 101 sells in every day from 12:00, store 102 prices
     /// on the app (values sent) and manages stock.
     /// </summary>
-    public class OrderTests : IDisposable
+    public class OrderTests : BackendTests
     {
-        private readonly BackendServer Server = BackendServer.Start();
-        private readonly MemorySecureStorage Storage = new MemorySecureStorage();
         private readonly Manager Manager;
         private readonly PaymentMethodStore Card = new PaymentMethodStore() { StoreId = 101, MethodTypeId = 7, ExternalAPI = "gateway", ExternalAPIKey = "gateway-key" };
 
@@ -29,15 +27,8 @@ namespace RestaurantApp.Tests
 
         public OrderTests()
         {
-            SecureStorage.Current = Storage;
-            Loyalty.Url = Server.Address;
-            Manager = new WinRestBooking.WinRestBookingManager("app-key", "app-secret", Server.Address, 53, 1001, "YOUR_APP_SECRET");
+            Manager = NewManager();
             Assert.True(Manager.UserLogin("bruno.costa", "Robalo#2025"));
-        }
-
-        public void Dispose()
-        {
-            Server.DisposeAsync().AsTask().Wait();
         }
 
         private SectionProductObject Product(long storeId, long id)

@@ -12,22 +12,14 @@ namespace RestaurantApp.Tests
     /// terrace zone 1 (loungers A1–A3, A3 for the store only; tables B1, B2); Bruno (5001) holds
     /// booking 1 (A1 and B1 all day, in two days) and pending booking 2 (A2 in the morning, in five).
     /// </summary>
-    public class ReservationTests : IDisposable
+    public class ReservationTests : BackendTests
     {
-        private readonly BackendServer Server = BackendServer.Start();
         private readonly Manager Manager;
 
         public ReservationTests()
         {
-            SecureStorage.Current = new MemorySecureStorage();
-            Loyalty.Url = Server.Address;
-            Manager = new WinRestBooking.WinRestBookingManager("app-key", "app-secret", Server.Address, 53, 1001, "YOUR_APP_SECRET");
+            Manager = NewManager();
             Manager.LoyaltyManager.Login("1000002", "Segredo2");
-        }
-
-        public void Dispose()
-        {
-            Server.DisposeAsync().AsTask().Wait();
         }
 
         [Fact]

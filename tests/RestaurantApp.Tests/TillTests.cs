@@ -13,29 +13,23 @@ namespace RestaurantApp.Tests
     /// bracelets against the back-end stand-in: store 101 has tables 5 ("MESA-101-5") and 7, card
     /// 1000002 (Bruno) an active 7,50 € voucher 5101 and 1240 points, external card ZL-550011 PIN 2468.
     /// </summary>
-    public class TillTests : IDisposable
+    public class TillTests : BackendTests
     {
         private const string Site = "https://restaurants.booking.example/";
-        private readonly BackendServer Server = BackendServer.Start();
-        private readonly MemorySecureStorage Storage = new MemorySecureStorage();
         private readonly Manager Manager;
         private static readonly DateTime Lunch = DateTime.Today.AddHours(13);
 
         public TillTests()
         {
-            SecureStorage.Current = Storage;
-            Loyalty.Url = Server.Address;
-            Manager = NewManager();
+            Manager = LoggedIn();
         }
 
-        public void Dispose()
+        /// <summary>
+        /// A manager with Bruno logged in by his loyalty card.
+        /// </summary>
+        private Manager LoggedIn()
         {
-            Server.DisposeAsync().AsTask().Wait();
-        }
-
-        private Manager NewManager()
-        {
-            var manager = new WinRestBooking.WinRestBookingManager("app-key", "app-secret", Server.Address, 53, 1001, "YOUR_APP_SECRET");
+            var manager = NewManager();
             manager.LoyaltyManager.Login("1000002", "Segredo2");
             return manager;
         }
@@ -68,7 +62,7 @@ namespace RestaurantApp.Tests
             Assert.False(Manager.RequestBill("MESA-101-9", 101));
             Assert.Equal(new[] { "MESA-101-5" }, Server.Middleware.BillRequests);
 
-            var other = NewManager();
+            var other = LoggedIn();
             Assert.Null(other.GetAccumulatorDetails(101, 7).SymeLioProcessID);
             Assert.Equal(process, other.GetAccumulatorDetailsByTableName(101, "esplanada 5").SymeLioProcessID);
             Assert.Null(other.GetAccumulatorDetails(101, 9));
@@ -86,7 +80,7 @@ namespace RestaurantApp.Tests
         public void QRCodesOfAStoreAndOfAKioskTransaction()
         {
             Storage.Values.Clear();
-            var kiosk = new WinRestBooking.WinRestBookingManager("app-key", "app-secret", Server.Address, 53, 1001, "YOUR_APP_SECRET");
+            var kiosk = NewManager();
             CartOf(kiosk, DeliveryTypeEnum.TakeAway, 1001).Order(Lunch);
             long transactionId = kiosk.CurrentCart.TransactionId.Value;
             Assert.Equal(QRCodeResult.ErrorResult.TransactionKiosque_needLogin, kiosk.ReadQRCode(Site + $"101/{transactionId}").Result);
@@ -115,11 +109,11 @@ namespace RestaurantApp.Tests
             Assert.Equal(ValidationResult.OK, cart.ApplyLoyalty());
             Assert.Equal((9.5m, 16.5m, "5102", 9.5m), (cart.DiscountLoyalty, cart.TotalWithDiscount, cart.InvalidVouchers, cart.Lines[0].LineLoyaltyDiscountValue.Value));
             Assert.NotEqual(card.Token, cart.LoyaltyToken);
-            var elsewhere = CartOf(NewManager(), DeliveryTypeEnum.TakeAway, 1001);
+            var elsewhere = CartOf(LoggedIn(), DeliveryTypeEnum.TakeAway, 1001);
             Assert.Empty((await elsewhere.SetLoyaltyCard("1000002")).Vouchers);
 
             cart.ResetLoyalty();
-            Assert.Equal(new[] { "5101" }, (await CartOf(NewManager(), DeliveryTypeEnum.TakeAway).SetLoyaltyCard("1000002")).Vouchers.Select(v => v.ID));
+            Assert.Equal(new[] { "5101" }, (await CartOf(LoggedIn(), DeliveryTypeEnum.TakeAway).SetLoyaltyCard("1000002")).Vouchers.Select(v => v.ID));
             await Manager.SetLoyaltyCard("1000002", 101);
             cart.RebateLoyaltyVoucher("5101");
             Assert.Equal(ValidationResult.OK, cart.ApplyLoyaltyForMB());
