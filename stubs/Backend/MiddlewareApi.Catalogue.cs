@@ -18,8 +18,6 @@ namespace Backend
             void Query(string path, Func<HttpRequest, IResult> answer) => app.MapGet(path, (HttpRequest r) => App(state, r, () => answer(r)));
             void OfStore(string path, string name, Func<HttpRequest, long, object> answer) =>
                 Query(path, r => state.Store(Id(r, name)) == null ? Results.NotFound() : BackendServer.Json(answer(r, Id(r, name))));
-            int Language(HttpRequest r, string name) => int.TryParse(r.Query[name], out var id) ? id : 1;
-            bool Flag(HttpRequest r, string name, bool fallback) => bool.TryParse(r.Query[name], out var flag) ? flag : fallback;
             IResult Found(JObject row) => row == null ? BackendServer.Json(null) : BackendServer.Json(new { ProductMenuID = (long)row["ProductMenuID"], ProductID = (long)row["ProductID"] });
 
             // Catalogue

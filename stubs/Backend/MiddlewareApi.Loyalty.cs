@@ -47,13 +47,13 @@ namespace Backend
                 long storeId = Id(r, "storeID");
                 if (state.Store(storeId)?["store"]?["LoyaltySystem"]?.Type is null or JTokenType.Null)
                     return Error(InvalidData);
-                var card = state.ReadCard(storeId, V(r.Query["cardNumber"]));
+                var card = state.ReadCard(storeId, V(r.Query["cardNumber"]), out var session);
                 if (card == null)
                     return Results.NotFound();
                 // save keeps a loyalty card among the cards of the client of the session.
                 var client = state.ClientOfToken(V(r.Headers["AccessToken"]));
-                string number = (string)JObject.FromObject(card)["CardNumber"];
-                if (string.Equals(r.Query["save"], "true", StringComparison.OrdinalIgnoreCase) && client != null && !state.LoyaltyCards.Any(l => (long)l["ClientID"] == client.ClientID && (string)l["CardNumber"] == number))
+                string number = session.CardNumber;
+                if (Flag(r, "save") && client != null && !state.LoyaltyCards.Any(l => (long)l["ClientID"] == client.ClientID && (string)l["CardNumber"] == number))
                     state.LoyaltyCards.Add(JObject.FromObject(new { ID = state.LoyaltyCards.Select(l => (long)l["ID"]).DefaultIfEmpty(0).Max() + 1, client.ClientID, CardNumber = number }));
                 return BackendServer.Json(card);
             }));
@@ -101,7 +101,7 @@ namespace Backend
 
             // Meal-voucher bracelets
             JObject Bracelet(HttpRequest r) => state.Bracelets.FirstOrDefault(b => (string)b["SerialNumber"] == V(r.Query["braceletNumber"]) &&
-                ((bool?)b["Sandbox"] ?? false) == string.Equals(r.Query["sandbox"], "true", StringComparison.OrdinalIgnoreCase));
+                ((bool?)b["Sandbox"] ?? false) == Flag(r, "sandbox"));
             app.MapGet("api/query/Get360NFCBraceletBalance", (HttpRequest r) => App(state, r, () =>
                 Bracelet(r) is JObject bracelet ? BackendServer.Json(new { data = new { balance = (decimal)bracelet["Balance"] } }) : Results.NotFound()));
             app.MapGet("api/query/Get360NFTransactionHistory", (HttpRequest r) => App(state, r, () =>

@@ -6,7 +6,6 @@
 // InvalidData, a loyalty token that is not an open session with UnknownLoyaltyToken.
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -20,23 +19,11 @@ namespace Backend
     {
         private static void MapOrders(WebApplication app, MiddlewareState state)
         {
-            // A posted order: the body parsed, its store known, then priced by the state.
+            // A posted order: a body that is not JSON is refused.
             void Post(string path, Func<HttpRequest, JObject, IResult> answer) => app.MapPost(path, async (HttpRequest r) =>
             {
-                var text = await new System.IO.StreamReader(r.Body).ReadToEndAsync();
-                return App(state, r, () =>
-                {
-                    JObject body;
-                    try
-                    {
-                        body = JObject.Parse(text);
-                    }
-                    catch (JsonReaderException)
-                    {
-                        return Error(InvalidData);
-                    }
-                    return answer(r, body);
-                });
+                var body = await Body<JObject>(r);
+                return App(state, r, () => body == null ? Error(InvalidData) : answer(r, body));
             });
             // The order of the cart with the loyalty session of its token, or the refusal.
             Order Priced(HttpRequest r, JObject body, out IResult refusal, out LoyaltySession session)

@@ -14,7 +14,6 @@ namespace Backend
     {
         private static void MapQueues(WebApplication app, MiddlewareState state)
         {
-            int Language(HttpRequest r) => int.TryParse(r.Query["languageID"], out var id) ? id : 1;
             long? ClientId(HttpRequest r) => state.ClientOfToken(V(r.Headers["AccessToken"]))?.ClientID;
 
             // Queues

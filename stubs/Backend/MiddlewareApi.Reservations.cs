@@ -26,6 +26,16 @@ namespace Backend
                 item["StatusID"] = status;
                 return BackendServer.Json(true);
             }
+            // A booking's change of state, its details in those states changing with it.
+            IResult SetBooking(JObject booking, int status, params int[] from)
+            {
+                if (booking != null && from.Contains((int)booking["StatusID"]))
+                {
+                    foreach (var detail in booking["Details"].Where(d => from.Contains((int)d["StatusID"])))
+                        detail["StatusID"] = status;
+                }
+                return SetStatus(booking, status, from);
+            }
 
             // Table reservations
             app.MapGet("api/reservation/GetFreeSlots", (HttpRequest r) => App(state, r, () => state.Store(Id(r, "storeID")) == null ? Results.NotFound()
@@ -74,8 +84,8 @@ namespace Backend
 
             // Resource bookings of the client
             app.MapGet("api/resource/GetClientReservations", (HttpRequest r) => Client(state, r, c =>
-                BackendServer.Json(state.ResourceReservations.Where(b => (long)b["ClientID"] == c.ClientID).Select(state.ResourceReservation)
-                    .Where(b => V(r.Query["start"]) == null || DateTime.Parse((string)JObject.FromObject(b)["MaxDate"]) >= Date(r, "start")))));
+                BackendServer.Json(state.ResourceReservations.Where(b => (long)b["ClientID"] == c.ClientID &&
+                    (V(r.Query["start"]) == null || b["Details"].Select(MiddlewareState.DayOf).DefaultIfEmpty(DateTime.Today).Max() >= Date(r, "start"))).Select(state.ResourceReservation))));
             app.MapGet("api/resource/GetReservation", (HttpRequest r) => Client(state, r, c =>
                 BackendServer.Json(state.ResourceReservations.Where(b => (long)b["ResourceReservationID"] == Id(r, "resourceReservationID") && (long)b["ClientID"] == c.ClientID).Select(state.ResourceReservation))));
             app.MapGet("api/resource/GetReservationDetail", (HttpRequest r) => App(state, r, () =>
@@ -97,24 +107,12 @@ namespace Backend
                 var day = Date(r, "date").Date;
                 var zoneCells = state.Resources.Where(c => (long)c["ResourceZoneID"] == Id(r, "zoneId")).Select(c => (long)c["ResourceMatrixID"]).ToList();
                 return BackendServer.Json(state.ResourceReservations.Where(b => (long)b["StoreID"] == Id(r, "storeId") && (int)b["StatusID"] == Pending &&
-                    b["Details"].Any(d => zoneCells.Contains((long)d["ResourceMatrixID"]) && DateTime.Today.AddDays((int)d["Day"]) == day)).Select(state.ResourceReservation));
+                    b["Details"].Any(d => zoneCells.Contains((long)d["ResourceMatrixID"]) && MiddlewareState.DayOf(d) == day)).Select(state.ResourceReservation));
             }));
             app.MapPost("api/resource/ConfirmResourceReservation", (HttpRequest r) => App(state, r, () =>
-            {
-                var booking = Booking(r);
-                var answer = SetStatus(booking, Confirmed, Pending);
-                foreach (var detail in booking?["Details"].Where(d => (int)d["StatusID"] == Pending) ?? Enumerable.Empty<JToken>())
-                    detail["StatusID"] = (int)booking["StatusID"];
-                return answer;
-            }));
+                SetBooking(Booking(r), Confirmed, Pending)));
             app.MapPost("api/resource/CancelResourceReservation", (HttpRequest r) => App(state, r, () =>
-            {
-                var booking = Booking(r);
-                var answer = SetStatus(booking, Canceled, Pending, Confirmed);
-                foreach (var detail in booking?["Details"] ?? new JArray())
-                    detail["StatusID"] = (int)booking["StatusID"] == Canceled ? Canceled : (int)detail["StatusID"];
-                return answer;
-            }));
+                SetBooking(Booking(r), Canceled, Pending, Confirmed)));
             app.MapGet("api/resource/GetReservationsDashboard", (HttpRequest r) => App(state, r, () =>
                 state.Dashboard(Id(r, "zoneId"), Date(r, "start"), Date(r, "end")) is object dashboard ? BackendServer.Json(dashboard) : Results.NotFound()));
             app.MapGet("api/resource/GetResourceMatrix", (HttpRequest r) => App(state, r, () =>
@@ -123,7 +121,7 @@ namespace Backend
                 if (store == null || !(store["ResourcesZone"] ?? new JArray()).Any(z => (long)z["ResourceZoneID"] == Id(r, "zoneId")))
                     return Results.NotFound();
                 return BackendServer.Json(state.FreeCells(store, Id(r, "zoneId"), Date(r, "start"), Date(r, "end"), V(r.Query["periodId"]) == null ? null : Id(r, "periodId"),
-                    string.Equals(r.Query["forStoreOnly"], "true", StringComparison.OrdinalIgnoreCase)));
+                    Flag(r, "forStoreOnly")));
             }));
             app.MapGet("api/resource/GetResourceMatrixByMonth", (HttpRequest r) => App(state, r, () =>
             {

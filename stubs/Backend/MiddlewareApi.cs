@@ -293,6 +293,22 @@ namespace Backend
             return long.TryParse(request.Query[name], out var id) ? id : 0;
         }
 
+        /// <summary>
+        /// The language id of the query (language 1 when missing).
+        /// </summary>
+        private static int Language(HttpRequest request, string name = "languageID")
+        {
+            return int.TryParse(request.Query[name], out var id) ? id : 1;
+        }
+
+        /// <summary>
+        /// A true/false query value, or the fallback when missing.
+        /// </summary>
+        private static bool Flag(HttpRequest request, string name, bool fallback = false)
+        {
+            return bool.TryParse(request.Query[name], out var flag) ? flag : fallback;
+        }
+
         private static bool Same(string a, string b)
         {
             return a != null && string.Equals(a, b, StringComparison.OrdinalIgnoreCase);

@@ -88,13 +88,14 @@ namespace Backend
         /// card with its free vouchers and the prizes its points reach, or an external card, whose
         /// number is the extra information its PIN check needs. Null for an unknown card.
         /// </summary>
-        public object ReadCard(long storeId, string cardNumber)
+        public object ReadCard(long storeId, string cardNumber, out LoyaltySession session)
         {
+            session = null;
             var card = Loyalty.ClientByCardOrPhone(cardNumber);
             var external = ExternalCards.FirstOrDefault(c => c.CardNumber == cardNumber);
             if (card == null && external == null)
                 return null;
-            var session = new LoyaltySession() { Token = Guid.NewGuid().ToString("N"), StoreID = storeId, CardNumber = card?.CodCartao ?? external.CardNumber };
+            session = new LoyaltySession() { Token = Guid.NewGuid().ToString("N"), StoreID = storeId, CardNumber = card?.CodCartao ?? external.CardNumber };
             LoyaltySessions.Add(session);
             if (card == null)
                 return new { CardNumber = external.CardNumber, session.Token, ExtraInfo = external.CardNumber, Vouchers = new object[0], Prizes = new object[0] };

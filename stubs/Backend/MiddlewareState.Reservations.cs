@@ -91,7 +91,10 @@ namespace Backend
 
         private IEnumerable<JObject> Details(JObject reservation) => reservation["Details"].Cast<JObject>();
 
-        private static DateTime DayOf(JObject detail) => DateTime.Today.AddDays((int)detail["Day"]);
+        /// <summary>
+        /// The day of a booked detail (its Day counted from today).
+        /// </summary>
+        public static DateTime DayOf(JToken detail) => DateTime.Today.AddDays((int)detail["Day"]);
 
         /// <summary>
         /// The booked detail of a cell that overlaps the period on that day, if any.
