@@ -58,6 +58,7 @@ namespace RestaurantApp
         private UserLoginEmployee userLoginEmployee;
         private Dictionary<long, List<StoreObject>> _favorites;
         private BaseData baseData;
+        public BaseData BaseData => baseData;
         private readonly string urlSocket;
 
         public Loyalty LoyaltyManager { get; protected set; }

@@ -5,7 +5,6 @@ using RestaurantApp.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -210,20 +209,18 @@ namespace RestaurantApp.Tests
         public async Task StartDataShoppingCentresEmployeesAndLoyalty()
         {
             var manager = NewManager();
-            var baseData = typeof(Manager).GetField("baseData", BindingFlags.NonPublic | BindingFlags.Instance);
-
             await manager.GetInit(new Location() { lat = 41.16, lng = -8.63 });
-            var data = (BaseData)baseData.GetValue(manager);
+            var data = manager.BaseData;
             Assert.Equal(new long[] { 102, 103, 101 }, data.NewStores.Select(x => x.store.StoreID));
             Assert.Equal(new long[] { 103 }, data.StoresWithShadow.Select(x => x.store.StoreID));
             Assert.Equal(new[] { "Polvo à lagareiro", "Pizza Margherita" }, data.SuggestedProducts.Select(x => x.productTranslation.Name));
             await manager.GetInit(null, 2, "en-GB");
-            data = (BaseData)baseData.GetValue(manager);
+            data = manager.BaseData;
             Assert.Equal(new long[] { 101, 102, 103 }, data.NewStores.Select(x => x.store.StoreID));
             Assert.Equal("Octopus lagareiro", data.SuggestedProducts[0].productTranslation.Name);
             manager.LoadInit = false;
             await manager.GetInit(null);
-            Assert.Equal(new[] { "pt-PT", "en-GB" }, ((BaseData)baseData.GetValue(manager)).Languages.Select(x => x.Locale));
+            Assert.Equal(new[] { "pt-PT", "en-GB" }, manager.BaseData.Languages.Select(x => x.Locale));
 
             Assert.Equal(new long[] { 103 }, manager.GetStoresShopping(1).Select(x => x.store.StoreID));
             Assert.True(manager.UseLoyalty(101));

@@ -36,8 +36,9 @@ namespace RestaurantApp.Tests
             Assert.DoesNotContain(day.AddHours(20), Manager.GetReservationFreeSlots(101, day, day, 3));
             Assert.Contains(day.AddHours(20), Manager.GetReservationFreeSlots(101, day, day, 2));
 
-            long id = Server.Middleware.Reservations.Single().ReservationID;
-            Assert.Equal(18, Manager.GetReservations(sinceDate: day).Single().People);
+            var reservation = Manager.GetReservations(sinceDate: day).Single();
+            long id = reservation.ReservationID;
+            Assert.Equal(18, reservation.People);
             Assert.Empty(Manager.GetReservations(sinceDate: day.AddDays(1)));
             Assert.Equal("Aniversário", Manager.GetReservations(id).Single().Notes);
             Assert.True(Manager.CancelReservation(id));
@@ -103,13 +104,14 @@ namespace RestaurantApp.Tests
             Assert.Equal(new[] { "Counter", "Tables" }, Manager.GetQueueZones(101, 2).Select(z => z.Name));
 
             Assert.Equal(1, Manager.TakeQueueTicket(1, 2).Number);
-            Assert.Equal(2, Manager.TakeQueueTicket(1).Number);
+            var ticket = Manager.TakeQueueTicket(1);
+            Assert.Equal(2, ticket.Number);
             Assert.Equal((1, 101L), (Manager.TakeQueueTicket(2, 4).Number, Server.Middleware.QueueTickets.Last().StoreID));
             Assert.Null(Manager.TakeQueueTicket(9));
 
             Assert.Equal(new[] { 1, 2, 1 }, Manager.GetQueueTickets(101).Select(t => t.Number));
             Assert.Empty(Manager.GetQueueTickets(102));
-            Assert.Equal(2, Manager.GetQueueTicket(Server.Middleware.QueueTickets[1].TicketID).Number);
+            Assert.Equal(2, Manager.GetQueueTicket(ticket.TicketID).Number);
             Assert.Null(Manager.GetQueueTicket(99));
             Assert.Equal(6, Server.Middleware.QueueTickets.Sum(t => t.Persons));
         }

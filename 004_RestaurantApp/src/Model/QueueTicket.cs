@@ -5,6 +5,7 @@ namespace RestaurantApp.Model
     /// </summary>
     public class QueueTicket
     {
+        public long TicketID { get; set; }
         public long ZoneID { get; set; }
         public long StoreID { get; set; }
         public int Number { get; set; }

@@ -25,6 +25,7 @@ namespace RestaurantApp.Model
             Error = 3
         }
 
+        public long ReservationID { get; set; }
         public long StoreID { get; set; }
         public string Name { get; set; }
         public DateTime Date { get; set; }
