@@ -38,6 +38,18 @@ namespace Backend
                 refusal = order == null ? Error(error) : !state.SessionOf(body, out session) ? Error(UnknownLoyaltyToken) : null;
                 return order;
             }
+            // The cart's order kept with the given status, using what its loyalty session reserved.
+            Order Placed(HttpRequest r, JObject body, short status, out IResult refusal)
+            {
+                var order = Priced(r, body, out refusal, out var session);
+                if (refusal == null)
+                {
+                    state.Keep(state.WithLoyalty(order, session), status);
+                    if (session != null)
+                        state.Close(session);
+                }
+                return order;
+            }
             Payment PaymentOf(HttpRequest r) => state.Payments.FirstOrDefault(p => p.TransactionPaymentId == Id(r, "transactionPaymentId"));
 
             Post("api/transaction/lookup", (r, body) =>
@@ -80,23 +92,13 @@ namespace Backend
             });
             Post("api/transaction/order", (r, body) =>
             {
-                var order = Priced(r, body, out var refusal, out var session);
-                if (refusal != null)
-                    return refusal;
-                state.Keep(state.WithLoyalty(order, session), Ordered);
-                if (session != null)
-                    state.Close(session);
-                return BackendServer.Json(state.OrderAnswer(order, null));
+                var order = Placed(r, body, Ordered, out var refusal);
+                return refusal ?? BackendServer.Json(state.OrderAnswer(order, null));
             });
             Post("api/transaction/orderandpay", (r, body) =>
             {
-                var order = Priced(r, body, out var refusal, out var session);
-                if (refusal != null)
-                    return refusal;
-                state.Keep(state.WithLoyalty(order, session), AwaitingPayment);
-                if (session != null)
-                    state.Close(session);
-                return BackendServer.Json(state.OrderAnswer(order, state.Pay(order, (int?)body["PaymentCode"] ?? 0, (string)body["Token"])));
+                var order = Placed(r, body, AwaitingPayment, out var refusal);
+                return refusal ?? BackendServer.Json(state.OrderAnswer(order, state.Pay(order, (int?)body["PaymentCode"] ?? 0, (string)body["Token"])));
             });
             Post("api/transaction/pay", (r, body) =>
             {
