@@ -415,9 +415,10 @@ namespace RestaurantApp
             if (payMethod.MinimumValueForPurchases > 0 && (Total < payMethod.MinimumValueForPurchases))
                 return null;
             PayMethod = payMethod;
-            OrderAndPay(orderTime ?? DateTime.Now, card.CustomerId, clientID, IsClientUser, workstation);
-            // Callback is the value set by ParseOrderResponse. The order result itself is not
-            // returned.
+            // A refused or failed order also gives null.
+            if (OrderAndPay(orderTime ?? DateTime.Now, card.CustomerId, clientID, IsClientUser, workstation) != ValidationResult.OK)
+                return null;
+            // Callback is the value set by ParseOrderResponse.
             return Callback;
         }
 

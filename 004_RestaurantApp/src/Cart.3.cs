@@ -272,6 +272,9 @@ namespace RestaurantApp
 
             if (Resources != null && Resources.Count > 0)
             {
+                // Closes the products array, if any, before the resources array.
+                if (Lines != null && Lines.Count > 0)
+                    json = json.Substring(0, json.Length - 1) + "],";
                 json += "\"Resources\":[";
 
                 foreach (CartResourceItem resource in Resources)
@@ -302,11 +305,11 @@ namespace RestaurantApp
 
 
             // Removes the trailing comma left by the last field or element before the final
-            // brackets are appended.
+            // brackets are appended: the last array, if any, and the object.
             if (json.EndsWith(","))
                 json = json.Substring(0, json.Length - 1);
 
-            json += "]}";
+            json += (Lines?.Count > 0 || Resources?.Count > 0) ? "]}" : "}";
             return json;
 
         }

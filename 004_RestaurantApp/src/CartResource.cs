@@ -11,8 +11,8 @@ namespace RestaurantApp {
         public decimal Discount { get; set; }
 
         /// <summary>
-        /// Resource price scaled by Discount as a percentage. Example: price 20 with Discount 10
-        /// gives 2.
+        /// Resource price less Discount as a percentage. Example: price 20 with Discount 10
+        /// gives 18.
         /// </summary>
         public decimal Price
         {
@@ -21,7 +21,7 @@ namespace RestaurantApp {
                 if (!Resource.Price.HasValue)
                     return decimal.Zero;
                 else
-                    return Resource.Price.Value * Discount / new decimal(100);
+                    return Resource.Price.Value - Resource.Price.Value * Discount / new decimal(100);
             }
         }
     }
@@ -39,7 +39,7 @@ namespace RestaurantApp {
         private long resourceMatrixID;
         public long ResourceMatrixID {
             get {
-                return resourceMatrix.ResourceMatrixID;
+                return resourceMatrix?.ResourceMatrixID ?? resourceMatrixID;
             }
             set
             {
@@ -54,7 +54,7 @@ namespace RestaurantApp {
         {
             get
             {
-                return ResourcePeriod.ResourcePeriodID;
+                return ResourcePeriod?.ResourcePeriodID ?? resourcePeriodID;
             }
             set
             {

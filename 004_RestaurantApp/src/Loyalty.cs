@@ -8,6 +8,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace RestaurantApp
@@ -248,6 +249,8 @@ namespace RestaurantApp
 
                 if (userRegister.AcceptMarketingCommunication != null || userRegister.AcceptPrivacyPolicy != null)
                 {
+                    if (client == null)
+                        return false;
                     client.ACEITA_EMAIL_MARKETING = userRegister.AcceptMarketingCommunication ?? false;
                     client.ACEITA_POLITICA_MARKETING = userRegister.AcceptMarketingCommunication ?? false;
                     client.ACEITA_POSTAL_MARKETING = userRegister.AcceptMarketingCommunication ?? false;
@@ -467,11 +470,12 @@ namespace RestaurantApp
 
         public bool Login(string username, string password)
         {
-            var call = "Card/Login?card=" + WebUtility.UrlEncode(username) + "&password=" + WebUtility.UrlEncode(password);
+            var call = "Card/Login";
 
             try
             {
-                var card = Utils.Deserialize<CardAndToken>(http.getRestResponse(call));
+                HttpContent content = new FormUrlEncodedContent(new Dictionary<string, string> { { "card", username }, { "password", password } });
+                var card = Utils.Deserialize<CardAndToken>(http.postRestResponse(call, content, false));
 
                 //Check if user exists
                 var restauranExternalId = Manager.UserLoginFromLoyalty(card.AccessToken);
@@ -493,7 +497,7 @@ namespace RestaurantApp
                         LoyaltyCard = card.CodCard,
                         LoyaltyCardToken = card.AccessToken,
                         PhoneNumber = username,
-                        Password = DateTime.Now.Ticks.ToString()
+                        Password = RandomNumberGenerator.GetHexString(32)
                     };
 
                     Manager.UserRegister(user, false);

@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using System;
 
 namespace RestaurantApp
@@ -42,19 +43,19 @@ namespace RestaurantApp
 
         /// <summary>
         /// Builds JSON by hand from the profile fields only, leaving out password, token and
-        /// consents.
+        /// consents. Each text is written as an escaped JSON string; null gives "".
         /// </summary>
         public string GetJson()
         {
             return "{" +
-                    "\"Email\":\"" + Email + "\"," +
-                    "\"Nome\":\"" + Nome + "\"," +
+                    "\"Email\":" + JsonConvert.ToString(Email ?? "") + "," +
+                    "\"Nome\":" + JsonConvert.ToString(Nome ?? "") + "," +
                     (Dn != null ? "\"Dn\":\"" + Dn.Value.ToString("yyyy-MM-dd") + "\"," : null) +
-                    "\"Contribuinte\":\"" + Contribuinte + "\"," +
-                    "\"Sexo\":\"" + Sexo + "\"," +
-                    "\"Telemovel\":\"" + Telemovel + "\"," +
-                    "\"CP\":\"" + CP + "\"," +
-                    "\"Localidade\":\"" + Localidade + "\"" +
+                    "\"Contribuinte\":" + JsonConvert.ToString(Contribuinte ?? "") + "," +
+                    "\"Sexo\":" + JsonConvert.ToString(Sexo ?? "") + "," +
+                    "\"Telemovel\":" + JsonConvert.ToString(Telemovel ?? "") + "," +
+                    "\"CP\":" + JsonConvert.ToString(CP ?? "") + "," +
+                    "\"Localidade\":" + JsonConvert.ToString(Localidade ?? "") +
                    "}";
         }
     }

@@ -97,9 +97,9 @@ namespace RestaurantApp
                     var timer = DateTime.Now;
                     var time = new TimeSpan(timer.Hour, timer.Minute, timer.Second);
                     // An item with several daily windows is dropped when the current time falls
-                    // outside any one of them, and bounds are inclusive. Every window of a
-                    // candidate item is checked, not only those with a StartTime.
-                    TimeExceptions = TimeExceptions.Where(q => q.ProductDailyTypeProducts.Any(w => time < w.TimeDailyStart || time > w.TimeDailyEnd));
+                    // inside none of them, and bounds are inclusive. Every window of a candidate
+                    // item is checked, not only those with a StartTime.
+                    TimeExceptions = TimeExceptions.Where(q => !q.ProductDailyTypeProducts.Any(w => time >= w.TimeDailyStart && time <= w.TimeDailyEnd));
                     if (TimeExceptions != null && TimeExceptions.Any())
                     {
                         products = products.Except(TimeExceptions).ToList();
@@ -288,7 +288,7 @@ namespace RestaurantApp
         public void SetSearchableProducts(StoreObject store)
         {
             var products = GetProducts(store);
-            var families = GetProductFamilies(store)?.Where(query => query.Products.Count > 0).ToList();
+            var families = GetProductFamilies(store)?.Where(query => query.Products.Count > 0).ToList() ?? new List<SectionProductFamilyObject>();
             var SubFam = families.Where(x => x.productFamily.ProductFamilyParentID.HasValue).ToList();
             // Top-level families stay. A subfamily stays only if it is itself the parent of
             // another kept subfamily, so products that belong only to leaf subfamilies never

@@ -534,10 +534,11 @@ namespace RestaurantApp
         public bool UserLogin(string username, string password)
         {
             string token = null;
-            string path = "api/client/login" + "?username=" + WebUtility.UrlEncode(username) + "&password=" + WebUtility.UrlEncode(password);
+            string path = "api/client/login";
             try
             {
-                UserLogin userlogin = Utils.Deserialize<UserLogin>(http.getRestResponse(path));
+                HttpContent content = new FormUrlEncodedContent(new Dictionary<string, string> { { "username", username }, { "password", password } });
+                UserLogin userlogin = Utils.Deserialize<UserLogin>(http.postRestResponse(path, content, false));
 
                 token = userlogin.access_token;
                 SaveToken(userlogin);

@@ -484,11 +484,12 @@ namespace RestaurantApp
 
         public bool EmployeeLogin(string username, string password)
         {
-            // Both credentials are URL-escaped, and null is sent as an empty value.
-            string url = "api/employee/Login?username=" + Uri.EscapeDataString(username ?? "") + "&password=" + Uri.EscapeDataString(password ?? "");
+            // Both credentials are sent in the form body, and null is sent as an empty value.
+            string url = "api/employee/Login";
             try
             {
-                string resp = http.getRestResponse(url);
+                HttpContent content = new FormUrlEncodedContent(new Dictionary<string, string> { { "username", username ?? "" }, { "password", password ?? "" } });
+                string resp = http.postRestResponse(url, content, false);
                 userLoginEmployee = Utils.Deserialize<UserLoginEmployee>(resp);
                 if (userLoginEmployee != null)
                 {
@@ -839,7 +840,7 @@ namespace RestaurantApp
                 InvoiceAddress = clientAddress,
             });
 
-            response.Callback.Replace("HTTP", "seqr");
+            response.Callback = response.Callback?.Replace("HTTP", "seqr");
 
             return response;
         }

@@ -76,7 +76,8 @@ namespace RestaurantApp
 
         /// <summary>
         /// Saves a card only if no stored card for this bank entity shares its CustomerId. The
-        /// whole list is then written back under the single "CREDITCARD" key.
+        /// whole stored list, with the new card, is then written back under the single
+        /// "CREDITCARD" key.
         /// </summary>
         public void SaveCard(CreditCard card, string bankEntity)
         {
@@ -85,15 +86,15 @@ namespace RestaurantApp
                 return;
             }
 
-            // GetCards with a bank entity drops expired cards and cards of other entities. The
-            // write below stores only this filtered list plus the new card, so any cards outside
-            // the filter are removed from storage.
+            // GetCards with a bank entity drops expired cards and cards of other entities; the
+            // write below starts from every stored card, so none outside the filter is lost.
             var cards = GetCards(bankEntity);
             if (cards.Any(c => c.CustomerId == card.CustomerId))
             {
                 return;
             }
 
+            cards = GetCards();
             cards.Add(card);
             RestaurantApp.SecureStorage.Current.SetKey("CREDITCARD", Utils.Serialize(cards));
         }
@@ -280,8 +281,8 @@ namespace RestaurantApp
                 return;
             }
 
-            // The list is read filtered by storeID, and that filtered list is what gets written
-            // back. Tokens saved for other stores are dropped from "PAYPAL" by this write.
+            // The list is read filtered by storeID for the check below; the write starts from
+            // every stored token, so tokens saved for other stores are kept in "PAYPAL".
             var tokens = GetPayPalTokens(storeID);
             // A token string already stored for this store is not added a second time.
             if (tokens.Any(query => query.Token == payPalToken.Token))
@@ -289,6 +290,7 @@ namespace RestaurantApp
                 return;
             }
 
+            tokens = GetPayPalTokens();
             tokens.Add(payPalToken);
             RestaurantApp.SecureStorage.Current.SetKey("PAYPAL", Utils.Serialize(tokens));
         }

@@ -53,7 +53,7 @@ namespace RestaurantApp
                             productFamily = new SectionProductFamily() { ProductFamilyID = 99999999, Position = -10000, ProductsHasImages = true },
                             productFamilyTranslation = new SectionProductFamilyTranslation("Pratos do dia"),
                             StoreID = store.store.StoreID,
-                            IsDailyMenuFamily = false,
+                            IsDailyMenuFamily = true,
                             manager = this
                         };
                         existsDailyMenuFamily = false;

@@ -28,7 +28,7 @@ namespace RestaurantApp
         {
             get
             {
-                return (Date_Start <= DateTime.Now && this.Date_End >= DateTime.Now);
+                return (Date_Start <= DateTime.Now && (this.Date_End == null || this.Date_End >= DateTime.Now));
             }
         }
 

@@ -5,6 +5,7 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
+using Microsoft.AspNetCore.WebUtilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -232,10 +233,12 @@ namespace Backend
                 call.Client.CodCartao = card;
                 return BackendServer.Json(card);
             });
-            On("GET", "Card/Login", false, call =>
+            On("POST", "Card/Login", false, call =>
             {
-                var client = state.ClientByCardOrPhone(call.Q("card"));
-                if (client?.Password == null || client.Password != call.Query["password"].ToString())
+                // The card and the password come in the form body.
+                var form = new FormCollection(QueryHelpers.ParseQuery(call.Body));
+                var client = state.ClientByCardOrPhone(form["card"].ToString());
+                if (client?.Password == null || client.Password != form["password"].ToString())
                     return Fail(401, "Cartão ou palavra-passe errados.");
                 return BackendServer.Json(new { CodCard = client.CodCartao, client.AccessToken });
             });

@@ -70,14 +70,19 @@ namespace Backend
             Query("api/query/GetStagingConfigNotification", r => BackendServer.Json(state.StagingNotifications.Where(n => (DateTime)n["StartDate"] <= DateTime.Now && DateTime.Now <= (DateTime)n["EndDate"])));
             OfStore("api/axis/get", "storeID", (r, id) => MiddlewareState.OfStore(state.AxisOccupancy, id)
                 .Select(a => new { StoreID = id, Axis = (string)a["Axis"], Occupancy = Math.Round((decimal)a["Occupied"] * 100 / (decimal)a["Capacity"], 1) }));
-            Query("api/employee/Login", r =>
+            app.MapPost("api/employee/Login", async (HttpRequest r) =>
             {
-                var employee = state.Employees.FirstOrDefault(e => Same((string)e["Username"], V(r.Query["username"])) && (string)e["Password"] == V(r.Query["password"]));
-                if (employee == null)
-                    return Error(MiddlewareState.WrongCredentials, 401);
-                var token = Guid.NewGuid().ToString("N");
-                state.EmployeeSessions[token] = employee;
-                return BackendServer.Json(new { access_token = token });
+                // The credentials come in the form body.
+                var form = await Form(r);
+                return App(state, r, () =>
+                {
+                    var employee = state.Employees.FirstOrDefault(e => Same((string)e["Username"], V(form["username"])) && (string)e["Password"] == V(form["password"]));
+                    if (employee == null)
+                        return Error(MiddlewareState.WrongCredentials, 401);
+                    var token = Guid.NewGuid().ToString("N");
+                    state.EmployeeSessions[token] = employee;
+                    return BackendServer.Json(new { access_token = token });
+                });
             });
             Query("api/employee/GetStores", r => state.EmployeeSessions.TryGetValue(V(r.Headers["AccessToken"]) ?? "", out var employee)
                 ? BackendServer.Json(state.StoreResult(employee["Stores"].Select(s => state.Store((long)s))))

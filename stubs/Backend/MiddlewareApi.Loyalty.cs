@@ -42,21 +42,26 @@ namespace Backend
                 BackendServer.Json(state.LoyaltyCards.Where(l => (long)l["ClientID"] == c.ClientID))));
             app.MapGet("api/loyalty/DeleteLoyaltyCard", (HttpRequest r) => Client(state, r, c =>
                 state.LoyaltyCards.RemoveAll(l => (long)l["ID"] == Id(r, "ID") && (long)l["ClientID"] == c.ClientID) == 0 ? Results.NotFound() : BackendServer.Json(true)));
-            app.MapPost("api/loyalty/GetLoyaltyCard", (HttpRequest r) => App(state, r, () =>
+            app.MapPost("api/loyalty/GetLoyaltyCard", async (HttpRequest r) =>
             {
-                long storeId = Id(r, "storeID");
-                if (state.Store(storeId)?["store"]?["LoyaltySystem"]?.Type is null or JTokenType.Null)
-                    return Error(InvalidData);
-                var card = state.ReadCard(storeId, V(r.Query["cardNumber"]), out var session);
-                if (card == null)
-                    return Results.NotFound();
-                // save keeps a loyalty card among the cards of the client of the session.
-                var client = state.ClientOfToken(V(r.Headers["AccessToken"]));
-                string number = session.CardNumber;
-                if (Flag(r, "save") && client != null && !state.LoyaltyCards.Any(l => (long)l["ClientID"] == client.ClientID && (string)l["CardNumber"] == number))
-                    state.LoyaltyCards.Add(JObject.FromObject(new { ID = state.LoyaltyCards.Select(l => (long)l["ID"]).DefaultIfEmpty(0).Max() + 1, client.ClientID, CardNumber = number }));
-                return BackendServer.Json(card);
-            }));
+                // The body is the cart; one that is not JSON is refused.
+                var cart = await Body<JObject>(r);
+                return App(state, r, () =>
+                {
+                    long storeId = Id(r, "storeID");
+                    if (cart == null || state.Store(storeId)?["store"]?["LoyaltySystem"]?.Type is null or JTokenType.Null)
+                        return Error(InvalidData);
+                    var card = state.ReadCard(storeId, V(r.Query["cardNumber"]), out var session);
+                    if (card == null)
+                        return Results.NotFound();
+                    // save keeps a loyalty card among the cards of the client of the session.
+                    var client = state.ClientOfToken(V(r.Headers["AccessToken"]));
+                    string number = session.CardNumber;
+                    if (Flag(r, "save") && client != null && !state.LoyaltyCards.Any(l => (long)l["ClientID"] == client.ClientID && (string)l["CardNumber"] == number))
+                        state.LoyaltyCards.Add(JObject.FromObject(new { ID = state.LoyaltyCards.Select(l => (long)l["ID"]).DefaultIfEmpty(0).Max() + 1, client.ClientID, CardNumber = number }));
+                    return BackendServer.Json(card);
+                });
+            });
             app.MapPost("api/loyalty/AbortTransaction", (HttpRequest r) => App(state, r, () => Abort(V(r.Query["token"]), V(r.Query["loyaltyCard"]))));
             app.MapPost("api/loyalty/AbortSavedLoyaltyTransaction", async (HttpRequest r) =>
             {

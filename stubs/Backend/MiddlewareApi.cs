@@ -20,11 +20,16 @@ namespace Backend
         public static void Map(WebApplication app, MiddlewareState state, LoyaltyState loyalty)
         {
             // Account and session
-            app.MapGet("api/client/login", (HttpRequest r) => App(state, r, () =>
+            app.MapPost("api/client/login", async (HttpRequest r) =>
             {
-                var client = state.Clients.FirstOrDefault(c => Same(c.Username, V(r.Query["username"])) && c.Password == V(r.Query["password"]));
-                return client == null ? Error(WrongCredentials, 401) : BackendServer.Json(state.Login(client));
-            }));
+                // The credentials come in the form body.
+                var form = await Form(r);
+                return App(state, r, () =>
+                {
+                    var client = state.Clients.FirstOrDefault(c => Same(c.Username, V(form["username"])) && c.Password == V(form["password"]));
+                    return client == null ? Error(WrongCredentials, 401) : BackendServer.Json(state.Login(client));
+                });
+            });
             app.MapGet("api/client/loginFromLoyalty", (HttpRequest r) => App(state, r, () =>
             {
                 var card = loyalty.ClientByToken(V(r.Query["token"]));

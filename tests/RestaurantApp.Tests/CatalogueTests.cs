@@ -69,6 +69,7 @@ namespace RestaurantApp.Tests
             Assert.Equal("Sugestões do chef", tree[1].productFamilyTranslation.Name);
             Assert.Equal(new long[] { 1014, 1011 }, Ids(tree[2].AllProducts).Take(2));
             Assert.Equal(new[] { 1, 2 }, tree[2].AllProducts.Take(2).Select(x => x.product.Position));
+            Assert.True(tree[2].IsDailyMenuFamily);
             Assert.Equal(new long[] { 1003, 1004, 1005 }, Ids(tree[4].AllProducts).Take(3));
             Assert.Equal(new long[] { 1006 }, Ids(tree[4].SubFamilies.Single().AllProducts));
             Assert.Equal(new long[] { 1006 }, Ids(manager.GetProductForFamily(12, 101)));
@@ -90,20 +91,21 @@ namespace RestaurantApp.Tests
             AddRow(Server.Middleware.Products, new { StoreID = 101, ProductID = 1102, ProductFamilyID = 10, EndDate = DateTime.Today.AddDays(-1) });
             AddRow(Server.Middleware.Products, new { StoreID = 101, ProductID = 1103, ProductFamilyID = 10, StartDate = DateTime.Today, EndDate = DateTime.Today });
             AddRow(Server.Middleware.Products, new { StoreID = 101, ProductID = 1104, ProductFamilyID = 10, DailyWindows = new[] { new { StartTime = outside, EndTime = outside } } });
+            AddRow(Server.Middleware.Products, new { StoreID = 101, ProductID = 1105, ProductFamilyID = 10, DailyWindows = new[] { new { StartTime = outside, EndTime = outside }, new { StartTime = "00:00:00", EndTime = "23:59:59" } } });
             var manager = NewManager();
-            var tested = new long[] { 1001, 1002, 1003, 1101, 1102, 1103, 1104 };
+            var tested = new long[] { 1001, 1002, 1003, 1101, 1102, 1103, 1104, 1105 };
             var products = manager.GetProducts(manager.GetStore(101)).Where(x => tested.Contains(x.product.ProductID)).ToList();
             manager.AddUpdateDataProduct(101, new Manager.UpdateData() { Product = 1103, StoreAvailable = false });
             manager.ResetUpdateDataProduct();
             manager.AddUpdateDataProduct(101, new Manager.UpdateData() { Product = 1003, StoreAvailable = false });
 
-            Assert.Equal(new long[] { 1003, 1103 }, Ids(manager.GetFiterExclusionsProducts(101, products, deliveryType: 2)));
-            Assert.Equal(new long[] { 1103 }, Ids(manager.GetFiterExclusionsProducts(101, products, deliveryType: 2, filterAvailable: true)));
-            Assert.Equal(new long[] { 1002, 1003, 1103 }, Ids(manager.GetFiterExclusionsProducts(101, products)));
+            Assert.Equal(new long[] { 1003, 1103, 1105 }, Ids(manager.GetFiterExclusionsProducts(101, products, deliveryType: 2)));
+            Assert.Equal(new long[] { 1103, 1105 }, Ids(manager.GetFiterExclusionsProducts(101, products, deliveryType: 2, filterAvailable: true)));
+            Assert.Equal(new long[] { 1002, 1003, 1103, 1105 }, Ids(manager.GetFiterExclusionsProducts(101, products)));
 
             manager.UsedProductTemplates = new[] { new ProductTemplate() { ProductTemplateID = 1 } };
             Assert.Equal(new long[] { 1003 }, Ids(manager.GetFiterExclusionsProducts(101, products, templateFilterType: 1)));
-            Assert.Equal(new long[] { 1003, 1103 }, Ids(manager.GetFiterExclusionsProducts(101, products, templateFilterType: 2)));
+            Assert.Equal(new long[] { 1003, 1103, 1105 }, Ids(manager.GetFiterExclusionsProducts(101, products, templateFilterType: 2)));
         }
 
         [Fact]
@@ -130,6 +132,9 @@ namespace RestaurantApp.Tests
             manager.SetSearchableProducts(chiado);
             Assert.Contains(1003, Ids(manager.GetSearchableProducts(chiado)));
             Assert.DoesNotContain(1006, Ids(manager.GetSearchableProducts(chiado)));
+            var unknown = new StoreObject() { store = new StoreObject.Store() { StoreID = 999 } };
+            manager.SetSearchableProducts(unknown);
+            Assert.Null(manager.GetSearchableProducts(unknown));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using Backend;
+using Newtonsoft.Json.Linq;
 using RestaurantApp.Model;
 using System;
 using System.Collections.Generic;
@@ -80,6 +81,13 @@ namespace RestaurantApp.Tests
 
             Assert.False(Card.RegisterUser(new UserLoginRegister { Name = "Outra Ana", Email = "ana.silva@example.pt", PhoneNumber = "919999999", Password = "x" }, out token));
             Assert.False(Card.RegisterUser(new UserLoginRegister { Name = "Sem Vaga", PhoneNumber = "919999998", Password = "x" }, out token, true, "1000001", "1000003"));
+
+            // The phone's card is found but its data can't be read, so the consents can't be kept.
+            using var backEnd = new FakeBackEnd();
+            backEnd.Answer("/Card/GetCardAndToken", "{\"CodCard\":\"1000009\",\"AccessToken\":\"t-9\"}");
+            backEnd.Answer("/Account/SetPassword", "true");
+            Loyalty.Url = backEnd.Address;
+            Assert.False(new Loyalty(53, "YOUR_APP_SECRET", 1001, Manager).RegisterUser(new UserLoginRegister { PhoneNumber = "919000000", Password = "x", AcceptPrivacyPolicy = true }, out token));
         }
 
         [Fact]
@@ -149,6 +157,8 @@ namespace RestaurantApp.Tests
             Assert.Equal("1000001", Card.GetCardForPhone("912345678", "351"));
             Assert.Null(Card.GetCardForPhone("912345678", "34"));
             Assert.Null(Card.GetCardInfo("sessao-desconhecida"));
+            info.Nome = "Ana \"Sofia\" Silva";
+            Assert.Equal(info.Nome, (string)JObject.Parse(info.GetJson())["Nome"]);
         }
 
         [Fact]
@@ -293,8 +303,9 @@ namespace RestaurantApp.Tests
         public void PrizesAreRedeemedWithPointsAndStock()
         {
             LogIn();
+            Server.Loyalty.Prizes.Single(p => (int)p["Code"] == 1)["Date_End"] = null;
             var prizes = Card.GetAvailablePrizes();
-            Assert.Equal((4, true, false), (prizes.Count, prizes.Single(p => p.Code == 3).isSoldOff, prizes.Single(p => p.Code == 4).isActive));
+            Assert.Equal((4, true, false, true), (prizes.Count, prizes.Single(p => p.Code == 3).isSoldOff, prizes.Single(p => p.Code == 4).isActive, prizes.Single(p => p.Code == 1).isActive));
             Manager.LoyaltyPrizesSelect[1] = 2;
             Assert.False(Card.RedeemPrizes("Ana Silva", null, null, null));
             Assert.True(Card.RedeemPrizes("Ana Silva", null, null, null, "L001"));

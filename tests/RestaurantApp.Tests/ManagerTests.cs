@@ -57,6 +57,8 @@ namespace RestaurantApp.Tests
             Assert.True(manager.UserLogged);
             Assert.Equal("1000001", profile.ExternalCardID);
             Assert.NotEqual(5001, profile.ClientID);
+            // The account's password is random, not the clock's ticks.
+            Assert.False(long.TryParse(Server.Middleware.Clients.Single(c => c.ClientID == profile.ClientID).Password, out _));
 
             manager.UserLogout();
             Assert.Equal(profile.ClientID, LoyaltyLogin("1000001", "Segredo1").GetUserProfile().ClientID);

@@ -76,6 +76,22 @@ namespace RestaurantApp.Tests
         }
 
         [Fact]
+        public void AnOrderCarriesItsProductsAndAResourceBookingWithItsExtra()
+        {
+            var cart = CartOf(101, 1001);
+            var extra = new CartResourceExtra() { Resource = new ResourceExtra() { ResourceTypeExtraID = 1, Price = 2.5m }, Quantity = 2 };
+            var booking = new CartResourceItem() { ResourceMatrixID = 12, ResourcePeriodID = 3, StartingTime = Lunch, EndingTime = Lunch };
+            booking.AddExtra(extra);
+            cart.Resources.Add(booking);
+            Assert.Equal(2.5m, extra.Price);
+            booking.Discount = 10;
+            Assert.Equal(2.25m, extra.Price);
+
+            Assert.Equal(ValidationResult.OK, cart.Order(Lunch));
+            Assert.Equal(new long[] { 1001 }, Server.Middleware.Orders.Single().Products.Select(x => x.ProductId));
+        }
+
+        [Fact]
         public void ValidateSendsTheValuesWithDecimalDotsAndKeepsTheDiscount()
         {
             var culture = CultureInfo.CurrentCulture;
@@ -154,6 +170,12 @@ namespace RestaurantApp.Tests
             Assert.Equal("altice-card-1", LastPayment.Token);
             Server.Middleware.MarkPaid(LastPayment.TransactionPaymentId);
             Assert.Equal(ValidationResult.OK, cart.OrderAndPayAltice());
+
+            // A refused order (the store is closed at 04:00) gives no callback, not the last one.
+            Manager.DeleteCart(101);
+            cart = CartOf(101, 1001);
+            Assert.StartsWith("payment/", cart.OrderAndPayAlticePay(Card, card, Lunch));
+            Assert.Null(cart.OrderAndPayAlticePay(Card, card, Lunch.Date.AddHours(4)));
         }
 
         [Fact]
@@ -203,6 +225,7 @@ namespace RestaurantApp.Tests
             Assert.Equal(ValidationResult.OK, Manager.GetAlticePayConfirmation(mbway.TransactionID, Card));
             Assert.Null(Manager.GetWinRestProcessID());
             Assert.Equal(ValidationResult.StoreCommunicationFailure, Manager.PayWithSIBS(Card, Lunch).Result);
+            Assert.Equal(ValidationResult.StoreCommunicationFailure, Manager.PayWithSeqr(Card, Lunch).Result);
         }
 
         [Fact]
@@ -216,14 +239,18 @@ namespace RestaurantApp.Tests
             });
             Manager.DeleteAllCards("gateway", expiredOnly: true);
             Assert.Equal(new[] { "new", "other" }, Manager.GetCreditCards().Select(c => c.CustomerId));
+            Manager.SaveCard(new CreditCard() { CustomerId = "second", Description = "Segundo", BankEntity = "gateway", ExpireDate = DateTime.Now.AddYears(1) }, "gateway");
+            Assert.Equal(new[] { "new", "other", "second" }, Manager.GetCreditCards().Select(c => c.CustomerId));
             Manager.DeleteCard(new CreditCard() { CustomerId = "new" }, 101);
             Manager.DeleteAllCards(expiredOnly: true);
-            Assert.Empty(Manager.GetCreditCards());
+            Assert.Equal(new[] { "second" }, Manager.GetCreditCards().Select(c => c.CustomerId));
 
             Manager.SavePayPalToken(new PayPalToken() { StoreID = 101, Token = "pp-1" }, 101);
             Manager.SavePayPalToken(new PayPalToken() { StoreID = 101, Token = "pp-1" }, 101);
             Assert.Equal(new[] { "pp-1" }, Manager.GetPayPalTokens(101).Select(t => t.Token));
             Assert.Empty(Manager.GetPayPalTokens(102));
+            Manager.SavePayPalToken(new PayPalToken() { StoreID = 102, Token = "pp-2" }, 102);
+            Assert.Equal(new[] { "pp-1", "pp-2" }, Manager.GetPayPalTokens().Select(t => t.Token));
             Manager.SetDefaultPayMethodType(PaymentMethodStore.PayMethodType.MBWAY_DPG);
             Assert.Equal(PaymentMethodStore.PayMethodType.MBWAY_DPG, Manager.GetDefaultPayMethodType());
 
