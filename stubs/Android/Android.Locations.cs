@@ -55,5 +55,8 @@ namespace Android.Locations
 
         /// <summary>The listener gets the next fix the host delivers, on the looper's thread.</summary>
         public void RequestSingleUpdate(Criteria criteria, ILocationListener listener, Looper looper) => AndroidHost.Device.Require().RequestSingleLocation(listener);
+
+        /// <summary>Drops the listener's pending request, if any.</summary>
+        public void RemoveUpdates(ILocationListener listener) => AndroidHost.Device.Require().RemoveLocationRequest(listener);
     }
 }

@@ -687,6 +687,11 @@ namespace AndroidHost
             lock (locationRequests) locationRequests.Add(listener);
         }
 
+        internal void RemoveLocationRequest(ILocationListener listener)
+        {
+            lock (locationRequests) locationRequests.Remove(listener);
+        }
+
         /// <summary>Sets the provider's last fix (time defaults to now) and answers the pending single-update requests on the UI thread; returns how many.</summary>
         public int SetLocation(string provider, double latitude, double longitude, DateTime? time = null)
         {

@@ -186,6 +186,11 @@ namespace MAUIUtils.Tests
             Assert.True(device.RunUntilIdle());
             Assert.Equal(new[] { "error", "finish" }, calls);
             Assert.Equal("placeholder", view.Drawable.ToString());
+
+            // A newer load claims the view before this one's success: the view goes back to the placeholder.
+            device.Invoke(() => view.LoadImage(activity, server.Address + "pic.png", placeholder: placeholder, onSuccessCallback: (s, e) => view.Tag = server.Address + "other.png"));
+            Assert.True(device.RunUntilIdle());
+            Assert.Equal("placeholder", view.Drawable.ToString());
         }
 
         [Fact]
@@ -195,6 +200,11 @@ namespace MAUIUtils.Tests
             text.Layout(0, 0, 100, 40);
             text.FitText();
             Assert.Equal((9f, 1), (text.Paint.TextSize, text.LineCount));
+
+            var twoLines = new TextView(device.Application) { Text = "Hello\nwonderful world" };
+            twoLines.Layout(0, 0, 100, 40);
+            twoLines.FitText();
+            Assert.Equal((13f, 2), (twoLines.Paint.TextSize, twoLines.LineCount));
 
             var notLaidOut = new TextView(device.Application) { Text = "Hello wonderful world" };
             notLaidOut.FitText();

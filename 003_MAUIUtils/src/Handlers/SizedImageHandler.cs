@@ -11,6 +11,8 @@ namespace MAUIUtils.Handlers;
 
 public class SizedImageHandler : ImageHandler
 {
+    // The page hooked on connect.
+    private Page hookedPage;
 
     /// <summary>
     /// Hooks the image to the current page so leaving that page makes it reload at its new size.
@@ -25,8 +27,9 @@ public class SizedImageHandler : ImageHandler
             if (Shell.Current?.CurrentPage != null)
             {
                 // Remove before add so a reconnect does not attach the handler twice.
-                Shell.Current.CurrentPage.Disappearing -= sizedImage.PageDisappearingEvent;
-                Shell.Current.CurrentPage.Disappearing += sizedImage.PageDisappearingEvent;
+                hookedPage = Shell.Current.CurrentPage;
+                hookedPage.Disappearing -= sizedImage.PageDisappearingEvent;
+                hookedPage.Disappearing += sizedImage.PageDisappearingEvent;
             }
         }
     }
@@ -37,11 +40,11 @@ public class SizedImageHandler : ImageHandler
 
         if (VirtualView is SizedImage sizedImage)
         {
-            if (Shell.Current?.CurrentPage != null)
+            if (hookedPage != null)
             {
-                // Detaches from whichever page is current at disconnect, which may differ from the
-                // page hooked on connect.
-                Shell.Current.CurrentPage.Disappearing -= sizedImage.PageDisappearingEvent;
+                // Detaches from the page hooked on connect, whichever page is current now.
+                hookedPage.Disappearing -= sizedImage.PageDisappearingEvent;
+                hookedPage = null;
             }
         }
     }

@@ -134,9 +134,8 @@ namespace MAUIUtils.Platforms.Extensions
             while ((imageView.Width == 0 || imageView.Height == 0) && tryCount-- > 0)
                 await Task.Delay(100);
 
-            // Also true when the size arrives on the tenth wait, since the counter is then zero;
-            // that case returns too.
-            if (tryCount <= 0)
+            // Still without a size after the waits.
+            if (imageView.Width == 0 || imageView.Height == 0)
             {
                 return;
             }
@@ -178,7 +177,7 @@ namespace MAUIUtils.Platforms.Extensions
                 var taskParameter = ImageService.Instance.LoadUrl(imageUrl).FadeAnimation(fadeAnimation).Success((imageInformation, loadingResult) =>
                 {
                     onSuccessCallback?.Invoke(null, EventArgs.Empty);
-                    //When "detectCollisions" is true and image has a tag and tag is invalid then reload the image into the view
+                    //When "detectCollisions" is true and image has a tag and tag is invalid then revert the view to the placeholder
                     if (imageView.Tag != null && !long.TryParse(imageView.Tag.ToString(), out var parsed) && detectCollisions)
                     {
                         string tagString = (string)imageView.Tag;
@@ -186,9 +185,10 @@ namespace MAUIUtils.Platforms.Extensions
                         {
                             Log.WriteLine(TraceLevel.Verbose, "#ImageViewAsync % Collision detected, reverting to placeholder", route);
 
-                            _ = ImageService.Instance
-                        .LoadUrl(imageUrl)
-                                .IntoAsync(imageView);
+                            if (placeholder == null)
+                                imageView.SetImageBitmap(null);
+                            else
+                                imageView.SetImageResource((int)placeholder);
 
                             return;
                         }
@@ -293,7 +293,8 @@ namespace MAUIUtils.Platforms.Extensions
 
                 using (var canvas = new Canvas(output))
                 using (var paint = new Android.Graphics.Paint())
-                using (var shader = new BitmapShader(Bitmap.CreateScaledBitmap(sourceBitmap, (int)width, (int)height, false), Shader.TileMode.Clamp, Shader.TileMode.Clamp))
+                using (var scaled = Bitmap.CreateScaledBitmap(sourceBitmap, (int)width, (int)height, false))
+                using (var shader = new BitmapShader(scaled, Shader.TileMode.Clamp, Shader.TileMode.Clamp))
                 {
                     paint.SetShader(shader);
                     paint.AntiAlias = true;

@@ -8,7 +8,7 @@ namespace MAUIUtils.Platforms.Extensions
     {
 
         /// <summary>
-        /// Shrinks the text size 1 px at a time until the text fits on one line.
+        /// Shrinks the text size 1 px at a time until each line of the text fits on one line.
         /// </summary>
         public static void FitText(this TextView textView)
         {
@@ -36,7 +36,7 @@ namespace MAUIUtils.Platforms.Extensions
                 // place.
                 textPaint.TextSize = originalSize--;
                 staticLayout = new StaticLayout(text, textPaint, textView.Width, Android.Text.Layout.Alignment.AlignNormal, 1, 0, true);
-            } while (staticLayout.LineCount > 1);
+            } while (staticLayout.LineCount > text.Split('\n').Length);
         }
     }
 }

@@ -152,6 +152,8 @@ namespace MAUIUtils.Platforms.Utils
 				await Task.Delay(50);
 				tryCount++;
 			}
+			// A request still unanswered is dropped.
+			locationManager.RemoveUpdates(locationListener);
 
 			return locationListener.Location;
 		}
