@@ -311,6 +311,10 @@ namespace AndroidHost
             else ExecutionContext.Run(uiContext.CreateCopy(), _ => work(), null);
         }
 
+        /// <summary>Counts work of the app that RunUntilIdle cannot see otherwise (an image load between its awaits) until EndWork.</summary>
+        internal void BeginWork() => Interlocked.Increment(ref queuedWork);
+        internal void EndWork() => Interlocked.Decrement(ref queuedWork);
+
         internal void Crash(Exception ex)
         {
             lock (crashes) { crashes.Add(ex); unreportedCrash ??= ex; }

@@ -38,6 +38,8 @@ namespace FFImageLoading.Work
         async Task Run(ImageView view)
         {
             var work = new ScheduledWork();
+            var device = AndroidHost.Device.Current;
+            bool counted = false;
             if (view != null) service.Attach(view, work);
             try
             {
@@ -48,6 +50,9 @@ namespace FFImageLoading.Work
                 try
                 {
                     await service.WhenResumed.WaitAsync(work.Token).ConfigureAwait(false);
+                    // From here until the callbacks the load is the app's work, which the device waits for.
+                    device?.BeginWork();
+                    counted = true;
                     if (!ImageCache.Instance.TryGet(Path, out Bitmap original))
                     {
                         byte[] bytes = await ImageService.Http.GetByteArrayAsync(Path, work.Token).ConfigureAwait(false);
@@ -76,6 +81,7 @@ namespace FFImageLoading.Work
             finally
             {
                 if (view != null) service.Detach(view, work);
+                if (counted) device?.EndWork();
             }
         }
 

@@ -68,8 +68,6 @@ namespace MAUIUtils.Tests
                 catch (Exception) { return; }
                 byte[] body = context.Request.Url.AbsolutePath == "/pic.png" ? Png(40, 20) : null;
                 context.Response.StatusCode = body == null ? 404 : 200;
-                // The length goes with the headers, so the body is read at once with them.
-                context.Response.ContentLength64 = body?.Length ?? 0;
                 if (body != null) await context.Response.OutputStream.WriteAsync(body);
                 context.Response.Close();
             }
