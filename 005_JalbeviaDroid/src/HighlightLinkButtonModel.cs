@@ -24,10 +24,11 @@ namespace Jalbevia.Droid
 				{
 					LinkOriginal = value;
 					LinkTextValue = value.Substring(0, num).ToUpperInvariant();
-					// Takes the text between the first and last '#'. With only one '#', the
-					// computed length is negative and Substring throws. For example, "Ver
-					// menu#cms12#" gives "cms12".
-					string text = value.Substring(num + 1, value.LastIndexOf("#") - num - 1).ToLower();
+					// Takes the text between the first and last '#', or the rest of the value when
+					// there is only one '#'. For example, "Ver menu#cms12#" and "Ver menu#cms12"
+					// both give "cms12".
+					int end = value.LastIndexOf("#") > num ? value.LastIndexOf("#") : value.Length;
+					string text = value.Substring(num + 1, end - num - 1).ToLower();
 					if (text == "plano_nutricional")
 					{
 						LinkPageValue = text;

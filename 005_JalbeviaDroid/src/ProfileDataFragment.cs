@@ -166,22 +166,17 @@ namespace Jalbevia.Droid {
 			string postalCode = PostalCodeView.Text;
 			string city = CityView.Text;
 			string taxNumber = TaxNumberView.Text;
-			LoyaltyProfile.Nome = name;
-			LoyaltyProfile.Email = email;
-			LoyaltyProfile.Contribuinte = taxNumber;
-			LoyaltyProfile.CP = postalCode;
-			LoyaltyProfile.Localidade = city;
 			// An empty birth date is allowed and clears Dn. A filled one must match dd.MM.yyyy
 			// exactly and must not be in the future.
+			DateTime? birth = null;
 			if( !string.IsNullOrWhiteSpace( birthdate ) ) {
 				if( !DateTime.TryParseExact( birthdate, DateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var date) ||
 					date > DateTime.Now ) {
 					DialogUtils.ShowDialog( Activity, null, "Por favor, seleciona uma data de nascimento válida." );
 					return;
 				}
-				LoyaltyProfile.Dn = date;
-			} else
-				LoyaltyProfile.Dn = null;
+				birth = date;
+			}
 			if( email.Count( c => c == '@' ) != 1 || !email.Substring( email.IndexOf( "@" ) ).Contains( "." ) ) {
 				DialogUtils.ShowDialog( Activity, null, "Por favor, introduz um endereço email válido." );
 				return;
@@ -195,6 +190,14 @@ namespace Jalbevia.Droid {
 				DialogUtils.ShowDialog( Activity, null, "Por favor, introduz um NIF válido." );
 				return;
 			}
+			// The values reach the profile only once they all passed, so CheckForm still sees a
+			// refused edit as a change.
+			LoyaltyProfile.Nome = name;
+			LoyaltyProfile.Email = email;
+			LoyaltyProfile.Contribuinte = taxNumber;
+			LoyaltyProfile.CP = postalCode;
+			LoyaltyProfile.Localidade = city;
+			LoyaltyProfile.Dn = birth;
 			// If no gender button is checked, Sexo keeps its loaded value.
 			switch( GenderView.CheckedRadioButtonId ) {
 				case Resource.Id.PersonalDataGenderFemaleView:

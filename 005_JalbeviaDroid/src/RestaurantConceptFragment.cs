@@ -97,6 +97,7 @@ namespace Jalbevia.Droid
 
             // Create and assign adapter responsible for pages
             ConceptsView.Adapter = new PagerAdapter(Contents, Brand, Activity);
+            _previousItem = 0;
 
             // Force full load so we can animate
             ConceptsView.OffscreenPageLimit = 2;

@@ -26,9 +26,8 @@ namespace Jalbevia.Droid
     {
         public event EventHandler<ClientVoucher> VoucherSelected;
         /// <summary>
-        /// Static, so every VoucherComponent ever constructed subscribes to it. Checking one card
-        /// unchecks all the others. Instances are never unsubscribed, so the event keeps old cards
-        /// alive and still notifies them.
+        /// Static, so every VoucherComponent subscribes to it until Release. Checking one card
+        /// unchecks all the others.
         /// </summary>
         private static event EventHandler VoucherToggled;
 
@@ -98,11 +97,9 @@ namespace Jalbevia.Droid
             }
 
             SetVoucherLayout(Voucher);
-            // Unlike ResetView, a null ForceToggleVisibility shows the toggle here. Only an
-            // explicit false hides it. This step is skipped when the voucher is null.
-            VoucherToggleView.Visibility = ForceToggleVisibility == false
-                ? ViewStates.Gone
-                : ViewStates.Visible;
+            // Setting Checked raises CheckedChange. So displaying an active voucher also fires
+            // VoucherSelected and unchecks every other card.
+            VoucherToggleView.Checked = !Voucher.INACTIVO;
         }
 
         /// <summary>
@@ -229,10 +226,11 @@ namespace Jalbevia.Droid
             }
 
             VoucherDetailsExpirationDateValueView.Text = voucher.DATA_VALIDADE?.ToString("dd.MM.yyyy") ?? "";
-            // Setting Checked here raises CheckedChange. So displaying an active voucher also
-            // fires VoucherSelected and unchecks every other card. This also happens after a flip
-            // back from the info side.
-            VoucherToggleView.Checked = isActive;
+            // Unlike ResetView, a null ForceToggleVisibility shows the toggle here. Only an
+            // explicit false hides it. The check is left as it is, so a flip back keeps it.
+            VoucherToggleView.Visibility = ForceToggleVisibility == false
+                ? ViewStates.Gone
+                : ViewStates.Visible;
         }
 
         /// <summary>
@@ -338,6 +336,14 @@ namespace Jalbevia.Droid
                     ? 1f 
                     : 0.6f;
             }
+        }
+
+        /// <summary>
+        /// Leaves the cards' shared toggle, once the card is no longer shown.
+        /// </summary>
+        public void Release()
+        {
+            VoucherToggled -= VoucherComponentVoucherToggledEvent;
         }
 
         private void VoucherButtonViewClickEvent(object sender, EventArgs e)

@@ -3,7 +3,7 @@
 // of the activity's window) and FragmentManager/FragmentTransaction: Commit posts the transaction to the UI thread;
 // Add/Replace create the fragment's view (OnCreateView, then OnViewCreated once in the container; a container id not in
 // the window throws), then bring it to the activity's state (OnStart, OnResume); a removed fragment gets OnStop and
-// loses its view. A transaction added to the back stack is reversed by PopBackStackImmediate. OnCreateAnimation is
+// loses its view (OnDestroyView). A transaction added to the back stack is reversed by PopBackStackImmediate. OnCreateAnimation is
 // asked with the transaction's animator id and its answer ignored (animations end at once).
 using System;
 using System.Collections.Generic;
@@ -54,6 +54,7 @@ namespace AndroidX.Fragment.App
         public virtual void OnStart() { }
         public virtual void OnResume() { }
         public virtual void OnStop() { }
+        public virtual void OnDestroyView() { }
         public virtual Animation OnCreateAnimation(int transit, bool enter, int nextAnim) => null;
 
         public override string ToString() => GetType().Name + "{" + GetHashCode().ToString("x") + "}";
@@ -154,6 +155,7 @@ namespace AndroidX.Fragment.App
             {
                 fragment.OnCreateAnimation(0, false, animation);
                 (view.Parent as ViewGroup)?.RemoveView(view);
+                fragment.OnDestroyView();
                 fragment.View = null;
             }
             added.RemoveAll(a => a.Fragment == fragment);

@@ -4,6 +4,7 @@ using Backend;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Xunit;
 
 namespace JalbeviaDroid.Tests
@@ -71,6 +72,14 @@ namespace JalbeviaDroid.Tests
             Assert.Matches($"txtDiscountsBadge[^\\n]*\"{held}\"", screen);
             // Today's purchases build the voucher of tomorrow.
             Assert.Contains("Disponível amanhã", screen);
+
+            // Only the cards on screen share the toggle: a rebuilt page and a left tab leave none behind.
+            int Listeners() => (typeof(Jalbevia.Droid.VoucherComponent).GetField("VoucherToggled", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) as Delegate)?.GetInvocationList().Length ?? 0;
+            App.Tap("btnHistory");
+            App.Tap("btnDiscounts");
+            Assert.Equal(held + 1, Listeners());
+            App.Tap("homeButton");
+            Assert.Equal(0, Listeners());
         });
 
         [Fact]
@@ -110,6 +119,7 @@ namespace JalbeviaDroid.Tests
             App.Screen();
             Assert.Equal("5,00€", App.Device.Invoke(() => In<TextView>(card, Jalbevia.Droid.Resource.Id.VoucherDetailsValueView).Text));
             Assert.Equal(ViewStates.Gone, App.Device.Invoke(() => In<View>(card, Jalbevia.Droid.Resource.Id.VoucherTextView).Visibility));
+            Assert.Equal(ViewStates.Visible, App.Device.Invoke(() => In<View>(card, Jalbevia.Droid.Resource.Id.VoucherToggleView).Visibility));
         });
 
         [Fact]
@@ -123,12 +133,21 @@ namespace JalbeviaDroid.Tests
             try
             {
                 Assert.Equal(1, App.Device.Invoke(() => toggles.Count(t => t.Checked)));
+                var firstToggle = App.Device.Invoke(() => toggles.Single(t => t.Checked));
                 var second = App.Device.Invoke(() => toggles.First(t => !t.Checked));
                 App.Device.Tap(second);
                 App.Screen();
 
                 Assert.Equal(new[] { second }, App.Device.Invoke(() => toggles.Where(t => t.Checked).ToList()));
                 Assert.Single(loyalty.GetClientVouchers(true), v => !v.INACTIVO && v.COD_VALE != first);
+
+                // Flipping the first card's info and back leaves the choice as it is.
+                var firstButton = App.Device.Invoke(() => In<View>(Vouchers()[toggles.IndexOf(firstToggle) + 1], Jalbevia.Droid.Resource.Id.VoucherButtonView));
+                App.Device.Tap(firstButton);
+                App.Screen();
+                App.Device.Tap(firstButton);
+                App.Screen();
+                Assert.Equal(new[] { second }, App.Device.Invoke(() => toggles.Where(t => t.Checked).ToList()));
             }
             finally
             {

@@ -56,6 +56,20 @@ namespace JalbeviaDroid.Tests
             App.Device.Settings.FirebaseToken = "token-b";
             App.Launch();
             Assert.Equal("token-a", RegisteredDevice().FCMToken);
+
+            // Below API 26 there are no channels, but the start still joins the topics (the "/topics/" form warns).
+            int Joined() => App.Device.LogLines.Count(line => line.Contains("/topics/topic-name is deprecated"));
+            int before = Joined();
+            App.Device.Settings.SdkInt = 25;
+            try
+            {
+                App.Launch();
+                Assert.Equal(before + 1, Joined());
+            }
+            finally
+            {
+                App.Device.Settings.SdkInt = 34;
+            }
         }
 
         [Fact]
@@ -74,6 +88,14 @@ namespace JalbeviaDroid.Tests
                 App.Device.DeliverPush("Todos", "Para todos", new Dictionary<string, string>() { { "clientId", "0" } });
                 Assert.Contains("notification \"Todos\"", App.Screen());
                 Assert.IsType<RootActivity>(App.Device.OpenNotification("Todos"));
+
+                // With the app closed the push still shows.
+                foreach (var activity in App.Device.Activities)
+                {
+                    App.Device.Invoke(() => activity.Finish());
+                }
+                App.Device.DeliverPush("Fechada", "Com a app fechada", null);
+                Assert.Contains("notification \"Fechada\"", App.Screen());
             }
             finally
             {

@@ -78,6 +78,9 @@ namespace JalbeviaDroid.Tests
         [Fact]
         public void HomeShowsContentAndHighlightsWhoseConceptLinkOpensTheBrand()
         {
+            // A link without its closing '#' still names its content group.
+            var forno = App.Backend.Loyalty.Cms.Single(c => (int)c["Id"] == 71);
+            forno["Link"] = "Ver o forno#cms6";
             var screen = LaunchAtHome();
             Assert.Contains("Bem-vindo", screen);
             Assert.Contains("Novidades da estação", screen);
@@ -89,6 +92,7 @@ namespace JalbeviaDroid.Tests
             screen = App.Tap("VER O FORNO");
             Assert.Contains("Conceito Forno da Vila", screen);
             Assert.Contains("Massa de fermentação lenta", screen);
+            forno["Link"] = "Ver o forno#cms6#";
         }
 
         [Fact]

@@ -32,9 +32,8 @@ namespace Jalbevia.Droid.Code
                 try
                 {
                     var notificationObject = new NotificationObject(message);
-                    // Activity.CurrentActivity is null while no activity is started, and Notify
-                    // then fails inside its async body.
-                    notificationObject.Notify(Activity.CurrentActivity); // This message could come from a disconnected session, not necessarily from this login. Still too early for validation at this point.
+                    // While no activity is started, the service is the context of the notification.
+                    notificationObject.Notify((Context)Activity.CurrentActivity ?? this); // This message could come from a disconnected session, not necessarily from this login. Still too early for validation at this point.
                 }
                 catch (Exception e)
                 {
@@ -187,7 +186,7 @@ namespace Jalbevia.Droid.Code
         /// The async void method starts with a short delay, so the body runs after
         /// OnMessageReceived has returned and its try/catch no longer covers it.
         /// </summary>
-        public async void Notify(Activity activity, bool verifyUserId = true)
+        public async void Notify(Context activity, bool verifyUserId = true)
         {
             await System.Threading.Tasks.Task.Delay(10);
 
@@ -235,8 +234,9 @@ namespace Jalbevia.Droid.Code
             // NewTask together with ClearTask replaces the task with a new RootActivity that
             // carries the message as an extra.
             intent.SetFlags(ActivityFlags.NewTask | ActivityFlags.ClearTask); //FLAG_ACTIVITY_NEW_TASK and FLAG_ACTIVITY_CLEAR_TASK
-            // Request code 0 with OneShot makes every notification share one PendingIntent slot.
-            var pendingIntent = PendingIntent.GetActivity(activity, 0, intent, PendingIntentFlags.OneShot | PendingIntentFlags.Mutable);
+            // Request code 0 with OneShot makes every notification share one PendingIntent slot;
+            // UpdateCurrent puts this message's extras in it.
+            var pendingIntent = PendingIntent.GetActivity(activity, 0, intent, PendingIntentFlags.OneShot | PendingIntentFlags.UpdateCurrent | PendingIntentFlags.Mutable);
 
             int smallicon = 0;
             if ((int)Build.VERSION.SdkInt >= 23)

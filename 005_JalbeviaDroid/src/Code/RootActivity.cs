@@ -162,10 +162,11 @@ namespace Jalbevia.Droid.Code
                     var channel = new NotificationChannel("pt.jalbevia.android", "pt.jalbevia.android", NotificationImportance.Default);
                     channel.Description = "teste";
                     (GetSystemService(Android.Content.Context.NotificationService) as NotificationManager).CreateNotificationChannel(channel);
-                    // Both the bare topic name and the "/topics/" prefixed form are subscribed.
-                    FirebaseMessaging.Instance.SubscribeToTopic("global");
-                    FirebaseMessaging.Instance.SubscribeToTopic("/topics/global");
                 }
+
+                // Both the bare topic name and the "/topics/" prefixed form are subscribed.
+                FirebaseMessaging.Instance.SubscribeToTopic("global");
+                FirebaseMessaging.Instance.SubscribeToTopic("/topics/global");
                 
             }
             catch (Exception ex)

@@ -30,6 +30,11 @@ namespace Jalbevia.Droid.Code.Card
 
         private CardHeaderComponent CardHeader { get; set; }
 
+        /// <summary>
+        /// The voucher cards shown; each is released when its view goes.
+        /// </summary>
+        private List<VoucherComponent> VoucherCards { get; } = new List<VoucherComponent>();
+
         #region UI Methods
 
         View LoginView => View?.FindViewById(Resource.Id.Card_LoginView);
@@ -155,6 +160,7 @@ namespace Jalbevia.Droid.Code.Card
 
         void SetDiscounts(VouchersObject vouchers)
         {
+            ReleaseVoucherCards();
             DiscountsListView.RemoveAllViews();
 
             // The voucher of today's purchases comes first; without one, its place explains when
@@ -182,7 +188,18 @@ namespace Jalbevia.Droid.Code.Card
         {
             var view = LayoutInflater.Inflate(Resource.Layout.voucher_component, DiscountsListView, false);
             DiscountsListView.AddView(view);
-            return new VoucherComponent(view);
+            var card = new VoucherComponent(view);
+            VoucherCards.Add(card);
+            return card;
+        }
+
+        void ReleaseVoucherCards()
+        {
+            foreach (var card in VoucherCards)
+            {
+                card.Release();
+            }
+            VoucherCards.Clear();
         }
 
         void SetHistory(List<LoyaltyTransaction> transactions)
@@ -246,6 +263,12 @@ namespace Jalbevia.Droid.Code.Card
         {
             UnsubscribeEvents();
             base.OnStop();
+        }
+
+        public override void OnDestroyView()
+        {
+            ReleaseVoucherCards();
+            base.OnDestroyView();
         }
 
         #endregion
