@@ -23,6 +23,8 @@ namespace Logging
 
         private Microsoft.Extensions.Logging.ILogger Logger { get; set; }
 
+        private ILoggerFactory LogFactory { get; set; }
+
         private bool SpanLoggingEnabled { get; set; }
     
         private string DeploymentName { get; set; }
@@ -123,7 +125,7 @@ namespace Logging
 
                 // The minimum level is Debug, so every TraceLevel mapped in WriteMessage reaches
                 // the exporter.
-                var loggerFactory = LoggerFactory.Create(builder =>
+                LogFactory = LoggerFactory.Create(builder =>
                 {
                     builder.ClearProviders();
                     builder.SetMinimumLevel(LogLevel.Debug);
@@ -132,7 +134,7 @@ namespace Logging
                        .AddOtlpExporter());
                 });
 
-                Logger = loggerFactory.CreateLogger(categoryName: ServiceName);
+                Logger = LogFactory.CreateLogger(categoryName: ServiceName);
 
                 // AddSource and GetTracer use the same ServiceName; if they differed, spans from
                 // Tracer would not be sampled or exported.
@@ -142,6 +144,8 @@ namespace Logging
                   .SetResourceBuilder(resource)
                   .Build();
                 Tracer = TracerProvider.GetTracer(name: ServiceName);
+                // At a normal exit the batches still held are exported (see Dispose).
+                AppDomain.CurrentDomain.ProcessExit += (sender, e) => Dispose();
             }
             catch (Exception ex)
             {
@@ -246,7 +250,21 @@ namespace Logging
 
         public override void ForceFlush()
         {
-            TracerProvider.ForceFlush();
+            TracerProvider?.ForceFlush();
+        }
+
+        /// <summary>
+        /// Disposing the logger factory and the tracer provider exports what their batches still
+        /// hold.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                LogFactory?.Dispose();
+                TracerProvider?.Dispose();
+            }
+            base.Dispose(disposing);
         }
 
         public override void Write(object o, string category)

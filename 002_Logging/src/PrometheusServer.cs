@@ -32,8 +32,10 @@ namespace Logging
                 {
                     return;
                 }
-                Server = new MetricServer(hostname: host, port: port, url: "metrics/");
-                Server.Start();
+                // Kept only once started, so a failed Start can be tried again.
+                var server = new MetricServer(hostname: host, port: port, url: "metrics/");
+                server.Start();
+                Server = server;
 
             }
             catch (Exception ex)
@@ -319,6 +321,7 @@ namespace Logging
             try
             {
                 await Server.StopAsync();
+                Server = null;
             }
             catch (Exception ex)
             {

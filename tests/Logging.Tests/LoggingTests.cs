@@ -184,7 +184,8 @@ namespace Logging.Tests
             using var receiver = new OtlpReceiver();
             Environment.SetEnvironmentVariable("OTEL_EXPORTER_OTLP_ENDPOINT", receiver.Address);
             Environment.SetEnvironmentVariable("OTEL_EXPORTER_OTLP_PROTOCOL", "http/protobuf");
-            Environment.SetEnvironmentVariable("OTEL_BLRP_SCHEDULE_DELAY", "100");
+            // Logs wait in their batch until the listener is disposed, as at the process's exit.
+            Environment.SetEnvironmentVariable("OTEL_BLRP_SCHEDULE_DELAY", "60000");
             var listener = AddListener(new OpenTelemetryTraceListener("ServiceName=loyalty-tests,DeploymentName=ci"));
 
             Log.WriteLine(TraceLevel.Error, "card refused", "Loyalty->Login");
@@ -196,6 +197,7 @@ namespace Logging.Tests
                 Log.WriteLine(TraceLevel.Warning, "stock low", "Cart->Validate");
             }
             listener.ForceFlush();
+            listener.Dispose();
 
             Assert.Matches("^00-[0-9a-f]{32}-[0-9a-f]{16}-01$", traceParent);
             Assert.True(receiver.WaitFor("/v1/logs", "(Loyalty->Login): card refused"));
