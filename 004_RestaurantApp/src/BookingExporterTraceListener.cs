@@ -117,7 +117,7 @@ namespace RestaurantApp
 
                     httpRequest.Content = new StringContent(JsonConvert.SerializeObject(new List<ApplicationClientLog> { appClientLog }), Encoding.UTF8, "application/json");
 
-                    HttpResponseMessage response = await HttpClient.SendAsync(httpRequest);
+                    using HttpResponseMessage response = await HttpClient.SendAsync(httpRequest);
                 }
             }
             catch (Exception)

@@ -685,13 +685,19 @@ namespace RestaurantApp
                 {
                     if (ex.Code == HttpStatusCode.BadRequest)
                     {//qrcode não é válido
-                        // Code 241 is the only BadRequest code mapped here. Every other failure is
-                        // a communication failure.
-                        JObject obj = JObject.Parse(ex.MessageException);
-                        int error = (int)obj["ErrorCode"];
+                        // Code 241 is the only BadRequest code mapped here. Every other failure,
+                        // a body without an ErrorCode included, is a communication failure.
+                        try
+                        {
+                            JObject obj = JObject.Parse(ex.MessageException);
+                            int error = (int)obj["ErrorCode"];
 
-                        if (error == 241)
-                            return ValidationResult.InvalidQRCode;
+                            if (error == 241)
+                                return ValidationResult.InvalidQRCode;
+                        }
+                        catch (Exception)
+                        {
+                        }
                     }
                     return ValidationResult.StoreCommunicationFailure;
                 }
@@ -700,6 +706,11 @@ namespace RestaurantApp
             {
                 var store = manager.GetStore(StoreId);
                 var result = RestaurantApp.Model.Reservation.NewReservation(manager, store, reservation.Name, reservation.Date, reservation.People, reservation.Notes, json,false, out long transactionId, out string shortTransactionID, out long transactionPaymentID, null, out string responseJson);
+                // A refused reservation is the order's result.
+                if (result == Model.Reservation.ReservationResult.ErrorStoreBusinessHour)
+                    return ValidationResult.ErrorReservationBusinessHour;
+                if (result != Model.Reservation.ReservationResult.OK)
+                    return ValidationResult.ErrorReservation;
             }
 
             return ValidationResult.OK;

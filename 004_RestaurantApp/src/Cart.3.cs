@@ -543,6 +543,7 @@ namespace RestaurantApp
             this.ItemsID = 0;
             LoyaltyCard = null;
             LoyaltyToken = null;
+            LoyaltyValueToRebate = null;
             LoyaltyVouchersToRebate = null;
             LoyaltyExtraInfo = null;
             LoyaltyPrint = "";

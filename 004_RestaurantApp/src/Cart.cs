@@ -544,9 +544,9 @@ namespace RestaurantApp
 
                 if (lastMenu != null && GetProductsByMenu(lastMenu.ProductMenuID, ref currentlevel, out levelDescription, out minProducts, out maxProducts).Count > 0)
                 {
-                    // A product that is not offered at this menu level is added as a separate
+                    // A product that is not offered at this level of the open menu is added as a separate
                     // top-level line and leaves the menu open.
-                    if (SectionProductMenuProduct.getByProductID(manager, product.product.ProductID, currentlevel, storeId).FirstOrDefault() == null)
+                    if (SectionProductMenuProduct.getByProductID(manager, product.product.ProductID, currentlevel, storeId).FirstOrDefault(x => x.ProductMenuID == lastMenu.ProductMenuID) == null)
                     {
                         newCartItem = new CartItem(null, product, quantity, null, null, null, null, this, observations);
                     }

@@ -371,7 +371,7 @@ namespace RestaurantApp
             validationCode = "";
             try
             {
-                var call = $"Account/SecurityValidationCode?email={email}";
+                var call = "Account/SecurityValidationCode?email=" + WebUtility.UrlEncode(email);
 
                 var res = http.getRestResponse(call);
                 if (res.Replace("\"", "") == "0")
@@ -511,7 +511,7 @@ namespace RestaurantApp
 
         public bool LoginWithEmail(string email, string password)
         {
-            var call = "Card/GetCardForEmail?Email=" + email;
+            var call = "Card/GetCardForEmail?Email=" + WebUtility.UrlEncode(email);
 
             try
             {
@@ -585,7 +585,7 @@ namespace RestaurantApp
 
         public bool UserResetPasswordEmail(string email)
         {
-            var call = "Account/ResetPassword?email=" + email;
+            var call = "Account/ResetPassword?email=" + WebUtility.UrlEncode(email);
 
             try
             {
@@ -639,7 +639,7 @@ namespace RestaurantApp
 
         public string GetCardForEmail(string email)
         {
-            var call = "Card/GetCardForEmail?Email=" + email;
+            var call = "Card/GetCardForEmail?Email=" + WebUtility.UrlEncode(email);
 
             try
             {
@@ -1028,9 +1028,9 @@ namespace RestaurantApp
             }
             catch(HTTPException ex)
             {
-                var obj = JObject.Parse(ex.MessageException);
                 try
                 {
+                    var obj = JObject.Parse(ex.MessageException);
                     return (ActiveVoucherResult)((int)obj["ErrorCode"]);
                 }
                 catch

@@ -325,7 +325,15 @@ namespace RestaurantApp
             }
             catch(HTTPException ex)
             {
-                return (UserLogin.UserRegisterResult)(int)JObject.Parse(ex.MessageException)["ErrorCode"];
+                // A body that is not JSON or has no ErrorCode is an error too.
+                try
+                {
+                    return (UserLogin.UserRegisterResult)(int)JObject.Parse(ex.MessageException)["ErrorCode"];
+                }
+                catch (Exception)
+                {
+                    return Model.UserLogin.UserRegisterResult.ERROR;
+                }
             }
             catch (Exception)
             {
@@ -455,7 +463,8 @@ namespace RestaurantApp
                 DateTime date = new DateTime(1970, 1, 1, 0, 0, 0);
                 date = date.AddSeconds(userParam.exp);
 
-                if (date < DateTime.Now || forceUpdate)
+                // exp counts UTC seconds, so it is compared with the UTC clock.
+                if (date < DateTime.UtcNow || forceUpdate)
                 {
                     UserRenewToken(userParam.access_token);
                 }

@@ -18,18 +18,18 @@ namespace RestaurantApp
         {
             string dataByteArray = "";
             dataByteArray += "{";
-            dataByteArray += "\"City\":\"" + city + "\",";
+            dataByteArray += "\"City\":" + JsonConvert.ToString(city ?? "") + ",";
 
             // Description is included only when given. Every other field is always present, and
             // City comes first because it opens the object.
             if (description != null)
             {
-                dataByteArray += "\"Description\":\"" + description + "\",";
+                dataByteArray += "\"Description\":" + JsonConvert.ToString(description) + ",";
             }
 
-            dataByteArray += "\"Street\":\"" + street + "\",";
-            dataByteArray += "\"ZipCode\":\"" + zipCode + "\",";
-            dataByteArray += "\"ZipCodeCity\":\"" + zipCodeCity + "\"}";
+            dataByteArray += "\"Street\":" + JsonConvert.ToString(street ?? "") + ",";
+            dataByteArray += "\"ZipCode\":" + JsonConvert.ToString(zipCode ?? "") + ",";
+            dataByteArray += "\"ZipCodeCity\":" + JsonConvert.ToString(zipCodeCity ?? "") + "}";
 
             try
             {
@@ -861,7 +861,7 @@ namespace RestaurantApp
         {
             string url = string.Format("api/transaction/GetMBWayTokenWihtPromotion?storeId={0}&phone={1}&accumulatorToken={2}",
                 storeID,
-                phone,
+                Uri.EscapeDataString(phone ?? ""),
                 QRCode);
             newTotal = 0.0m;
             description = "";

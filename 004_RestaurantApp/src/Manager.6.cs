@@ -375,7 +375,9 @@ namespace RestaurantApp
                         // The transaction ID is everything after the second slash. If it is not
                         // numeric, long.Parse throws and the method returns null.
                         string transactionID = code.Substring(pos2 + 1);
-                        SetClient(long.Parse(transactionID));
+                        // A transaction that could not be attached to the client gives null too.
+                        if (!SetClient(long.Parse(transactionID)))
+                            return null;
 
                         return new QRCodeResult()
                         {

@@ -59,6 +59,9 @@ namespace RestaurantApp.Tests
             Assert.True(Card.LoginWithEmail("bruno.costa@example.pt", "Segredo2"));
             Assert.Equal("1000002", Card.Client.CodCartao);
             Assert.False(Card.LoginWithEmail("ninguem@example.pt", "Segredo2"));
+            Server.Loyalty.Clients.Single(c => c.CodCartao == "1000001").Email = "ana+loja@example.pt";
+            Assert.True(Card.LoginWithEmail("ana+loja@example.pt", "Segredo1"));
+            Assert.True(Card.UserResetPasswordEmail("ana+loja@example.pt"));
             Assert.False(Card.Login("1000003", ""));
         }
 
@@ -120,8 +123,8 @@ namespace RestaurantApp.Tests
             Assert.False(Card.UsersExist("917777777", out code, "+351", null, 6));
             Assert.Equal((6, code), (code.Length, LastMessage.Code));
             Assert.True(Card.UsersExistEmail("ana.silva@example.pt", out code));
-            Assert.False(Card.UsersExistEmail("novo@example.pt", out code));
-            Assert.Equal(("novo@example.pt", code), (LastMessage.To, LastMessage.Code));
+            Assert.False(Card.UsersExistEmail("novo+app@example.pt", out code));
+            Assert.Equal(("novo+app@example.pt", code), (LastMessage.To, LastMessage.Code));
             var signIn = Card.SendSecurityValidationCode("934567890");
             Assert.Equal(LastMessage.Code, signIn);
             Assert.Null(Card.SendSecurityValidationCode("917777777"));
@@ -297,6 +300,12 @@ namespace RestaurantApp.Tests
             Assert.Equal(ActiveVoucherResult.PromotionCodeAllreadyUsed, Card.CreateForExternalVoucher("VERAO-0002"));
             Assert.Equal(ActiveVoucherResult.Ok, Card.CreateForExternalVoucher("BEMVINDO-A1", false));
             Assert.False(Card.GetClientVouchers(true).Single(v => v.COD_PROMO == 11).INACTIVO);
+
+            // A refusal whose body is not JSON is an error, not a crash.
+            using var backEnd = new FakeBackEnd();
+            backEnd.Routes["/Vouchers/CreateForExternalVoucher"] = (request, body) => (400, "<html>Bad Request</html>");
+            Loyalty.Url = backEnd.Address;
+            Assert.Equal(ActiveVoucherResult.Error, new Loyalty(53, "YOUR_APP_SECRET", 1001, Manager).CreateForExternalVoucher("VERAO-0004"));
         }
 
         [Fact]

@@ -85,6 +85,12 @@ namespace RestaurantApp.Tests
 
             Assert.Equal(UserLogin.UserRegisterResult.OK, manager.UserRegister("rui.matos", "Bacalhau!1", "Rui Matos", UserProfile.SexEnum.Male, null, "rui.matos@exemplo.pt"));
             Assert.True(NewManager().UserLogin("rui.matos", "Bacalhau!1"));
+
+            // A refusal whose body is not JSON is an error, not a crash.
+            using var backEnd = new FakeBackEnd();
+            backEnd.Routes["/api/client/RegisterClient"] = (request, body) => (400, "<html>Bad Request</html>");
+            Assert.Equal(UserLogin.UserRegisterResult.ERROR, new WinRestBooking.WinRestBookingManager("app-key", "app-secret", backEnd.Address, 53, 1001, "YOUR_APP_SECRET")
+                .UserRegister("ana.reis", "Sardinha!1", "Ana Reis", UserProfile.SexEnum.Female, null, "ana.reis@exemplo.pt"));
         }
 
         [Fact]
@@ -102,6 +108,21 @@ namespace RestaurantApp.Tests
             Assert.NotEqual((string)saved["access_token"], (string)renewed["access_token"]);
             Assert.True((long)renewed["exp"] > DateTimeOffset.UtcNow.ToUnixTimeSeconds());
             Assert.Equal("Avenida da Boavista, 1200", manager.UserGetAddresses().Single().Street);
+
+            // The expiry is UTC: a token still valid for an hour stays on a clock ahead of UTC.
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Pacific/Kiritimati");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                manager.UpdateUser();
+                Assert.Equal((string)renewed["access_token"], (string)SavedToken()["access_token"]);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [Fact]
@@ -142,6 +163,7 @@ namespace RestaurantApp.Tests
             Assert.Null(manager.UserAddAddress("Porto", "", "4000-447", "Porto"));
 
             Assert.Equal(new[] { "Casa", "Trabalho" }, manager.UserGetAddresses().Select(a => a.Description));
+            Assert.Equal("Rua do \"Bolhão\"", manager.UserAddAddress("Porto", "Rua do \"Bolhão\"", "4000-110", "Porto", "Mercado").Street);
         }
 
         [Fact]

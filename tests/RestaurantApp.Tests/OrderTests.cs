@@ -213,6 +213,8 @@ namespace RestaurantApp.Tests
             Assert.Equal(Server.Middleware.Orders.Single().ProcessID, Manager.GetWinRestProcessID());
 
             Assert.Equal(9.03m, Manager.GetMBWayToken(101, "912345678", out decimal newTotal, out _) == null ? 0 : newTotal);
+            Manager.GetMBWayToken(101, "+351912345678", out _, out _);
+            Assert.Equal("+351912345678", Server.Middleware.MBWayTokens.Last().Phone);
             Assert.Equal(Cart.ValidationResult.PaymentFailed, Manager.PayWithStripe(new PaymentMethodStore() { StoreId = 101, MethodTypeId = 2 }, new CreditCard(), Lunch).Result);
             var mbway = Manager.PayWithMBWay(Card, Lunch, "912345678");
             Assert.Equal((ValidationResult.PaymentFailed, "912345678", 9.5m), (mbway.Result, LastPayment.Token, LastPayment.Amount));

@@ -92,6 +92,7 @@ namespace RestaurantApp.Tests
             Assert.Equal((QRCodeResult.ErrorResult.Store_OK, "Forno da Vila Boavista"), (read.Result, read.Store.entity.Name));
             Assert.Equal(QRCodeResult.ErrorResult.Store_Invalid, Manager.ReadQRCode(Site + "loja").Result);
             Assert.False(Manager.SetClient(1));
+            Assert.Null(Manager.ReadQRCode(Site + "101/1"));
         }
 
         [Fact]
@@ -123,6 +124,10 @@ namespace RestaurantApp.Tests
             Assert.Equal((18.5m, 1240), (Server.Middleware.Orders.Single().Total, bruno.Points));
             Assert.NotNull(bruno.Vouchers.Single(v => v.COD_VALE == 5101).DATA_RESGATE);
             Assert.False(Manager.AbortLoyalty(101, cart.LoyaltyToken, cart.ID.ToString(), "1000002", null));
+
+            cart.RebateLoyaltyMoney(2);
+            cart.Clean();
+            Assert.Null(cart.LoyaltyValueToRebate);
         }
 
         [Fact]
