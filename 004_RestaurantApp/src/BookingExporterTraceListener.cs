@@ -33,7 +33,7 @@ namespace RestaurantApp
 
                 foreach (var item in pCol)
                 {
-                    var itemSplitted = item.Split('=').ToList();
+                    var itemSplitted = item.Split('=', 2).ToList();
 
                     switch (itemSplitted[0].Trim())
                     {

@@ -174,7 +174,7 @@ namespace RestaurantApp
         {
             // ToString("0.00") follows the current culture, so a comma decimal separator is
             // replaced. For example, 12.5 becomes "12,50" and then "12.50".
-            var url = $"api/transaction/GetMBWayTokenWihtPromotion?storeId={storeId}&phone={phone}&total={TotalWithDiscount.ToString("0.00").Replace(",", ".")}";
+            var url = $"api/transaction/GetMBWayTokenWihtPromotion?storeId={storeId}&phone={Uri.EscapeDataString(phone ?? "")}&total={TotalWithDiscount.ToString("0.00").Replace(",", ".")}";
             newTotal = TotalWithDiscount;
             description = "";
             try
@@ -304,7 +304,9 @@ namespace RestaurantApp
         public string OrderAndPayMB(PaymentMethodStore payMethod, DateTime? orderTime = null, bool IsClientUser =true, int? workstation = null, string clientNameAlias = null)
         {
             PayMethod = payMethod;
-            // The cart is marked paid before sending, and it stays marked even if both sends fail.
+            // The cart is marked paid before sending; its earlier status comes back if both sends
+            // fail.
+            var status = StatusCart;
             StatusCart = StatusCartEnum.PaymentOK;
             if (Store.store.LoyaltySystem == 4)
                     CleanLoyalty();
@@ -313,7 +315,10 @@ namespace RestaurantApp
             // the second goes through SendPaymentOnly.
             if (OrderAndPay(orderTime, null, null, IsClientUser, workstation, clientNameAlias) != ValidationResult.OK)
                 if (OrderAndPay(orderTime, null, null, IsClientUser, workstation, clientNameAlias) != ValidationResult.OK)
+                {
+                    StatusCart = status;
                     return null;
+                }
 
             // The caller gets SymeLioRequest, or null after two failures.
             return SymeLioRequest;

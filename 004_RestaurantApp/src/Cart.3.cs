@@ -260,9 +260,9 @@ namespace RestaurantApp
                     if (withProducts.Length > 0)
                     {
                         json += ",\"Ingredients\":[";
-                        // The ingredient buffer ends with a comma before "]". The buffer is
+                        // The ingredient buffer's last comma is dropped before "]". The buffer is
                         // cleared so that the next line starts empty.
-                        json += withProducts + "]},";
+                        json += withProducts.TrimEnd(',') + "]},";
                         withProducts = "";
                     }
                     else
@@ -361,12 +361,13 @@ namespace RestaurantApp
         }
 
         /// <summary>
-        /// The cart is marked PaymentOK before the request is sent, and the status is not reverted
-        /// when the call throws. Any failure, including a missing field in the response, returns
-        /// false.
+        /// The cart is marked PaymentOK before the request is sent, and its earlier status comes
+        /// back when the call fails. Any failure, including a missing field in the response,
+        /// returns false.
         /// </summary>
         public bool ConfirmMBPayment(long processID)
         {
+            var status = StatusCart;
             try
             {
                 StatusCart = StatusCartEnum.PaymentOK;
@@ -381,6 +382,7 @@ namespace RestaurantApp
             }
             catch (Exception ex)
             {
+                StatusCart = status;
                 return false;
             }
         }
@@ -398,10 +400,9 @@ namespace RestaurantApp
                 var url = $"api/transaction/payment/KioskConfirmation?identifier={ResponseToken}";
                 url += $"&transactionPaymentId={CurrentPaymentId}&processID={processID}";
 
-                // The phone number is appended without URL encoding.
                 if (!string.IsNullOrEmpty(PhoneNumberForNotification))
                 {
-                    url += $"&PhoneNumberForNotification={PhoneNumberForNotification}";
+                    url += $"&PhoneNumberForNotification={Uri.EscapeDataString(PhoneNumberForNotification)}";
                 }
 
                 var res = manager.http.postRestResponse(url, null);

@@ -245,7 +245,8 @@ namespace RestaurantApp
             {
                 var client = GetCardInfo(accessToken);
 
-                SetPassword(userRegister.Password, accessToken);
+                if (!SetPassword(userRegister.Password, accessToken))
+                    return false;
 
                 if (userRegister.AcceptMarketingCommunication != null || userRegister.AcceptPrivacyPolicy != null)
                 {
@@ -344,11 +345,11 @@ namespace RestaurantApp
             validationCode = "";
             try
             {
-                var call = $"AccountWithPhone/SecurityValidationCode?telemovel={phone}";
+                var call = "AccountWithPhone/SecurityValidationCode?telemovel=" + WebUtility.UrlEncode(phone);
                 if (!string.IsNullOrEmpty(countryCode))
-                    call += "&countrycode=" + countryCode;
+                    call += "&countrycode=" + WebUtility.UrlEncode(countryCode);
                 if (!string.IsNullOrEmpty(hash))
-                    call += "&hash=" + hash;
+                    call += "&hash=" + WebUtility.UrlEncode(hash);
                 if (pinSize != 4)
                     call += $"&pinSize={pinSize}";
 
@@ -1357,7 +1358,7 @@ namespace RestaurantApp
                 List<PrizeResponse> listOrderedSoldOff = data.Where(x => !string.IsNullOrEmpty(x.ExternalReference) && x.isSoldOff == true).OrderBy(x => x.Date_Start)?.ToList();
                 data = data.Where(x => !string.IsNullOrEmpty(x.ExternalReference) && x.isSoldOff == false).OrderBy(x => x.Date_Start).ToList();
                 data.AddRange(listOrderedSoldOff);
-                data = data.Where(x => !string.IsNullOrEmpty(x.ExternalReference)).OrderBy(x => x.Date_Start).ToList();
+                data = data.Where(x => !string.IsNullOrEmpty(x.ExternalReference)).OrderBy(x => x.isSoldOff).ThenBy(x => x.Date_Start).ToList();
                 return data;
             }
 

@@ -423,7 +423,7 @@ namespace RestaurantApp
 
             try
             {
-                string result = http.getRestResponse($"api/client/Exist?username={username}");
+                string result = http.getRestResponse("api/client/Exist?username=" + WebUtility.UrlEncode(username));
 
                 if (result.Replace(@"""","") == "0")
                 {
@@ -566,7 +566,7 @@ namespace RestaurantApp
 
         public bool UserLoginFromLoyalty(string token)
         {
-            string path = "api/client/loginFromLoyalty" + "?token=" + token;
+            string path = "api/client/loginFromLoyalty" + "?token=" + WebUtility.UrlEncode(token);
             string _token = null;
 
             try
@@ -715,6 +715,8 @@ namespace RestaurantApp
             }
             catch (Exception ex)
             {
+                // Nothing half-read stays cached.
+                userProfile = null;
                 Log.WriteLine(TraceLevel.Error, ex.Message, "Manager->GetUserProfile");
             }
             return userProfile;

@@ -91,8 +91,14 @@ namespace RestaurantApp
                 if (string.IsNullOrWhiteSpace(fileName)) return false;
 
                 var newUserProfile = userProfile;
+                string image = newUserProfile.Image;
                 newUserProfile.Image = fileName;
-                if (UpdateUserProfile(newUserProfile) == null) return false;
+                // A refused update leaves the shared profile with its old image.
+                if (UpdateUserProfile(newUserProfile) == null)
+                {
+                    newUserProfile.Image = image;
+                    return false;
+                }
             }
             catch (Exception ex)
             {

@@ -152,9 +152,9 @@ namespace RestaurantApp
 
         public List<CreditCard> GetCreditCards(string bankEntity = null)
         {
-            // The bankEntity argument is not passed on, so cards from every entity are returned,
-            // including expired ones. Only cards with an empty Description are left out.
-            return GetCards().Where(query => !string.IsNullOrEmpty(query.Description)).ToList();
+            // Without a bank entity, cards from every entity are returned, including expired ones.
+            // Cards with an empty Description are left out.
+            return GetCards(bankEntity).Where(query => !string.IsNullOrEmpty(query.Description)).ToList();
         }
 
         /// <summary>

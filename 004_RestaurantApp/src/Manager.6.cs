@@ -509,7 +509,7 @@ namespace RestaurantApp
                 string url = $"api/loyalty/ZalrenoValidatePin?card_pin_inserted={pin}&storeId={storeId}";
 
                 // The body is the single JSON object {"param":"<param>"}.
-                string strContent = "" + "{" + "\"param\":" + "\"" + param + "\"" + "}";
+                string strContent = "" + "{" + "\"param\":" + JsonConvert.ToString(param ?? "") + "}";
                 HttpContent content = new StringContent(strContent, Encoding.UTF8, "application/json");
 
                 return Utils.Deserialize<PinResponse>(await http.restResponseAsync(HTTPUtils.HTTPMETHOD.POST, url, content));
@@ -821,9 +821,8 @@ namespace RestaurantApp
             {
                 if (ProductTags != null && ProductTags.Any())
                 {
-                    // Tags are compared to the upper-cased barcode by exact equality. A tag only
-                    // matches here if it is stored in upper case.
-                    SectionProductStoreTags productTag = ProductTags?.FirstOrDefault(query => query.Tag == barcode && query.StoreID == storeID);
+                    // Tags are upper-cased too, so the match ignores case.
+                    SectionProductStoreTags productTag = ProductTags?.FirstOrDefault(query => query.Tag?.ToUpperInvariant() == barcode && query.StoreID == storeID);
 
                     if (productTag != null)
                     {
