@@ -54,8 +54,7 @@ namespace CommonUtils {
             /// Input that does not parse as a boolean leaves IsInternal false.
             /// </summary>
             public InternalAssemblyAttribute(string isInternal) {
-                bool value = false;
-                if (bool.TryParse(isInternal, out value))
+                if (bool.TryParse(isInternal, out var value))
                 {
                     IsInternal = value;
                 }
