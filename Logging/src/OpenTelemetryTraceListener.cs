@@ -42,7 +42,7 @@ namespace Logging
             {
                 if(string.IsNullOrWhiteSpace(_ServiceName))
                 {
-                    _ServiceName = $"MyService";
+                    _ServiceName = "MyService";
                 }
                 return _ServiceName;
             }
@@ -74,10 +74,9 @@ namespace Logging
                     }
                     else if (itemSplit[0] == "SpanLoggingEnabled")
                     {
-                        bool b = false;
                         // A missing or unparsable value leaves span logging off.
-                        bool.TryParse(itemSplit.ElementAtOrDefault(1), out b);
-                        SpanLoggingEnabled = b;
+                        bool.TryParse(itemSplit.ElementAtOrDefault(1), out var spanLoggingEnabled);
+                        SpanLoggingEnabled = spanLoggingEnabled;
                     }
                     else if (itemSplit[0] == "DeploymentName")
                     {
@@ -98,7 +97,7 @@ namespace Logging
                 {
                     EnvironmentName = Environment.GetEnvironmentVariable("ALRANO_INSTANCE_DEPLOYMENT_ENVIRONMENT_NAME");
                 }
-                var resource = ResourceBuilderExtensions.AddService(ResourceBuilder.CreateDefault(),
+                var resource = ResourceBuilder.CreateDefault().AddService(
                     serviceName: ServiceName,
                     serviceNamespace: null,
                     serviceVersion: null,
@@ -108,7 +107,7 @@ namespace Logging
                 // carries empty deployment or environment names.
                 if(!string.IsNullOrWhiteSpace(DeploymentName))
                 {
-                    ResourceBuilderExtensions.AddAttributes(resourceBuilder: resource,
+                    resource.AddAttributes(
                         attributes: new Dictionary<string, object>()
                         {
                             { "deployment.name", DeploymentName },
@@ -116,7 +115,7 @@ namespace Logging
                 }
                 if (!string.IsNullOrWhiteSpace(EnvironmentName))
                 {
-                    ResourceBuilderExtensions.AddAttributes(resourceBuilder: resource,
+                    resource.AddAttributes(
                         attributes: new Dictionary<string, object>()
                         {
                             { "deployment.environment.name", EnvironmentName },

@@ -22,7 +22,7 @@ namespace Logging
 
         public static void Start(string host, int port)
         {
-            string route = $"PrometheusServer->Start";
+            string route = "PrometheusServer->Start";
 
             try
             {

@@ -55,7 +55,7 @@ namespace Logging.Models
             {
                 var span = this.Spans.FirstOrDefault(query => query is OpenTelemetryTraceListener.OpenTelemetrySpan) as OpenTelemetryTraceListener.OpenTelemetrySpan;
 
-                if (span? .TelemetrySpan?.Context == null)
+                if (span?.TelemetrySpan?.Context == null)
                 {
                     return null;
                 }
