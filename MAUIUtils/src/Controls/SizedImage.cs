@@ -62,9 +62,9 @@ public class SizedImage : Image
     {
 
        // Any path that fails to parse as a Uri throws here.
-       var Path = GetImageURL(imagePath, width, height);
+       var imageUrl = GetImageURL(imagePath, width, height);
 
-        this.Source = ImageSource.FromUri(new Uri(Path));
+        this.Source = ImageSource.FromUri(new Uri(imageUrl));
     }
 
     //When image path changes we should set image

@@ -171,8 +171,8 @@ namespace MAUIUtils.Platforms.Extensions
             {
 
                 // A numeric tag is kept as it stands; otherwise the tag is set to this URL for the
-                // collision check. The parse can overwrite the tryCount variable.
-                if (imageView.Tag == null || (!int.TryParse(imageView.Tag.ToString(), out tryCount) && !long.TryParse(imageView.Tag.ToString(), out var _)))
+                // collision check.
+                if (imageView.Tag == null || (!int.TryParse(imageView.Tag.ToString(), out var _) && !long.TryParse(imageView.Tag.ToString(), out var _)))
                     imageView.Tag = imageUrl;
                 var taskParameter = ImageService.Instance.LoadUrl(imageUrl).FadeAnimation(fadeAnimation).Success((imageInformation, loadingResult) =>
                 {
@@ -222,9 +222,8 @@ namespace MAUIUtils.Platforms.Extensions
                     // instance is changed.
                     if (transformation is RoundedTransformation roundedTransformation)
                     {
-                        roundedTransformation.DesiredWidth = (float)imageView.MeasuredWidth;
-                        roundedTransformation.DesiredHeight = (float)imageView.MeasuredHeight;
-                        transformation = roundedTransformation;
+                        roundedTransformation.DesiredWidth = imageView.MeasuredWidth;
+                        roundedTransformation.DesiredHeight = imageView.MeasuredHeight;
                     }
                     taskParameter = taskParameter.Transform(transformation);
                 }

@@ -26,7 +26,7 @@ namespace MAUIUtils.Platforms.Extensions
 
             TextPaint textPaint = textView.Paint;
 
-            StaticLayout staticLayout = new StaticLayout(text, textPaint, textView.Width, Android.Text.Layout.Alignment.AlignNormal, 1, 0, true);
+            StaticLayout staticLayout;
 
             float originalSize = textPaint.TextSize;
 

@@ -206,30 +206,30 @@ namespace MAUIUtils.Platforms.Utils
 				alertDialogBuilder.SetView(dialogOptions.View);
 			}
 
-			bool hasButton1 = (dialogOptions.NeutralButton != null);
-			bool hasButton2 = (dialogOptions.PositiveButton != null);
-			bool hasButton3 = (dialogOptions.NegativeButton != null);
+			bool hasNeutralButton = (dialogOptions.NeutralButton != null);
+			bool hasPositiveButton = (dialogOptions.PositiveButton != null);
+			bool hasNegativeButton = (dialogOptions.NegativeButton != null);
 			// With no buttons at all, a neutral "OK" with no handler is added so the dialog can
 			// still be dismissed.
-			if (!hasButton1 && !hasButton2 && !hasButton3)
+			if (!hasNeutralButton && !hasPositiveButton && !hasNegativeButton)
 			{
 				alertDialogBuilder.SetNeutralButton("OK", (EventHandler<DialogClickEventArgs>)null);
 			}
 			else
 			{
-				if (hasButton3)
+				if (hasNegativeButton)
 				{
 					alertDialogBuilder.SetNegativeButton(dialogOptions.NegativeButton.Text, dialogOptions.NegativeButton.Action);
 				}
 
 				// A neutral button with null Text is skipped. ShowLoadingDialog relies on this:
 				// its text-less neutral button suppresses the default "OK" but adds no button.
-				if (hasButton1 && dialogOptions.NeutralButton.Text != null)
+				if (hasNeutralButton && dialogOptions.NeutralButton.Text != null)
 				{
 					alertDialogBuilder.SetNeutralButton(dialogOptions.NeutralButton.Text, dialogOptions.NeutralButton.Action);
 				}
 
-				if (hasButton2)
+				if (hasPositiveButton)
 				{
 					alertDialogBuilder.SetPositiveButton(dialogOptions.PositiveButton.Text, dialogOptions.PositiveButton.Action);
 				}

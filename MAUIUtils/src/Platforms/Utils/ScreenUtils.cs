@@ -40,12 +40,12 @@ namespace MAUIUtils.Platforms.Utils
         /// <summary>
         /// The logical width, in pixels, of the display
         /// </summary>
-        public static int? ScreenWidth => (int?)(((double?)ScreenFullWidth) / ScreenDensity);
+        public static int? ScreenWidth => (int?)(ScreenFullWidth / ScreenDensity);
 
         /// <summary>
         /// The logical height, in pixels, of the display
         /// </summary>
-        public static int? ScreenHeight => (int?)(((double?)ScreenFullHeight) / ScreenDensity);
+        public static int? ScreenHeight => (int?)(ScreenFullHeight / ScreenDensity);
 
         /// <summary>
         /// Initializes the screen utilities.
