@@ -24,8 +24,7 @@ namespace RestaurantApp
                 // The index is the device's local hour (0 to 23), not the beach's, so hourly must
                 // hold one entry per hour; fewer entries throw ArgumentOutOfRangeException.
                 int currentHour = DateTime.Now.Hour;
-                var response = Convert.ToDouble(MarineWeatherObject.weather[0].hourly[currentHour].waterTemp_C, CultureInfo.InvariantCulture);
-                return response;
+                return Convert.ToDouble(MarineWeatherObject.weather[0].hourly[currentHour].waterTemp_C, CultureInfo.InvariantCulture);
             }
         }
 
@@ -33,8 +32,7 @@ namespace RestaurantApp
             get
             {
                 int currentHour = DateTime.Now.Hour;
-                var response = Convert.ToDouble(MarineWeatherObject.weather[0].hourly[currentHour].tempC, CultureInfo.InvariantCulture);
-                return response;
+                return Convert.ToDouble(MarineWeatherObject.weather[0].hourly[currentHour].tempC, CultureInfo.InvariantCulture);
             }
         }
 
@@ -57,8 +55,7 @@ namespace RestaurantApp
         public double WindSpeed {
             get {
                 int currentHour = DateTime.Now.Hour;
-                var response = Convert.ToDouble(MarineWeatherObject.weather[0].hourly[currentHour].windspeedKmph, CultureInfo.InvariantCulture);
-                return response;
+                return Convert.ToDouble(MarineWeatherObject.weather[0].hourly[currentHour].windspeedKmph, CultureInfo.InvariantCulture);
             }
             
         }
@@ -68,8 +65,7 @@ namespace RestaurantApp
             { 
                   // Reads the first day only; WeatherObject is null if the local weather fetch
                   // failed.
-                  var response = Convert.ToInt32(WeatherObject.weather[0].uvIndex, CultureInfo.InvariantCulture);
-                  return response;
+                  return Convert.ToInt32(WeatherObject.weather[0].uvIndex, CultureInfo.InvariantCulture);
             }
         }
 

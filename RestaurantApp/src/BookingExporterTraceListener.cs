@@ -29,9 +29,7 @@ namespace RestaurantApp
 
             try
             {
-                var pCol = pars.Split(',');
-
-                foreach (var item in pCol)
+                foreach (var item in pars.Split(','))
                 {
                     var itemSplitted = item.Split('=', 2).ToList();
 
@@ -81,7 +79,7 @@ namespace RestaurantApp
             }
 
 
-            ApplicationClientLog text = new ApplicationClientLog
+            ApplicationClientLog clientLog = new ApplicationClientLog
             {
                 DeviceUID = SecureStorage.Current?.GetKey("UUIDToken"),
                 LogDate = date,
@@ -90,7 +88,7 @@ namespace RestaurantApp
                 Route = route
             };
 
-            _ = SendAppClientLogAsync(text);
+            _ = SendAppClientLogAsync(clientLog);
 
             return;
         }
@@ -139,12 +137,12 @@ namespace RestaurantApp
 
         public override void Write(object o, string category)
         {
-            if (!(o is LogMessage text))
+            if (!(o is LogMessage logMessage))
             {
                 return;
             }
 
-            WriteMessage(text.Date, text.Message, text.Level, text.Route);
+            WriteMessage(logMessage.Date, logMessage.Message, logMessage.Level, logMessage.Route);
         }
 
 

@@ -33,7 +33,7 @@ namespace RestaurantApp
             // Base for the IDs given to ingredient entries. It is pre-incremented and shared by
             // every line, so the ingredient IDs keep rising across the whole cart instead of
             // restarting per line.
-            var sectionProductId = 10000;
+            var ingredientIdCounter = 10000;
 
             json += "{";
             json += $"\"StoreId\":{StoreId},";
@@ -132,7 +132,7 @@ namespace RestaurantApp
                 if (PayMethod != null)
                     json += $"\"PaymentCode\":{PayMethod.MethodTypeId},";
                 else
-                    json += $"\"PaymentCode\":0,";
+                    json += "\"PaymentCode\":0,";
 
                 if (token != null)
                     json += "\"Token\":\"" + EscapeJsonValue(token) + "\",";
@@ -250,7 +250,7 @@ namespace RestaurantApp
                                 // example, if the first ingredient in the cart sits on line 3, it
                                 // gets 3 + 10001 = 10004. A later ingredient on line 5, which is
                                 // the second one overall, gets 5 + 10002 = 10007.
-                                withProducts += "\"ID\":" + (item.Id + ++sectionProductId) + ",";
+                                withProducts += "\"ID\":" + (item.Id + ++ingredientIdCounter) + ",";
                                 withProducts += "\"Quantity\":" + ingredient.quantity.ToString() + "},";
                             }
                         }
@@ -374,8 +374,8 @@ namespace RestaurantApp
 
                 var res = manager.http.postRestResponse("api/transaction/payment/mbconfirmation?identifier=" + ResponseToken + "&transactionPaymentId=" + CurrentPaymentId + "&processID=" + processID, null);
                 JObject jobject = JObject.Parse(res);
-                var aux = jobject["Paid"].ToString();
-                var aux2 = jobject["LatestResultCode"].ToString();
+                var paid = jobject["Paid"].ToString();
+                var latestResultCode = jobject["LatestResultCode"].ToString();
                 ShortTransactionId = jobject["ShortTransactionId"].ToString();
 
                 return true;
@@ -768,9 +768,9 @@ namespace RestaurantApp
 
                 HttpContent content = new StringContent(json, Encoding.UTF8, "application/json");
 
-                string blah = manager.http.postRestResponse("api/transaction/applyloyalty", content);
+                string response = manager.http.postRestResponse("api/transaction/applyloyalty", content);
                 // The server returns the new token as a JSON string, so the quotes are stripped.
-                LoyaltyToken = blah.Replace("\"", "");
+                LoyaltyToken = response.Replace("\"", "");
 
             }
             catch (Exception) { return Cart.ValidationResult.NOTOK; }

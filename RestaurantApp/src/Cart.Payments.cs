@@ -561,7 +561,7 @@ namespace RestaurantApp
                 string responseJson = "";
                 // DeliveryType 0 is sent as an order only when the cart has resources.
                 if (DeliveryType == DeliveryTypeEnum.DeliverHere || DeliveryType == DeliveryTypeEnum.Delivery || DeliveryType == DeliveryTypeEnum.TakeAway
-                    || DeliveryType == DeliveryTypeEnum.Restaurant || (DeliveryType == 0 && Resources.Count > 0))
+                    || DeliveryType == DeliveryTypeEnum.Restaurant || (DeliveryType == DeliveryTypeEnum.Undefined && Resources.Count > 0))
                 {
                     var content = new StringContent(json, Encoding.UTF8, "application/json");
                     // The request JSON is kept here, and failure messages are appended to it in
@@ -678,7 +678,7 @@ namespace RestaurantApp
             // false builds the order JSON without payment, so the store charges it at the till.
             string json = GetJson(false, orderTime, null, clientID, IsClientUser, workstation);
             if (DeliveryType == DeliveryTypeEnum.Delivery || DeliveryType == DeliveryTypeEnum.TakeAway || DeliveryType == DeliveryTypeEnum.DeliverHere
-                || DeliveryType == DeliveryTypeEnum.Restaurant || (DeliveryType == 0 && Resources.Count > 0))
+                || DeliveryType == DeliveryTypeEnum.Restaurant || (DeliveryType == DeliveryTypeEnum.Undefined && Resources.Count > 0))
             {
                 try
                 {

@@ -234,10 +234,9 @@ namespace RestaurantApp
         {
             get
             {
-                StoreObject store;
                 // Uses the cached store, and only asks the manager when the store is not in the
                 // cache.
-                if (!manager._STORES_.TryGetValue(StoreId, out store))
+                if (!manager._STORES_.TryGetValue(StoreId, out StoreObject store))
                 {
                     return manager.GetStore(StoreId);
                 }
@@ -425,9 +424,7 @@ namespace RestaurantApp
 
         public CartItem Add(SectionProductObject product, decimal quantity, out List<SectionProductObject> productsAllow, out string levelDescription, string observations = null, List<SectionProductIngredient> ingredients = null, bool groupLines = false)
         {
-            List<SectionProductObject> suggestionProducts = null;
-            int minProducts = 1, maxProducts = 1;
-            return Add(product, quantity, out productsAllow, out levelDescription, out suggestionProducts, out minProducts, out maxProducts, observations, ingredients, groupLines);
+            return Add(product, quantity, out productsAllow, out levelDescription, out List<SectionProductObject> suggestionProducts, out int minProducts, out int maxProducts, observations, ingredients, groupLines);
         }
 
         public CartItem Add(SectionProductObject product, decimal quantity, out List<SectionProductObject> productsAllow, out string levelDescription, out List<SectionProductObject> suggestionProducts, out int minProducts, out int maxProducts, string observations = null, List<SectionProductIngredient> ingredients = null, bool groupLines = false, int linkedId = -1, bool excludedFreeQuantity = false)
@@ -609,7 +606,7 @@ namespace RestaurantApp
                     productsAllow = GetProductsByMenu(currentMenu.ProductMenuID, ref currentlevel, out levelDescription, out minProducts, out maxProducts);
                 }
 
-                newCartItem.CartItemChanged += delegate (object a, EventArgs c)
+                newCartItem.CartItemChanged += delegate (object sender, EventArgs e)
                 {
                     OnCartChanged(new CartChangedEventArgs(CartChangedEventArgs.ChangeTypes.Modified, newCartItem));
                 };
@@ -631,7 +628,7 @@ namespace RestaurantApp
 
                 if (newCartItem.ParentId == null)
                 {
-                    if (suggestionMode == 0 || suggestionMode == 1 || suggestionMode == 3)
+                    if (suggestionMode == 0 || suggestionMode == (int)SectionProduct.SuggestionModeEnum.OutsideMenu || suggestionMode == (int)SectionProduct.SuggestionModeEnum.Both)
                     {
                         if (itemSuggestionProductPair.Key != null && itemSuggestionProductPair.Value != null)
                         {
@@ -641,7 +638,7 @@ namespace RestaurantApp
                 }
                 else
                 {
-                    if (suggestionMode == 3 || suggestionMode == 2)
+                    if (suggestionMode == (int)SectionProduct.SuggestionModeEnum.Both || suggestionMode == (int)SectionProduct.SuggestionModeEnum.InsideMenu)
                     {
                         if (itemSuggestionProductPair.Key != null && itemSuggestionProductPair.Value != null)
                         {

@@ -107,11 +107,11 @@ namespace RestaurantApp {
                 this.ProductIngredients = new List<SectionProductIngredient>();
                 // A store with no ingredient list leaves ProductIngredients empty rather than
                 // null, so later code can iterate it safely.
-                cart.manager._PRODUCT_INGREDIENT_.TryGetValue(cart.StoreId, out List<SectionProductIngredient> _productIngredients);
-                if (_productIngredients == null)
+                cart.manager._PRODUCT_INGREDIENT_.TryGetValue(cart.StoreId, out List<SectionProductIngredient> storeIngredients);
+                if (storeIngredients == null)
                     return;
 
-                List<SectionProductIngredient> productIngredients = _productIngredients.Where(x => x.ProductID == Product.product.ProductID).ToList();
+                List<SectionProductIngredient> productIngredients = storeIngredients.Where(x => x.ProductID == Product.product.ProductID).ToList();
 
                 if (productIngredients == null)
                     return;
@@ -129,7 +129,7 @@ namespace RestaurantApp {
                             ProductID = ingr.ProductID,
                             ProductIngredientID = ingr.ProductIngredientID,
                             Ingredient = product,
-                            MaxQuantity = ingr.IngredientType == SectionProductIngredient.TypeEnum.Without ? (int?)1: ingr.MaxQuantity,
+                            MaxQuantity = ingr.IngredientType == SectionProductIngredient.TypeEnum.Without ? 1 : ingr.MaxQuantity,
                             quantity = 0,
                             Type = ingr.Type,
                             GroupTag = ingr.GroupTag
@@ -168,7 +168,7 @@ namespace RestaurantApp {
                     {
                         var total = (from x in this.ProductIngredients
                                      where x.IngredientType == SectionProductIngredient.TypeEnum.Extra && x.Quantity > 0
-                                     select (decimal?)((decimal?)x.Ingredient.Price * x.Quantity)).Sum();
+                                     select x.Ingredient.Price * x.Quantity).Sum();
                         if (total != null)
                             extras = total.Value;
                     }
@@ -273,7 +273,7 @@ namespace RestaurantApp {
         {
             get
             {
-                string n = Product.productTranslation.Name;
+                string name = Product.productTranslation.Name;
 
                 if (ProductIngredients != null)
                 {
@@ -284,25 +284,25 @@ namespace RestaurantApp {
 
                     if (normalIngredients.Count() > 0)
                     {
-                                    n += " (";
+                                    name += " (";
                                     foreach (SectionProductIngredient ingr in ProductIngredients)
                                     {
                                         if (ingr.quantity != 0)
                                         {
                                             if (ingr.quantity > 1)
-                                                n = n + ingr.quantity.ToString() + "X";
+                                                name = name + ingr.quantity.ToString() + "X";
 
-                                            n = n + ingr.Ingredient.productTranslation.Name + ",";
+                                            name = name + ingr.Ingredient.productTranslation.Name + ",";
                                         }
                                     }
-                                    if (n.EndsWith(","))
-                                        n = n.Remove(n.Length - 1);
+                                    if (name.EndsWith(","))
+                                        name = name.Remove(name.Length - 1);
 
-                                    n += ")";
+                                    name += ")";
                     }
                 }
 
-                return n;
+                return name;
             }
         }
 

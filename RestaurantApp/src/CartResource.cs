@@ -98,7 +98,6 @@ namespace RestaurantApp {
                     extras = Extras.Select(x => x.Resource.Price.Value * x.Quantity).Sum();
                 }
                 decimal total;
-                total = 0;
                 // Without a unit price only the extras are charged, once, regardless of dates.
                 if (!this.UnitPrice.HasValue)
                     total = extras;

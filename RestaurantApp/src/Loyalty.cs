@@ -91,12 +91,12 @@ namespace RestaurantApp
         {
             try
             {
-                string response = JsonConvert.SerializeObject(new SaveQuestionsAndAnswersRequest
+                string body = JsonConvert.SerializeObject(new SaveQuestionsAndAnswersRequest
                 {
                     Questions = questions != null?questions.ToList():null, ChoiceAnswers = choiceAnswers != null? choiceAnswers.ToList() : null, FreeTextAnswers =  freeTextAnswers!=null? freeTextAnswers.ToList():null
                 });
 
-                http.postRestResponse("Account/SaveQuestionsAndAnswers", new StringContent(response, Encoding.UTF8, "application/json"));
+                http.postRestResponse("Account/SaveQuestionsAndAnswers", new StringContent(body, Encoding.UTF8, "application/json"));
                 return true;
             }
             catch (Exception e) { Log.WriteLine(TraceLevel.Error, e.Message, "Loyalty->SaveQuestionsAndAnswers"); return false; }
@@ -127,41 +127,41 @@ namespace RestaurantApp
             {
                 http.AddHeader("AccessToken", accessToken);
 
-                var _Client = Utils.Deserialize<LoyaltyClientInfo>(http.getRestResponse("Account/GetCardInfo"));
+                var clientInfo = Utils.Deserialize<LoyaltyClientInfo>(http.getRestResponse("Account/GetCardInfo"));
                 var client = new LoyaltyClient
                 {
-                    CodCartao = _Client.COD_CARTAO,
-                    AccessToken = _Client.AccessToken,
-                    Contribuinte = _Client.NUMCONTR,
-                    Dn = _Client.DATA_NASCIMENTO,
-                    Email = _Client.EMAIL,
-                    Nome = _Client.NOME,
-                    Sexo = _Client.SEXO,
-                    Telemovel = _Client.TELEFONE,
-                    CP = _Client.COD_POSTAL,
-                    Localidade = _Client.LOCALIDADE,
-                    Rua = _Client.RUA,
-                    ACEITA_EMAIL_MARKETING = _Client.ACEITA_EMAIL_MARKETING.GetValueOrDefault(),
-                    ACEITA_EMAIL_PRIVACIDADE = _Client.ACEITA_EMAIL_PRIVACIDADE.GetValueOrDefault(),
-                    ACEITA_POLITICA_MARKETING = _Client.ACEITA_POLITICA_MARKETING.GetValueOrDefault(),
-                    ACEITA_POLITICA_PRIVACIDADE = _Client.ACEITA_POLITICA_PRIVACIDADE.GetValueOrDefault(),
-                    ACEITA_POSTAL_MARKETING = _Client.ACEITA_POSTAL_MARKETING.GetValueOrDefault(),
-                    ACEITA_POSTAL_PRIVACIDADE = _Client.ACEITA_POSTAL_PRIVACIDADE.GetValueOrDefault(),
-                    ACEITA_SMS_MARKETING = _Client.ACEITA_SMS_MARKETING.GetValueOrDefault(),
-                    ACEITA_SMS_PRIVACIDADE = _Client.ACEITA_SMS_PRIVACIDADE.GetValueOrDefault(),
-                    ACEITA_TELEFONE_MARKETING = _Client.ACEITA_TELEFONE_MARKETING.GetValueOrDefault(),
-                    ACEITA_TELEFONE_PRIVACIDADE = _Client.ACEITA_TELEFONE_PRIVACIDADE.GetValueOrDefault(),
-                    Facebook = _Client.Facebook,
-                    Instagram = _Client.Instagram,
-                    Twitter = _Client.Twitter,
-                    DateImported = _Client.RECUPERADO_DATA
+                    CodCartao = clientInfo.COD_CARTAO,
+                    AccessToken = clientInfo.AccessToken,
+                    Contribuinte = clientInfo.NUMCONTR,
+                    Dn = clientInfo.DATA_NASCIMENTO,
+                    Email = clientInfo.EMAIL,
+                    Nome = clientInfo.NOME,
+                    Sexo = clientInfo.SEXO,
+                    Telemovel = clientInfo.TELEFONE,
+                    CP = clientInfo.COD_POSTAL,
+                    Localidade = clientInfo.LOCALIDADE,
+                    Rua = clientInfo.RUA,
+                    ACEITA_EMAIL_MARKETING = clientInfo.ACEITA_EMAIL_MARKETING.GetValueOrDefault(),
+                    ACEITA_EMAIL_PRIVACIDADE = clientInfo.ACEITA_EMAIL_PRIVACIDADE.GetValueOrDefault(),
+                    ACEITA_POLITICA_MARKETING = clientInfo.ACEITA_POLITICA_MARKETING.GetValueOrDefault(),
+                    ACEITA_POLITICA_PRIVACIDADE = clientInfo.ACEITA_POLITICA_PRIVACIDADE.GetValueOrDefault(),
+                    ACEITA_POSTAL_MARKETING = clientInfo.ACEITA_POSTAL_MARKETING.GetValueOrDefault(),
+                    ACEITA_POSTAL_PRIVACIDADE = clientInfo.ACEITA_POSTAL_PRIVACIDADE.GetValueOrDefault(),
+                    ACEITA_SMS_MARKETING = clientInfo.ACEITA_SMS_MARKETING.GetValueOrDefault(),
+                    ACEITA_SMS_PRIVACIDADE = clientInfo.ACEITA_SMS_PRIVACIDADE.GetValueOrDefault(),
+                    ACEITA_TELEFONE_MARKETING = clientInfo.ACEITA_TELEFONE_MARKETING.GetValueOrDefault(),
+                    ACEITA_TELEFONE_PRIVACIDADE = clientInfo.ACEITA_TELEFONE_PRIVACIDADE.GetValueOrDefault(),
+                    Facebook = clientInfo.Facebook,
+                    Instagram = clientInfo.Instagram,
+                    Twitter = clientInfo.Twitter,
+                    DateImported = clientInfo.RECUPERADO_DATA
                 };
                 this._Client = new LoyaltyOffline
                 {
                     CodCartao = client.CodCartao,
                     AccessToken = client.AccessToken,
                     Nome = client.Nome,
-                    DateImported = _Client.RECUPERADO_DATA
+                    DateImported = clientInfo.RECUPERADO_DATA
                 };
                 SaveCard(this.Client);
 
@@ -177,9 +177,9 @@ namespace RestaurantApp
         {
             try
             {
-                var response = new StringContent(JsonConvert.SerializeObject(card), Encoding.UTF8, "application/json");
+                var content = new StringContent(JsonConvert.SerializeObject(card), Encoding.UTF8, "application/json");
 
-                var result = Utils.Deserialize<List<KeyValue>>(http.putRestResponse("Account/UserInfo", response));
+                var result = Utils.Deserialize<List<KeyValue>>(http.putRestResponse("Account/UserInfo", content));
                 ClientName = card.Nome;
                 return true;
             }
@@ -296,22 +296,22 @@ namespace RestaurantApp
                     LinkEmailAccount = userRegister.LinkEmailAccount ?? false
                 };
 
-                var response = new StringContent(JsonConvert.SerializeObject(client), Encoding.UTF8, "application/json");
+                var content = new StringContent(JsonConvert.SerializeObject(client), Encoding.UTF8, "application/json");
 
                 string result = null;
 
                 if (autocreateCard)
                 {
-                    result = http.postRestResponse($"Account/Register?lowerLimitCard={lowerLimit}&higherLimitCard={hightLimit}", response);
+                    result = http.postRestResponse($"Account/Register?lowerLimitCard={lowerLimit}&higherLimitCard={hightLimit}", content);
                 }
                 else
                 {
-                    result = http.postRestResponse("AccountWithPhone/Register", response);
+                    result = http.postRestResponse("AccountWithPhone/Register", content);
                 }
-                var response1 = Utils.Deserialize<List<KeyValue>>(result);
+                var keyValues = Utils.Deserialize<List<KeyValue>>(result);
 
-                accessToken = response1.Where(x => x.Key == "LKA_CLIENTES").FirstOrDefault().Value.AccessToken;
-                string codCard = response1.Where(x => x.Key == "LKA_CLIENTES").FirstOrDefault().Value.COD_CARTAO;
+                accessToken = keyValues.Where(x => x.Key == "LKA_CLIENTES").FirstOrDefault().Value.AccessToken;
+                string codCard = keyValues.Where(x => x.Key == "LKA_CLIENTES").FirstOrDefault().Value.COD_CARTAO;
 
                 _Client = new LoyaltyOffline
                 {
@@ -407,9 +407,8 @@ namespace RestaurantApp
 
         public string ReSendSecurityValidationCode(string phone, int pinSize = 4)
         {
-            string error = "";
-            this.UsersExist(phone, out error, null, null, pinSize);
-            return error;
+            this.UsersExist(phone, out var validationCode, null, null, pinSize);
+            return validationCode;
         }
 
         public class RegisterUserResponse
@@ -479,7 +478,7 @@ namespace RestaurantApp
                 var card = Utils.Deserialize<CardAndToken>(http.postRestResponse(call, content, false));
 
                 //Check if user exists
-                var restauranExternalId = Manager.UserLoginFromLoyalty(card.AccessToken);
+                var userExists = Manager.UserLoginFromLoyalty(card.AccessToken);
 
                 _Client = new LoyaltyOffline
                 {
@@ -490,7 +489,7 @@ namespace RestaurantApp
                 http.AddHeader("AccessToken", _Client.AccessToken);
 
 
-                if (!restauranExternalId)
+                if (!userExists)
                 {
                     var user = new UserLoginRegister
                     {
@@ -831,7 +830,7 @@ namespace RestaurantApp
         {
             try
             {
-                var call = $"Ranking/Position";
+                var call = "Ranking/Position";
                 var result = http.getRestResponse(call);
                 var ranking = Utils.Deserialize<Ranking>(result);
                     if (ranking == null)
@@ -857,14 +856,14 @@ namespace RestaurantApp
                     return _cardStatistic;
             }
 
-                var call = $"card/CardStatistic";
+                var call = "card/CardStatistic";
                 var result = http.getRestResponse(call);
-                var ranking = Utils.Deserialize<CardStatistic>(result);
-                if (ranking == null)
+                var statistic = Utils.Deserialize<CardStatistic>(result);
+                if (statistic == null)
                 {
                     return new CardStatistic();
                 }
-                _cardStatistic = ranking;
+                _cardStatistic = statistic;
                 _cardStatistic.CacheTime = DateTime.Now;
                 return _cardStatistic;
             }
@@ -885,14 +884,14 @@ namespace RestaurantApp
                         return _cardStatisticDiscounts;
                 }
 
-                var call = $"card/CardStatisticDiscounts";
+                var call = "card/CardStatisticDiscounts";
                 var result = http.getRestResponse(call);
-                var ranking = Utils.Deserialize<CardStatistic>(result);
-                if (ranking == null)
+                var statistic = Utils.Deserialize<CardStatistic>(result);
+                if (statistic == null)
                 {
                     return new CardStatistic();
                 }
-                _cardStatisticDiscounts = ranking;
+                _cardStatisticDiscounts = statistic;
                 _cardStatisticDiscounts.CacheTime = DateTime.Now;
                 return _cardStatisticDiscounts;
             }
@@ -904,7 +903,7 @@ namespace RestaurantApp
 
         public List<LoyaltyTransaction> GetTransactions(decimal? transactionID = null, DateTime? minDate = null)
         {
-            var call = $"Transactions/CardTransactions?perPage=10";
+            var call = "Transactions/CardTransactions?perPage=10";
 
             if (transactionID != null)
                 call += $"&transactionID={transactionID.Value.ToString()}";
@@ -929,7 +928,7 @@ namespace RestaurantApp
 
         public List<LoyaltyTransaction> GetTransactionsWithItemsDetails(decimal? transactionID = null, DateTime? minDate = null, bool withItems = false)
         {
-            var call = $"Transactions/CardTransactions?perPage=10&ItemsDetails=true";
+            var call = "Transactions/CardTransactions?perPage=10&ItemsDetails=true";
 
             if (transactionID != null)
                 call += $"&transactionID={transactionID.Value}";
@@ -1109,7 +1108,7 @@ namespace RestaurantApp
             }
             catch (Exception)
             {
-                return (bool?)null;
+                return null;
             }
 
         }
@@ -1265,7 +1264,7 @@ namespace RestaurantApp
         {
             try
             {
-                var call = $"Challenges/ChallengesV2" + (forcerefresh ? $"?forcerefresh={forcerefresh}":"");
+                var call = "Challenges/ChallengesV2" + (forcerefresh ? $"?forcerefresh={forcerefresh}":"");
                 var data = Utils.Deserialize<List<LoyaltyChallenge>>(http.getRestResponse(call));
                 if (data == null)
                 {
@@ -1283,8 +1282,8 @@ namespace RestaurantApp
         {
             try
             {
-                var response = new StringContent(JsonConvert.SerializeObject(listTrophies), Encoding.UTF8, "application/json");
-                var data = Utils.Deserialize<List<LoyaltyChallenge>>(http.postRestResponse("Challenges/GetChallengeByTrophieId", response));
+                var content = new StringContent(JsonConvert.SerializeObject(listTrophies), Encoding.UTF8, "application/json");
+                var data = Utils.Deserialize<List<LoyaltyChallenge>>(http.postRestResponse("Challenges/GetChallengeByTrophieId", content));
                 if (data == null)
                 {
                     return new List<LoyaltyChallenge>();
@@ -1387,7 +1386,7 @@ namespace RestaurantApp
                     if (prize.Value > 0)
                         prizesModel.Prizes.Add(new PrizeModel
                         {
-                            CodPremio = Convert.ToInt32(prize.Key),
+                            CodPremio = prize.Key,
                             Quantidade = prize.Value
                         });
                 }

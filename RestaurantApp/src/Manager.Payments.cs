@@ -16,24 +16,24 @@ namespace RestaurantApp
     {
         public Address UserAddAddress(string city, string street, string zipCode, string zipCodeCity, string description = null, decimal? latitude = null, decimal? longitude = null)
         {
-            string dataByteArray = "";
-            dataByteArray += "{";
-            dataByteArray += "\"City\":" + JsonConvert.ToString(city ?? "") + ",";
+            string json = "";
+            json += "{";
+            json += "\"City\":" + JsonConvert.ToString(city ?? "") + ",";
 
             // Description is included only when given. Every other field is always present, and
             // City comes first because it opens the object.
             if (description != null)
             {
-                dataByteArray += "\"Description\":" + JsonConvert.ToString(description) + ",";
+                json += "\"Description\":" + JsonConvert.ToString(description) + ",";
             }
 
-            dataByteArray += "\"Street\":" + JsonConvert.ToString(street ?? "") + ",";
-            dataByteArray += "\"ZipCode\":" + JsonConvert.ToString(zipCode ?? "") + ",";
-            dataByteArray += "\"ZipCodeCity\":" + JsonConvert.ToString(zipCodeCity ?? "") + "}";
+            json += "\"Street\":" + JsonConvert.ToString(street ?? "") + ",";
+            json += "\"ZipCode\":" + JsonConvert.ToString(zipCode ?? "") + ",";
+            json += "\"ZipCodeCity\":" + JsonConvert.ToString(zipCodeCity ?? "") + "}";
 
             try
             {
-                HttpContent content = new StringContent(dataByteArray, Encoding.UTF8, "application/json");
+                HttpContent content = new StringContent(json, Encoding.UTF8, "application/json");
 
                 return Utils.Deserialize<Address>(http.postRestResponse("api/client/addAddress", content));
             }
@@ -403,7 +403,7 @@ namespace RestaurantApp
                 {
                     // Quantities are truncated to whole units before adding, so 2.7 becomes 2. A
                     // product missing from the current catalogue is passed as null.
-                    CurrentCart.Add(products.FirstOrDefault(query => query.product.ProductID == product.ProductId), (decimal)(int)product.Quantity, out List<SectionProductObject> addedProducts, out string errorMessages);
+                    CurrentCart.Add(products.FirstOrDefault(query => query.product.ProductID == product.ProductId), (int)product.Quantity, out List<SectionProductObject> addedProducts, out string errorMessages);
                 }
             }
             catch
@@ -556,9 +556,9 @@ namespace RestaurantApp
         public static OrderResponse ParseOrderResponse(string response)
         {
             JObject responseObject = JObject.Parse(response);
-            var callback = (string)responseObject["Callback"]?.ToString();
-            var shortTransactionID = (string)responseObject["ShortTransactionId"]?.ToString();
-            var token = (string)responseObject["Token"]?.ToString();
+            var callback = responseObject["Callback"]?.ToString();
+            var shortTransactionID = responseObject["ShortTransactionId"]?.ToString();
+            var token = responseObject["Token"]?.ToString();
             long? externalAccId = null;
 
             // WinRestProcessID stays null when the key is missing or its value is not a valid
@@ -609,15 +609,15 @@ namespace RestaurantApp
                 JObject responseObject = JObject.Parse(tmpHttpRequest.getRestResponse(url));
                 // A boolean JSON value prints as "True" or "False", which is why the test below
                 // compares against that exact string.
-                var paid = (string)responseObject["Paid"].ToString();
-                var LatestResultCode = (string)responseObject["LatestResultCode"].ToString();
-                var ShortTransactionId = (string)responseObject["ShortTransactionId"].ToString();
+                var paid = responseObject["Paid"].ToString();
+                var LatestResultCode = responseObject["LatestResultCode"].ToString();
+                var ShortTransactionId = responseObject["ShortTransactionId"].ToString();
 
                 // Token is optional. When present after a successful payment, it is kept as a
                 // saved card for this payment method.
                 if (responseObject.TryGetValue("Token", out JToken tokenTmp))
                 {
-                    token = (string)tokenTmp.ToString();
+                    token = tokenTmp.ToString();
                 }
 
                 if (paid == "True")
@@ -1035,7 +1035,7 @@ namespace RestaurantApp
                 JObject responseObject = JObject.Parse(http.postRestResponse(url, null));
                 try
                 {
-                    callback = (string)responseObject["Callback"].ToString();
+                    callback = responseObject["Callback"].ToString();
                 }
                 catch { }
                 return callback;

@@ -94,8 +94,8 @@ namespace RestaurantApp
                 if (products != null && products.Any(q => q.ProductDailyTypeProducts.Any(w => !string.IsNullOrEmpty(w.StartTime))))
                 {
                     var TimeExceptions = products.Where(q => q.ProductDailyTypeProducts.Any(w => !string.IsNullOrEmpty(w.StartTime)));
-                    var timer = DateTime.Now;
-                    var time = new TimeSpan(timer.Hour, timer.Minute, timer.Second);
+                    var now = DateTime.Now;
+                    var time = new TimeSpan(now.Hour, now.Minute, now.Second);
                     // An item with several daily windows is dropped when the current time falls
                     // inside none of them, and bounds are inclusive. Every window of a candidate
                     // item is checked, not only those with a StartTime.
@@ -123,8 +123,8 @@ namespace RestaurantApp
                             products = products.Where(x => !templateProds.Any(y => x.product.ProductID == y)).ToList();
                             break;
                         case 3:
-                            var sugProducts = UsedProductTemplates.FirstOrDefault(x => x.AllowSuggestive);
-                            if (sugProducts != null)
+                            var suggestiveTemplate = UsedProductTemplates.FirstOrDefault(x => x.AllowSuggestive);
+                            if (suggestiveTemplate != null)
                             {
                                 templateProds = SectionProductsTemplate.GetTemplateProducts(this, UsedProductTemplates);
                                 products = products.Where(x => templateProds.Any(y => x.product.ProductID == y)).ToList();
@@ -164,9 +164,7 @@ namespace RestaurantApp
 
         public List<SectionProductObject> GetProducts(StoreObject store, bool publishedFamiliesOnly = true, bool refresh = false)
         {
-            var products = SectionProductObject.GetProducts(this, store, refresh, publishedFamiliesOnly);
-
-            return products;
+            return SectionProductObject.GetProducts(this, store, refresh, publishedFamiliesOnly);
         }
 
         /// <summary>
@@ -207,9 +205,9 @@ namespace RestaurantApp
         {
             // Without a cart the delivery filter is skipped, and no template filter is applied
             // here.
-            var listProductFamilies = GetFiterExclusionsProducts(storeID, _PRODUCTS_[storeID], (int?)CurrentCart?.DeliveryType, filterAvailable);
+            var products = GetFiterExclusionsProducts(storeID, _PRODUCTS_[storeID], (int?)CurrentCart?.DeliveryType, filterAvailable);
 
-            return listProductFamilies.Where(x => x.product.ProductFamilyID == productFamilyID).ToList();
+            return products.Where(x => x.product.ProductFamilyID == productFamilyID).ToList();
         }
 
         public IEnumerable<SectionProductCharacteristic> GetCharacteristics(SectionProductObject product)
@@ -244,8 +242,8 @@ namespace RestaurantApp
                 return null;
             }
 
-            var s = _PRODUCT_UPGRADE[storeID].Where(query => query.ProductID == productId);
-            if (s != null && s.Count() > 0)
+            var upgrades = _PRODUCT_UPGRADE[storeID].Where(query => query.ProductID == productId);
+            if (upgrades != null && upgrades.Count() > 0)
             {
                 return _PRODUCT_UPGRADE[storeID].Where(query => query.ProductID == productId);
             }

@@ -184,8 +184,7 @@ namespace RestaurantApp
 
             try
             {                
-                AccumulatorDetails accumulatorDetails = Utils.Deserialize<AccumulatorDetails>(http.getRestResponse(url));
-                return accumulatorDetails;
+                return Utils.Deserialize<AccumulatorDetails>(http.getRestResponse(url));
             }
             catch (Exception ex)
             {
@@ -264,9 +263,7 @@ namespace RestaurantApp
 
             try
             {
-                AccumulatorDetails accumulatorDetails = Utils.Deserialize<AccumulatorDetails>(http.getRestResponse(url));
-
-                return accumulatorDetails;
+                return Utils.Deserialize<AccumulatorDetails>(http.getRestResponse(url));
             }
             catch (Exception ex)
             {
@@ -324,18 +321,18 @@ namespace RestaurantApp
                 // exists, IndexOf gives -1 and pos becomes 0, so the whole code is read as the
                 // store segment.
                 int pos = code.IndexOf("/", 10) + 1;
-                int pos1 = code.IndexOf("#");
-                int pos2 = code.IndexOf("/", pos);
+                int hashIndex = code.IndexOf("#");
+                int slashIndex = code.IndexOf("/", pos);
 
                 // A '#' anywhere in the code takes precedence over a second slash. The store
                 // segment runs from pos up to the '#'.
-                if (pos1 > 0)   // QCCode Mesa
+                if (hashIndex > 0)   // QCCode Mesa
                 {
-                    codStore = code.Substring(pos, pos1 - pos);
+                    codStore = code.Substring(pos, hashIndex - pos);
                 }
-                else if (pos2 > 0)  // una transaccion de pago de mesa desde kiosque
+                else if (slashIndex > 0)  // una transaccion de pago de mesa desde kiosque
                 {
-                    codStore = code.Substring(pos, pos2 - pos);
+                    codStore = code.Substring(pos, slashIndex - pos);
                 }
                 else
                 {//normal QRCode Store
@@ -346,11 +343,11 @@ namespace RestaurantApp
                 // Null is returned only when an exception was thrown.
                 if (long.TryParse(codStore, out long id))
                 {
-                    if (pos1 > 0)
+                    if (hashIndex > 0)
                     {
                         // Everything after the '#' is kept in QRCode. GetAccumulatorDetails later
                         // prefers this token over a table number.
-                        QRCode = code.Substring(pos1 + 1);
+                        QRCode = code.Substring(hashIndex + 1);
                         return new QRCodeResult()
                         {
                             Result = RestaurantApp.QRCodeResult.ErrorResult.QRCodeTable_OK,
@@ -358,7 +355,7 @@ namespace RestaurantApp
                             Type = RestaurantApp.QRCodeResult.TypeResult.QRCodetable
                         };
                     }
-                    else if (pos2 > 0)
+                    else if (slashIndex > 0)
                     {
                         // The kiosk transaction is not attached to the client until the user is
                         // logged in. In that case nothing is posted and no state changes.
@@ -374,7 +371,7 @@ namespace RestaurantApp
 
                         // The transaction ID is everything after the second slash. If it is not
                         // numeric, long.Parse throws and the method returns null.
-                        string transactionID = code.Substring(pos2 + 1);
+                        string transactionID = code.Substring(slashIndex + 1);
                         // A transaction that could not be attached to the client gives null too.
                         if (!SetClient(long.Parse(transactionID)))
                             return null;
@@ -589,7 +586,7 @@ namespace RestaurantApp
                 // synchronous post runs. Any failure is swallowed.
                 await Task.Yield();
                 HttpContent content = new StringContent(JsonConvert.SerializeObject(analyticsSession), Encoding.UTF8, "application/json");
-                http.postRestResponse($"api/ApplicationAnalytics/AnalyticsSave", content);
+                http.postRestResponse("api/ApplicationAnalytics/AnalyticsSave", content);
             }
             catch (Exception ex)
             {
@@ -815,9 +812,9 @@ namespace RestaurantApp
             // the barcode match ignores case.
             barcode = barcode.ToUpperInvariant();
 
-            var @object = products.FirstOrDefault(query => (query?.product?.BarCode?.ToUpperInvariant() == barcode));
+            var product = products.FirstOrDefault(query => (query?.product?.BarCode?.ToUpperInvariant() == barcode));
 
-            if (@object == null)
+            if (product == null)
             {
                 if (ProductTags != null && ProductTags.Any())
                 {
@@ -826,11 +823,11 @@ namespace RestaurantApp
 
                     if (productTag != null)
                     {
-                        @object = products.FirstOrDefault(query => (query?.product?.ProductID == productTag.ProductID));
+                        product = products.FirstOrDefault(query => (query?.product?.ProductID == productTag.ProductID));
                     }
                 }
             }
-            if (@object != null)
+            if (product != null)
             {
                 // A missing start or end date is replaced by a far-past or far-future bound, so
                 // only the dates that are set limit the result. Both bounds are inclusive, and the
@@ -838,16 +835,16 @@ namespace RestaurantApp
                 var minDate = new System.DateTime(2000, 01, 01);
                 var maxDate = new System.DateTime(2099, 01, 01);
                 var dateNow = System.DateTime.Now.Date;
-                if (@object.product.StartDate.HasValue || @object.product.EndDate.HasValue)
+                if (product.product.StartDate.HasValue || product.product.EndDate.HasValue)
                 {
-                    if (dateNow < @object.product.StartDate.GetValueOrDefault(minDate) || dateNow > @object.product.EndDate.GetValueOrDefault(maxDate))
+                    if (dateNow < product.product.StartDate.GetValueOrDefault(minDate) || dateNow > product.product.EndDate.GetValueOrDefault(maxDate))
                     {
                         return null;
                     }
                 }
             }
 
-            return @object;
+            return product;
         }
         #endregion
 
@@ -857,8 +854,7 @@ namespace RestaurantApp
             string url = "api/query/GetStagingConfigNotification";
             try
             {
-                string stagingConfigNotifications = http.getRestResponse(url);
-                StagingConfigNotifications = Utils.Deserialize<List<StagingConfigNotification>>(stagingConfigNotifications);
+                StagingConfigNotifications = Utils.Deserialize<List<StagingConfigNotification>>(http.getRestResponse(url));
             }
             catch (Exception ex)
             {

@@ -48,10 +48,10 @@ namespace RestaurantApp
         {
             if (_UPDATEDATA_PRODUCTS.ContainsKey(storeid))
             {
-                int productExist = _UPDATEDATA_PRODUCTS[storeid].FindIndex(q => q.Product == data.Product);
-                if (productExist != -1)
+                int productIndex = _UPDATEDATA_PRODUCTS[storeid].FindIndex(q => q.Product == data.Product);
+                if (productIndex != -1)
                 {
-                    _UPDATEDATA_PRODUCTS[storeid][productExist] = data;
+                    _UPDATEDATA_PRODUCTS[storeid][productIndex] = data;
                     return;
                 }
                 _UPDATEDATA_PRODUCTS[storeid].Add(data);
@@ -194,8 +194,7 @@ namespace RestaurantApp
                 if (String.IsNullOrWhiteSpace(str))
                     return PlatformEnum.Undefined;
 
-                int intVal = 0;
-                int.TryParse(str, out intVal);
+                int.TryParse(str, out int intVal);
                 
                 return (PlatformEnum)intVal;
             }
@@ -485,20 +484,20 @@ namespace RestaurantApp
                 if (this.user == null)
                     return;
 
-                UpdateUserModel user = new UpdateUserModel();
+                UpdateUserModel userUpdate = new UpdateUserModel();
 
                 if(!String.IsNullOrWhiteSpace(this.LoyaltyManager?.Client?.CodCartao) && this.LoyaltyManager.Client.CodCartao != this.user.external_card_id)
                 {
-                    user.ExternalCardID = this.LoyaltyManager.Client.CodCartao;
+                    userUpdate.ExternalCardID = this.LoyaltyManager.Client.CodCartao;
                 }
 
                 if (HostSystem.Current?.AppVersion != null && this.user.AppVersion != HostSystem.Current.AppVersion)
-                    user.AppVersion = HostSystem.Current.AppVersion;
+                    userUpdate.AppVersion = HostSystem.Current.AppVersion;
 
-                if (String.IsNullOrWhiteSpace(user.ExternalCardID) && user.AppVersion == null)
+                if (String.IsNullOrWhiteSpace(userUpdate.ExternalCardID) && userUpdate.AppVersion == null)
                     return;
 
-                HttpContent content = new StringContent(JsonConvert.SerializeObject(user), Encoding.UTF8, "application/json");
+                HttpContent content = new StringContent(JsonConvert.SerializeObject(userUpdate), Encoding.UTF8, "application/json");
                 string path = "api/client/UpdateUser";
 
                 ErrorModel model = JsonConvert.DeserializeObject<ErrorModel>(http.postRestResponse(path, content, false));
@@ -632,8 +631,7 @@ namespace RestaurantApp
 
         public bool UserLoginSocial(LoginMode mode, string socialId, string socialToken, string name, string email, string phone, string photo, string bundleIdentifier = null)
         {
-            string resp = null;
-            return UserLoginSocial(mode, socialId, socialToken, name, email, phone, photo, out resp, bundleIdentifier);
+            return UserLoginSocial(mode, socialId, socialToken, name, email, phone, photo, out _, bundleIdentifier);
         }
 
         public bool UserLoginSocial(LoginMode mode, string socialId, string socialToken, string name, string email, string phone, string photo, out string resp, string bundleIdentifier = null)
@@ -710,7 +708,6 @@ namespace RestaurantApp
             {
                 stringResult = http.getRestResponse(path);
 
-                userProfile = new UserProfile();
                 userProfile = Utils.Deserialize<UserProfile>(stringResult);
             }
             catch (Exception ex)
@@ -800,7 +797,6 @@ namespace RestaurantApp
         {
             string path = "api/client/GetFavoriteStores" + "?languageID=" + CurrentLanguage.LanguageID.ToString();
             List<StoreObject> list = null;
-            Model.StoreResult queryResult = new Model.StoreResult();
 
             if (_user == null)
                 return list;
@@ -815,7 +811,7 @@ namespace RestaurantApp
 
             try
             {
-                queryResult = http.GetRestResponseAsync<RestaurantApp.Model.StoreResult>(path).Result;
+                Model.StoreResult queryResult = http.GetRestResponseAsync<RestaurantApp.Model.StoreResult>(path).Result;
                 var retourStores = StoreObject.Convert(this, queryResult, false);
 
                 if (_favorites.TryGetValue(_user.user_id, out list))
@@ -861,7 +857,7 @@ namespace RestaurantApp
 
         public List<ClientStoreImage> UserGetSubmitedImages()
         {
-            string path = $"api/store/ClientSubmetedImages?clientId={{0}}";
+            string path = "api/store/ClientSubmetedImages?clientId={0}";
             List<ClientStoreImage> userImagesSubmit = new List<ClientStoreImage>();
 
             if (_user == null || _user.client_id == 0)
@@ -883,7 +879,7 @@ namespace RestaurantApp
 
         public List<Address> UserGetAddresses()
         {
-            string path = $"api/client/getAddresses";
+            string path = "api/client/getAddresses";
             List<Address> addresses = new List<Address>();
 
             if (_user == null || _user.client_id == 0)

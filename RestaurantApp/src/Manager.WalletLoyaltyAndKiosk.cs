@@ -536,7 +536,7 @@ namespace RestaurantApp
             try
             {
                 HttpContent httpContent = new StringContent(JsonConvert.SerializeObject(chatMessage), Encoding.UTF8, "application/json");
-                var path = $"api/chat/SendMessage";
+                var path = "api/chat/SendMessage";
                 // The response is ignored. True only means that no exception was thrown, not that
                 // the backend accepted the message.
                 http.postRestResponse(path, httpContent, false);    
@@ -557,7 +557,7 @@ namespace RestaurantApp
         {
             try
             {
-                var path = $"api/loyalty/GetLoyaltyCards";
+                var path = "api/loyalty/GetLoyaltyCards";
                 string response = await http.restResponseAsync(HTTPUtils.HTTPMETHOD.GET, path, null);
                 return Utils.Deserialize<List<LoyaltyCard>>(response);
             }
@@ -571,7 +571,7 @@ namespace RestaurantApp
         {
             try
             {
-                var path = $"api/loyalty/DeleteLoyaltyCard?ID=" + id;
+                var path = "api/loyalty/DeleteLoyaltyCard?ID=" + id;
                 // The deletion is sent as a GET, and the response is not checked. Any completed
                 // call returns true.
                 await http.restResponseAsync(HTTPUtils.HTTPMETHOD.GET, path, null);
@@ -687,7 +687,7 @@ namespace RestaurantApp
             try
             {
                 HttpContent httpContent = new StringContent(Utils.Serialize(savedLoyalty), Encoding.UTF8, "application/json");
-                var path = $"api/loyalty/AbortSavedLoyaltyTransaction";
+                var path = "api/loyalty/AbortSavedLoyaltyTransaction";
 
                 http.postRestResponse(path, httpContent, false);
                 return true;
@@ -722,7 +722,7 @@ namespace RestaurantApp
                 // The access code is trimmed and upper-cased before it is sent, so codes are
                 // matched case-insensitively on this side. A null code throws, and the method
                 // returns null.
-                var path = $"api/kiosk/get?accessCode=" + accessCode.Trim().ToUpper();
+                var path = "api/kiosk/get?accessCode=" + accessCode.Trim().ToUpper();
 
                 if (HostSystem.Current?.NETFrameworkRelease != null)
                 {
@@ -781,7 +781,7 @@ namespace RestaurantApp
         {
             try
             {
-                var path = $"api/kiosk/getaccesstoken?accessCode=" + accessCode.Trim().ToUpper();
+                var path = "api/kiosk/getaccesstoken?accessCode=" + accessCode.Trim().ToUpper();
                 var accessTokenResponse = Utils.Deserialize<AccessTokenResponse>(http.getRestResponse(path));
 
                 if (accessTokenResponse == null)
@@ -795,7 +795,7 @@ namespace RestaurantApp
                 http.Reset(accessTokenResponse.AccessToken);
 
 
-                path = $"api/kiosk/getv2";
+                path = "api/kiosk/getv2";
                 if (HostSystem.Current?.NETFrameworkRelease != null)
                 {
                     path += $"?netFrameworkRelease={HostSystem.Current.NETFrameworkRelease}";
@@ -956,7 +956,7 @@ namespace RestaurantApp
         {
             // Any failure, an empty response, or a missing balance all yield 0, so a zero balance
             // cannot be told apart from an error.
-            decimal tell = 0;
+            decimal balance = 0;
             var path = $"api/query/Get360NFCBraceletBalance?braceletNumber={serialNumber}&storeID={storeId}&sandbox={sandbox}";
 
             try
@@ -969,7 +969,7 @@ namespace RestaurantApp
                     PendingBalance response = JsonConvert.DeserializeObject<PendingBalance>(responseString);
                     // If data is null while response is not, this throws, and the error is logged.
                     // The result stays 0.
-                    tell = (decimal)(response?.data.balance ?? 0);
+                    balance = response?.data.balance ?? 0;
                 }
             }
             catch (Exception ex)
@@ -977,7 +977,7 @@ namespace RestaurantApp
                 Logging.Log.WriteLine(TraceLevel.Error, ex.Message, "Manager->GetPendingBalanceFromNFCSerialNumber");
             }
 
-            return tell;
+            return balance;
         }
 
         public List<Transactions360> Get360TransactionHistoryFromNFCSerialNumber(string serialNumber, long? storeId, string sandbox)
@@ -1038,7 +1038,7 @@ namespace RestaurantApp
         {
             List<AxisResponse> axisOcc = null;
 
-            var path = $"api/axis/get?storeID="+ storeID;
+            var path = "api/axis/get?storeID="+ storeID;
 
             try
             {

@@ -130,13 +130,12 @@ namespace RestaurantApp.Model
         /// <returns>Success as boolean</returns>
         public static bool ConfirmResourceReservation(Manager manager, long resourceReservationID)
         {
-            var resourceReservation = new NewReservationDetail();
             string request = "api/resource/ConfirmResourceReservation?resourceReservationID=" + resourceReservationID;
             try
             {
                 // The response body is ignored. Success means only that postRestResponse did not
                 // throw.
-                var ok = manager.http.postRestResponse(request, null, false);
+                manager.http.postRestResponse(request, null, false);
                 return true;
             }
             catch (Exception ex)
@@ -153,13 +152,12 @@ namespace RestaurantApp.Model
         /// <returns>Success as boolean</returns>
         public static bool CancelResourceReservation(Manager manager, long resourceReservationID)
         {
-            var resourceReservation = new NewReservationDetail();
             string request = "api/resource/CancelResourceReservation?resourceReservationID=" + resourceReservationID;
             try
             {
                 // The response body is ignored. Success means only that postRestResponse did not
                 // throw.
-                var ok = manager.http.postRestResponse(request, null, false);
+                manager.http.postRestResponse(request, null, false);
                 return true;
             }
             catch (Exception ex)

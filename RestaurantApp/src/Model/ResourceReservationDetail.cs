@@ -55,7 +55,6 @@ namespace RestaurantApp.Model
         /// </summary>
         public static NewReservationDetail GetReservationDetail(Manager manager,long resourceReservationDetailID)
         {
-            var detail = new NewReservationDetail();
             string request = "api/resource/GetReservationDetail?resourceReservationDetailID=" + resourceReservationDetailID;
             try
             {
@@ -77,11 +76,10 @@ namespace RestaurantApp.Model
         /// </summary>
         public static bool CancelResourceReservationDetail(Manager manager, long resourceReservationDetailID)
         {
-            var detail = new NewReservationDetail();
             string request = "api/resource/CancelResourceReservationDetail?resourceReservationDetailID=" + resourceReservationDetailID;
             try
             {
-                var ok = manager.http.postRestResponse(request, null, false);
+                manager.http.postRestResponse(request, null, false);
                 return true;
             }
             catch (Exception ex)
@@ -96,11 +94,10 @@ namespace RestaurantApp.Model
         /// </summary>
         public static bool ChangeResourceReservationDetail(Manager manager, long resourceReservationDetailID, long resourceMatrixId)
         {
-            var detail = new NewReservationDetail();
             string request = "api/resource/ChangeResourceReservationDetail?resourceReservationDetailID=" + resourceReservationDetailID+"&resourceMatrixId="+resourceMatrixId;
             try
             {
-                var ok = manager.http.postRestResponse(request, null, false);
+                manager.http.postRestResponse(request, null, false);
                 return true;
             }
             catch (Exception ex)

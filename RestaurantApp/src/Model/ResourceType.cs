@@ -63,7 +63,7 @@ namespace RestaurantApp.Model
         /// offered for this type and takes the price from the link. A period linked twice produces
         /// two entries.
         /// </summary>
-        private static List<ResourcePeriod> GetPeriods(StoreObject store, long ResourceTypeID)
+        private static List<ResourcePeriod> GetPeriods(StoreObject store, long resourceTypeID)
         {
             return
                 (from p in store.ResourcesPeriod
@@ -71,7 +71,7 @@ namespace RestaurantApp.Model
                 on p.ResourcePeriodID equals pp.ResourcePeriodID
 
                 where
-                pp.ResourceTypeID == ResourceTypeID
+                pp.ResourceTypeID == resourceTypeID
 
                 select new ResourcePeriod()
                 {
@@ -94,7 +94,7 @@ namespace RestaurantApp.Model
         /// Updates the store's own ResourceType objects in place instead of copies, so every caller
         /// shares the same manager, periods and Selected flags.
         /// </summary>
-        public static List<ResourceType> Get(Manager manager, long storeID,IEnumerable<long> ids, ResourcePeriod selectedPeridod = null)
+        public static List<ResourceType> Get(Manager manager, long storeID,IEnumerable<long> ids, ResourcePeriod selectedPeriod = null)
         {
             try
             {
@@ -109,18 +109,18 @@ namespace RestaurantApp.Model
                     r.ResourcesPeriod = GetPeriods(store, r.ResourceTypeID);
                     // When a period is given, only types that offer that period are returned, and
                     // the matching period is marked as selected.
-                    if (selectedPeridod != null)
+                    if (selectedPeriod != null)
                     {
-                        var x = r.ResourcesPeriod.FirstOrDefault(xx => xx.ResourcePeriodID == selectedPeridod.ResourcePeriodID);
-                        if (x != null)
+                        var period = r.ResourcesPeriod.FirstOrDefault(x => x.ResourcePeriodID == selectedPeriod.ResourcePeriodID);
+                        if (period != null)
                         {
-                            x.Selected = true;
+                            period.Selected = true;
                             resultSelected.Add(r);
                         }
                     }
                         
                 }
-                if (selectedPeridod != null)
+                if (selectedPeriod != null)
                     return resultSelected;
 
                 // Without a selected period, every type of the store is returned.

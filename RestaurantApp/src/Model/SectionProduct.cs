@@ -64,8 +64,7 @@ namespace RestaurantApp.Model
             {
                 var parts = DailyStartTime.Split(':');
                 // All three parts are required, so "12:30" throws inside the try and gives zero.
-                var time = new TimeSpan(int.Parse(parts[0]), int.Parse(parts[1]), int.Parse(parts[2]));
-                return time;
+                return new TimeSpan(int.Parse(parts[0]), int.Parse(parts[1]), int.Parse(parts[2]));
             }
             catch (Exception ex)
             {
@@ -83,8 +82,7 @@ namespace RestaurantApp.Model
             try
             {
                 var parts = DailyEndTime.Split(':');
-                var time = new TimeSpan(int.Parse(parts[0]), int.Parse(parts[1]), int.Parse(parts[2]));
-                return time;
+                return new TimeSpan(int.Parse(parts[0]), int.Parse(parts[1]), int.Parse(parts[2]));
             }
             catch (Exception ex)
             {

@@ -51,8 +51,7 @@ namespace RestaurantApp.Model
                     if (!string.IsNullOrEmpty(DailyEndTime))
                     {
                         var p = DailyEndTime.Split(':');
-                        var timeSpan = new TimeSpan(int.Parse(p[0]), int.Parse(p[1]), int.Parse(p[2]));
-                        return timeSpan;
+                        return new TimeSpan(int.Parse(p[0]), int.Parse(p[1]), int.Parse(p[2]));
                     }
                 }
                 catch (Exception ex)
@@ -80,14 +79,12 @@ namespace RestaurantApp.Model
                         {
                             var p = DailyStartTime.Split(':');
 
-                            var dateTime = new DateTime(
+                            return new DateTime(
                                 DailyDate.Value.Year,
                                 DailyDate.Value.Month,
                                 DailyDate.Value.Day,
                                 int.Parse(p[0]), int.Parse(p[1]), int.Parse(p[2])
                                 );
-
-                            return dateTime;
                         }
                     }
 

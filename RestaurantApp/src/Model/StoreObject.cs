@@ -176,8 +176,7 @@ namespace RestaurantApp.Model
 
                 for (int i = 0; i < stores.Count; i++)
                 {
-                    StoreObject cached;
-                    if (!refresh && manager._STORES_.TryGetValue(stores[i].store.StoreID, out cached) && cached != null)
+                    if (!refresh && manager._STORES_.TryGetValue(stores[i].store.StoreID, out var cached) && cached != null)
                         stores[i] = cached;
                     else
                         manager._STORES_[stores[i].store.StoreID] = stores[i];
