@@ -19,16 +19,16 @@ namespace Jalbevia.Droid
 				// link and caption texts keep their earlier values.
 				LinkPageValue = null;
 				LinkCMSGrupoValue = 0;
-				int num = value?.IndexOf("#") ?? (-1);
-				if (num >= 0)
+				int separatorIndex = value?.IndexOf("#") ?? (-1);
+				if (separatorIndex >= 0)
 				{
 					LinkOriginal = value;
-					LinkTextValue = value.Substring(0, num).ToUpperInvariant();
+					LinkTextValue = value.Substring(0, separatorIndex).ToUpperInvariant();
 					// Takes the text between the first and last '#', or the rest of the value when
 					// there is only one '#'. For example, "Ver menu#cms12#" and "Ver menu#cms12"
 					// both give "cms12".
-					int end = value.LastIndexOf("#") > num ? value.LastIndexOf("#") : value.Length;
-					string text = value.Substring(num + 1, end - num - 1).ToLower();
+					int end = value.LastIndexOf("#") > separatorIndex ? value.LastIndexOf("#") : value.Length;
+					string text = value.Substring(separatorIndex + 1, end - separatorIndex - 1).ToLower();
 					if (text == "plano_nutricional")
 					{
 						LinkPageValue = text;

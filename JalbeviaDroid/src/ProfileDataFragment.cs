@@ -142,9 +142,9 @@ namespace Jalbevia.Droid {
 			// file, the picker opens at 1 Jan 2000.
 			var dialog = new DatePickerDialog( Context, DatePickerDialogDateSelectedEvent, initialDate.Year, initialDate.Month - 1, initialDate.Day );
 			DateTime jan1st1970 = new DateTime( 1970, 1, 1, 0, 0, 0 );
-			TimeSpan currentTimeSpanFromBirth = DateTime.Now - jan1st1970;
+			TimeSpan timeSinceEpoch = DateTime.Now - jan1st1970;
 			// MaxDate is in milliseconds since 1 Jan 1970, so future dates cannot be picked.
-			dialog.DatePicker.MaxDate = (long)currentTimeSpanFromBirth.TotalMilliseconds;
+			dialog.DatePicker.MaxDate = (long)timeSinceEpoch.TotalMilliseconds;
 			dialog.Show();
 		}
 
@@ -301,7 +301,7 @@ namespace Jalbevia.Droid {
 			// Only the Next action is handled here. Any other action, or a sender that is not an
 			// EditText, is left to the system.
 			if( e.ActionId != Android.Views.InputMethods.ImeAction.Next ||
-				( sender as EditText ) is not EditText editText ) {
+				sender is not EditText editText ) {
 				e.Handled = false;
 				return;
 			}
@@ -356,10 +356,9 @@ namespace Jalbevia.Droid {
 			const int secondPartLength = 3;
 			string firstPart = new string( digits.Take( firstPartLength ).ToArray() );
 			string secondPart = new string( digits.Skip( firstPartLength ).Take( secondPartLength ).ToArray() );
-			string currentPostalCodeViewrText = PostalCodeView.Text;
 			string text = firstPart + "-" + secondPart;
 			// Setting Text raises this handler again. The equality check ends that recursion.
-			if( text == currentPostalCodeViewrText )
+			if( text == PostalCodeView.Text )
 				return;
 			PostalCodeView.Text = text;
 			// Replacing the text resets the cursor, so it is moved to the end.

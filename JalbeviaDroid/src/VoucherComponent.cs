@@ -161,7 +161,7 @@ namespace Jalbevia.Droid
             VoucherDetailsExpirationDateView.Visibility = ViewStates.Visible;
 
             var isActive = !voucher.INACTIVO;
-            int textResource;
+            int backgroundResource;
             Color textColor, valueColor;
 
             // A type 8 voucher with a challenge code always gets the challenge background and
@@ -169,7 +169,7 @@ namespace Jalbevia.Droid
             // code falls through to the active or inactive styling.
             if (voucher.COD_TIPOVALE == 8 && voucher.cod_desafio != null)
             {
-                textResource = Resource.Drawable.vouchers_bg_challenges;
+                backgroundResource = Resource.Drawable.vouchers_bg_challenges;
                 textColor = Color.White;
                 valueColor = Color.ParseColor(HighlightColorHex);
 
@@ -178,13 +178,13 @@ namespace Jalbevia.Droid
             }
             else if (isActive)
             {
-                textResource = Resource.Drawable.vouchers_bg_active;
+                backgroundResource = Resource.Drawable.vouchers_bg_active;
                 textColor = Color.White;
                 valueColor = Color.ParseColor(HighlightColorHex);
             }
             else
             {
-                textResource = Resource.Drawable.vouchers_bg_not_active;
+                backgroundResource = Resource.Drawable.vouchers_bg_not_active;
                 textColor = Color.ParseColor(IdleColorHex);
                 valueColor = Color.ParseColor(IdleColorHex);
                 // Invisible rather than Gone keeps the row's spacing. The brand check below can
@@ -202,7 +202,7 @@ namespace Jalbevia.Droid
             VoucherInfoTextView.Text = voucher.COD_PROMO != null ? "Vale promocional" : (voucher.COD_TIPOVALE != 8 ? "Vale de desconto" : $"Vale de {voucher.VALOR:N0} produto");
             VoucherInfoTextView.Gravity = voucher.COD_TIPOVALE == 8 ? GravityFlags.Center : GravityFlags.Right | GravityFlags.CenterVertical;
 
-            VoucherBackgroundView.SetImageResource(textResource);
+            VoucherBackgroundView.SetImageResource(backgroundResource);
             VoucherInfoTextView.SetTextColor(textColor);
             VoucherInfoActiveView.SetTextColor(textColor);
             VoucherInfoIconView.SetColorFilter(textColor);
@@ -293,7 +293,7 @@ namespace Jalbevia.Droid
             firstAnimation.SetTarget(VoucherContainerView);
             secondAnimationHalf.SetTarget(VoucherContainerView);
 
-            firstAnimation.AnimationEnd += (object c, EventArgs e) =>
+            firstAnimation.AnimationEnd += (object sender, EventArgs e) =>
             {
                 if (ShowingVoucherInfo)
                 {
@@ -308,7 +308,7 @@ namespace Jalbevia.Droid
 
                 secondAnimationHalf.Start();
             };
-            secondAnimationHalf.AnimationEnd += (object c, EventArgs e) =>
+            secondAnimationHalf.AnimationEnd += (object sender, EventArgs e) =>
             {
                 IsAnimating = false;
             };

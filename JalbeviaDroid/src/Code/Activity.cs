@@ -68,12 +68,11 @@ namespace Jalbevia.Droid.Code
 
 
         /// <summary>
-        /// Asks for confirmation before closing only when a user is logged in, and never on the QR
-        /// card screen, which closes at once.
+        /// Asks for confirmation before closing only when a user is logged in.
         /// </summary>
         private void FinishActivity()
         {
-            if (((Manager)DroidManager.GetInstance()).UserLogged)
+            if (DroidManager.GetInstance().UserLogged)
             {
                 DialogUtils.ShowDialog(new DialogUtils.DialogOptions(this)
                 {

@@ -71,7 +71,7 @@ namespace Jalbevia.Droid.Code
         {
             get
             {
-                return $@"https://loyalty.example/Css/app.css";
+                return "https://loyalty.example/Css/app.css";
             }
         }
 

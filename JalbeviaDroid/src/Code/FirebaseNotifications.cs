@@ -21,10 +21,10 @@ namespace Jalbevia.Droid.Code
         public class FirebaseMessagingService : Firebase.Messaging.FirebaseMessagingService
         {
             // Each new FCM token is registered with the backend straight away.
-            public override void OnNewToken(string p0)
+            public override void OnNewToken(string token)
             {
-                FirebaseNotifications.RegisterDevice(p0);
-                base.OnNewToken(p0);
+                FirebaseNotifications.RegisterDevice(token);
+                base.OnNewToken(token);
             }
 
             public override void OnMessageReceived(RemoteMessage message)
@@ -48,11 +48,11 @@ namespace Jalbevia.Droid.Code
         /// </summary>
         public static void RegisterDevice(string fcmToken)
         {
-            Manager Manager = (Manager)DroidManager.GetInstance();
-            var uuid = Manager.GetUUID();
+            Manager manager = DroidManager.GetInstance();
+            var uuid = manager.GetUUID();
             if (string.IsNullOrWhiteSpace(uuid))
             {
-                if ((int)Build.VERSION.SdkInt >= 26)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
                 {
                     uuid = Guid.NewGuid().ToString();
                 }
@@ -61,7 +61,7 @@ namespace Jalbevia.Droid.Code
                     uuid = Android.OS.Build.Serial;
                 }
             }
-            Manager.RegisterDevice(Manager.PlatformEnum.Android, uuid, fcmToken, Build.Device, Build.Model, true);
+            manager.RegisterDevice(Manager.PlatformEnum.Android, uuid, fcmToken, Build.Device, Build.Model, true);
         }
 
     }
@@ -92,11 +92,6 @@ namespace Jalbevia.Droid.Code
         {
             get
             {
-                if (_notificationId == 0)
-                {
-                    _notificationId = 0;
-                }
-
                 return _notificationId;
             }
         }
@@ -186,7 +181,7 @@ namespace Jalbevia.Droid.Code
         /// The async void method starts with a short delay, so the body runs after
         /// OnMessageReceived has returned and its try/catch no longer covers it.
         /// </summary>
-        public async void Notify(Context activity, bool verifyUserId = true)
+        public async void Notify(Context context, bool verifyUserId = true)
         {
             await System.Threading.Tasks.Task.Delay(10);
 
@@ -200,10 +195,10 @@ namespace Jalbevia.Droid.Code
                     {
                         if (DroidManager.Context == null)
                         {
-                            DroidManager.Context = activity;
+                            DroidManager.Context = context;
                         }
 
-                        if (((Manager)DroidManager.GetInstance()).UserLogged && ((Manager)DroidManager.GetInstance()).GetUserProfile().ClientID == ClientId)
+                        if (DroidManager.GetInstance().UserLogged && DroidManager.GetInstance().GetUserProfile().ClientID == ClientId)
                         {
                             // This message came from a session tied to the current userID, therefore it is permissable to send the message to the current session.
                         }
@@ -229,14 +224,14 @@ namespace Jalbevia.Droid.Code
                 }
             }
 
-            Intent intent = new Intent(activity, typeof(RootActivity));
+            Intent intent = new Intent(context, typeof(RootActivity));
             intent.PutExtra(UniversalKey, Bundle);
             // NewTask together with ClearTask replaces the task with a new RootActivity that
             // carries the message as an extra.
             intent.SetFlags(ActivityFlags.NewTask | ActivityFlags.ClearTask); //FLAG_ACTIVITY_NEW_TASK and FLAG_ACTIVITY_CLEAR_TASK
             // Request code 0 with OneShot makes every notification share one PendingIntent slot;
             // UpdateCurrent puts this message's extras in it.
-            var pendingIntent = PendingIntent.GetActivity(activity, 0, intent, PendingIntentFlags.OneShot | PendingIntentFlags.UpdateCurrent | PendingIntentFlags.Mutable);
+            var pendingIntent = PendingIntent.GetActivity(context, 0, intent, PendingIntentFlags.OneShot | PendingIntentFlags.UpdateCurrent | PendingIntentFlags.Mutable);
 
             int smallicon = 0;
             if ((int)Build.VERSION.SdkInt >= 23)
@@ -248,7 +243,7 @@ namespace Jalbevia.Droid.Code
                 smallicon = Resource.Drawable.ic_notification;
             }
 
-            var notificationBuilder = new Notification.Builder(activity, NOTIFICATION_CHANNEL_ID)
+            var notificationBuilder = new Notification.Builder(context, NOTIFICATION_CHANNEL_ID)
                         .SetContentIntent(pendingIntent)
                         .SetContentTitle(NotificationTitle)
                         .SetContentText(NotificationBody)
@@ -260,7 +255,7 @@ namespace Jalbevia.Droid.Code
             // devices that already have the channel.
             var channel = new NotificationChannel(NOTIFICATION_CHANNEL_ID, NOTIFICATION_CHANNEL_NAME, NotificationImportance.Default);
             channel.SetSound(RingtoneManager.GetDefaultUri(RingtoneType.Notification), new AudioAttributes.Builder().SetContentType(AudioContentType.Sonification).SetUsage(AudioUsageKind.NotificationRingtone).Build());
-            var notificationManager = activity.GetSystemService(Context.NotificationService) as NotificationManager;
+            var notificationManager = context.GetSystemService(Context.NotificationService) as NotificationManager;
             notificationManager.CreateNotificationChannel(channel);
             notificationManager.Notify(NotificationInternalId, notificationBuilder.Build());
             ShowNotificationDialog();

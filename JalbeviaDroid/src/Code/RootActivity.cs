@@ -155,7 +155,7 @@ namespace Jalbevia.Droid.Code
                 }
                 
                 // Create Notification's Channel(Required for API >= 26).
-                if ((int)Build.VERSION.SdkInt >= 26)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
                 {
                     // Notification channels exist from API 26 on. The channel id must match the
                     // one used when posting notifications.

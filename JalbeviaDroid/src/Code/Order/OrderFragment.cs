@@ -26,12 +26,11 @@ namespace Jalbevia.Droid.Code.Order
         {
             var restManager = DroidManager.GetInstance();
 
-            Action executeAction;
             // This runs on a background thread from OnStart; the LINQ filter is deferred, so it
             // runs when the sequence is enumerated in ApplyData.
             var brands = restManager.LoyaltyManager?.GetSBrands()?.Where(q => !String.IsNullOrEmpty(q.URL_Delivery));
 
-            executeAction = new Action(delegate
+            RunOnUIThread(() =>
             {
                 HideLoading();
 
@@ -45,8 +44,6 @@ namespace Jalbevia.Droid.Code.Order
 
                 ApplyData(brands);
             });
-
-            RunOnUIThread(executeAction);
         }
 
         void ApplyData(System.Collections.Generic.IEnumerable<RestaurantApp.BrandL> brands)
@@ -74,7 +71,7 @@ namespace Jalbevia.Droid.Code.Order
                 orderButton.Text = brand.Nome;
                 orderButton.Click += ItemButtonClickEvent;
 
-                crtItem.LayoutParameters = new LinearLayout.LayoutParams(-1, (int)ScreenUtils.GetPixels(65));
+                crtItem.LayoutParameters = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, (int)ScreenUtils.GetPixels(65));
 
                 ItemsContainer.AddView(crtItem);
             }

@@ -67,7 +67,7 @@ namespace Jalbevia.Droid.Code.Profile
         /// </summary>
         private void ShowClientState()
         {
-            bool logged = ((Manager)DroidManager.GetInstance()).UserLogged;
+            bool logged = DroidManager.GetInstance().UserLogged;
             var mainActivity = Activity as RootActivity;
             if (logged)
             {

@@ -114,16 +114,15 @@ namespace Jalbevia.Droid.Code.Restaurants
                     // targetCount shrinks by the row size each pass, so this is 5 until the final
                     // row. For 2 left, each spacer gets weight 1.5, so 1.5 + 2 + 1.5 fills the
                     // same 5 units as a full row.
-                    int lastRowTargetsCount = Math.Min(5, targetCount);
-                    float emptyViewsWeight = (5 - lastRowTargetsCount) / 2f;
+                    int rowTargetsCount = Math.Min(5, targetCount);
+                    float emptyViewsWeight = (5 - rowTargetsCount) / 2f;
 
-                    if (lastRowTargetsCount < 5)
+                    if (rowTargetsCount < 5)
                     {
-                        var filled1 = BuildEmptyTargetView(emptyViewsWeight);
-                        crtLayout.AddView(filled1);
+                        crtLayout.AddView(BuildEmptyTargetView(emptyViewsWeight));
                     }
 
-                    for (int crtTargetColumn = 0; crtTargetColumn < lastRowTargetsCount; crtTargetColumn++)
+                    for (int crtTargetColumn = 0; crtTargetColumn < rowTargetsCount; crtTargetColumn++)
                     {
                         // The first TargetProgress trophies in build order show as completed; a
                         // null challenge compares false, so all stay pending.
@@ -133,14 +132,13 @@ namespace Jalbevia.Droid.Code.Restaurants
                         targetsBuiltCount++;
                     }
 
-                    if (lastRowTargetsCount < 5)
+                    if (rowTargetsCount < 5)
                     {
-                        View filled2 = BuildEmptyTargetView(emptyViewsWeight);
-                        crtLayout.AddView(filled2);
+                        crtLayout.AddView(BuildEmptyTargetView(emptyViewsWeight));
                     }
 
                     ChallengeTargetsContainerLayout.AddView(crtLayout);
-                    targetCount -= lastRowTargetsCount;
+                    targetCount -= rowTargetsCount;
                 }
             }
 
@@ -174,12 +172,12 @@ namespace Jalbevia.Droid.Code.Restaurants
             else
                 resId = Resource.String.challenge_times_completed_text_plural;
 
-            var txt1 = string.Format(Activity.GetString(resId), earningsCount);
-            var index1 = txt1.IndexOf(earningsCount.ToString());
-            var spannable1 = new SpannableString(txt1);
-            spannable1.SetSpan(new TypefaceSpan(Typeface.Create(ResourcesCompat.GetFont(Context, Resource.Font.font_bold), TypefaceStyle.Normal)), index1, index1 + earningsCount.ToString().Length, SpanTypes.InclusiveExclusive);
+            var timesCompletedText = string.Format(Activity.GetString(resId), earningsCount);
+            var timesCompletedIndex = timesCompletedText.IndexOf(earningsCount.ToString());
+            var timesCompletedSpannable = new SpannableString(timesCompletedText);
+            timesCompletedSpannable.SetSpan(new TypefaceSpan(Typeface.Create(ResourcesCompat.GetFont(Context, Resource.Font.font_bold), TypefaceStyle.Normal)), timesCompletedIndex, timesCompletedIndex + earningsCount.ToString().Length, SpanTypes.InclusiveExclusive);
 
-            ChallengeEarningsSublineTextView.SetText(spannable1, TextView.BufferType.Spannable);
+            ChallengeEarningsSublineTextView.SetText(timesCompletedSpannable, TextView.BufferType.Spannable);
         }
 
         public override void OnResume()
